@@ -1,0 +1,9 @@
+namespace NovaCS.Runtime;
+
+public enum TraceEventKind
+{
+    /// <summary>
+    /// Enter and Leave bracket a frame. The other kinds are recorded within one.
+    /// </summary>
+    Enter, Leave, Step, Value, Return, Caught,
+}
