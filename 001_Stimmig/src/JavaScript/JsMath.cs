@@ -25,4 +25,16 @@ public static class JsMath
 
     /// Math.hypot, over the two operands the page uses.
     public static double hypot(double a, double b) => System.Math.Sqrt(a * a + b * b);
+
+    /// Math.max: the largest of the values, NaN when any is NaN, and -Infinity when there are none.
+    public static double max(params double[] values)
+    {
+        double largest = double.NegativeInfinity;
+        foreach (double value in values)
+        {
+            if (double.IsNaN(value)) return double.NaN;
+            if (value > largest) largest = value;
+        }
+        return largest;
+    }
 }

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Nova;
-using Nova.views;
 
 
 namespace Stimmig;

@@ -31,7 +31,7 @@ internal sealed record shared_take(string id, string piece, string part, string 
             .set("owner", json.text(owner)).set("ownerName", json.text(owner_name)).set("created", json.text(created));
 }
 
-internal sealed class shared_requests(request_sender.transport send) : request_sender(send), shared_api
+internal sealed class shared_requests(transport send) : request_sender(send), shared_api
 {
     /// <summary>
     /// The reply must be a list, and each of its items must be a record.

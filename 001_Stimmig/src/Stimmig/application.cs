@@ -22,7 +22,6 @@ using Microsoft.AspNetCore.HttpOverrides;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Threading.RateLimiting;
-using NovaRuntime;
 using Microsoft.AspNetCore.Http.Features;
 using System.IO.Compression;
 using System.Collections.Concurrent;

@@ -8,5 +8,5 @@ interface asked_first
     /// <summary>
     /// Runs before the body is read, so a refusal here comes before any upload is taken in.
     /// </summary>
-    void before_body(string route, string[] placed);
+    void before_body(string route, params string[] placed);
 }

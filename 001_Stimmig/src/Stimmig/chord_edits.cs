@@ -2,7 +2,6 @@ namespace Stimmig;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using static Program;
 
 /// <summary>A chord symbol as it is typed — root, suffix, optional bass.</summary>
 sealed record typed_chord(string step, int alter, string suffix, string bass_step, int bass_alter)

@@ -1,10 +1,6 @@
-using wav;
 using JavaScript;
 using static JavaScript.JsMath;
-using static JavaScript.JsConsole;
 using TypedArrays;
-using static TypedArrays.TypedArray;
-using NovaRuntime;
 
 namespace Stimmig;
 internal sealed record loudness_point(double beat, double level, bool ramp);
@@ -71,7 +67,7 @@ internal static class dynamics
 		List<dynamic_item> marks = [];
 		for (int measure = 0; measure < part.measures.Count; measure++)
 			foreach (direction_mark mark in part.measures[measure].marks)
-				if (mark.kind == dynamic_kind.dynamic && dynamics.level(mark.value) > 0) marks.Add(new (starts[measure] + mark.at, 1, dynamics.level(mark.value), false));
+				if (mark.kind == mark_kind.dynamic && dynamics.level(mark.value) > 0) marks.Add(new (starts[measure] + mark.at, 1, dynamics.level(mark.value), false));
 		foreach (wedge_span wedge in part.wedges)
 		{
 			double start = starts[wedge.first_measure] + wedge.first_at;

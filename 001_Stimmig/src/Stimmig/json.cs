@@ -94,13 +94,13 @@ namespace Stimmig
             return value;
         }
 
-        public static bool as_flag(json_value value, string what) { return of_kind(value, json_kind.flag, what, "true or false").flag; }
-        public static double as_number(json_value value, string what) { return of_kind(value, json_kind.number, what, "a number").number; }
-        public static string as_text(json_value value, string what) { return of_kind(value, json_kind.text, what, "a text").text; }
-        public static json_value as_record(json_value value, string what) { return of_kind(value, json_kind.record, what, "a record"); }
+        public static bool as_flag(this json_value value, string what) { return of_kind(value, json_kind.flag, what, "true or false").flag; }
+        public static double as_number(this json_value value, string what) { return of_kind(value, json_kind.number, what, "a number").number; }
+        public static string as_text(this json_value value, string what) { return of_kind(value, json_kind.text, what, "a text").text; }
+        public static json_value as_record(this json_value value, string what) { return of_kind(value, json_kind.record, what, "a record"); }
 
         // A number where a count is meant must be whole rather than silently truncated
-        public static int as_whole(json_value value, string what)
+        public static int as_whole(this json_value value, string what)
         {
             double number = as_number(value, what);
             // NaN also fails this test, since NaN never equals itself.
@@ -108,12 +108,12 @@ namespace Stimmig
             return (int)number;
         }
 
-        public static List<T> as_list<T>(json_value value, string what, Func<json_value, T> item)
+        public static List<T> as_list<T>(this json_value value, string what, Func<json_value, T> item)
         {
             return of_kind(value, json_kind.list, what, "a list").items.Select(item).ToList();
         }
 
-        public static Dictionary<string, string> as_texts(json_value value, string what)
+        public static Dictionary<string, string> as_texts(this json_value value, string what)
         {
             Dictionary<string, string> values = new Dictionary<string, string>();
             json_value record = as_record(value, what);
@@ -122,12 +122,12 @@ namespace Stimmig
             return values;
         }
 
-        public static bool? as_maybe_flag(json_value value, string what) { return is_missing(value) ? (bool?)null : as_flag(value, what); }
-        public static double? as_maybe_number(json_value value, string what) { return is_missing(value) ? (double?)null : as_number(value, what); }
-        public static int? as_maybe_whole(json_value value, string what) { return is_missing(value) ? (int?)null : as_whole(value, what); }
-        public static string as_maybe_text(json_value value, string what) { return is_missing(value) ? (string)null : as_text(value, what); }
-        public static json_value as_maybe_record(json_value value, string what) { return is_missing(value) ? null : as_record(value, what); }
-        public static List<T> as_maybe_list<T>(json_value value, string what, Func<json_value, T> item)
+        public static bool? as_maybe_flag(this json_value value, string what) { return is_missing(value) ? (bool?)null : as_flag(value, what); }
+        public static double? as_maybe_number(this json_value value, string what) { return is_missing(value) ? (double?)null : as_number(value, what); }
+        public static int? as_maybe_whole(this json_value value, string what) { return is_missing(value) ? (int?)null : as_whole(value, what); }
+        public static string as_maybe_text(this json_value value, string what) { return is_missing(value) ? (string)null : as_text(value, what); }
+        public static json_value as_maybe_record(this json_value value, string what) { return is_missing(value) ? null : as_record(value, what); }
+        public static List<T> as_maybe_list<T>(this json_value value, string what, Func<json_value, T> item)
         {
             return is_missing(value) ? null : as_list(value, what, item);
         }

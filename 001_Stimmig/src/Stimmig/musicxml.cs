@@ -1,4 +1,3 @@
-using Nova.Extracted;
 
 namespace Stimmig;
 

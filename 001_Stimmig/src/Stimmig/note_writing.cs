@@ -172,8 +172,8 @@ internal static class note_writing
     //   • any other note keeps its accidental, whose word is corrected when
     //     it names a different alteration than the note plays.
     // A note that ends a tie is skipped unless its letter was already met.
-    public static void renotate(xml_element measure, int fifths, xml_element? edited,
-        HashSet<string>? touched)
+    public static void renotate(xml_element measure, int fifths, xml_element? edited = null,
+        HashSet<string>? touched = null)
     {
         var counted = new Dictionary<string, int>();
         foreach (var note in measure.descendants("note"))

@@ -239,14 +239,14 @@ namespace Stimmig {
             name_entry(entry, name, abbreviation);
             return edit_outcome.made(null, "Stimme «" + name + "» geändert.");
         }
-        // What is chosen to be heard for a part. Choosing none takes the sound back out again.
+        // What is chosen to be heard for a part. Choosing the voice takes the sound back out again.
         public static edit_outcome set_part_sound(music_score score, int index, part_sound sound) {
             score_part part = part_at(score, index);
             xml_element entry = entry_of(score, part);
             // entry_of gives null for a null part, so this one test covers both cases.
             if (part == null || entry == null) return edit_outcome.failed(part_edits.incomplete_list);
             xml_element instrument = entry.child("score-instrument");
-            if (sound == part_sound.none) {
+            if (sound == part_sound.voice) {
                 // Only the sound goes; the score instrument itself stays.
                 instrument?.child("instrument-sound")?.remove();
                 return edit_outcome.made(null, null);

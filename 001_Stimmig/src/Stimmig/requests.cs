@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using static NovaRuntime.json;
+using static Stimmig.json;
 
 namespace Stimmig;
 
@@ -10,7 +10,7 @@ internal sealed record places_request(string places)
     /// every field as optional.
     /// </summary>
     public static places_request from_json(json_value value) =>
-        new places_request(as_maybe_text(value.member("places"), "places_request.places"));
+        new places_request(json.as_maybe_text(value.member("places"), "places_request.places"));
 
     public json_value to_json() =>
         @record().@set("places", maybe_text(places));
@@ -19,7 +19,7 @@ internal sealed record places_request(string places)
 internal sealed record marks_request(string marks)
 {
     public static marks_request from_json(json_value value) =>
-        new marks_request(as_maybe_text(value.member("marks"), "marks_request.marks"));
+        new marks_request(json.as_maybe_text(value.member("marks"), "marks_request.marks"));
 
     public json_value to_json() =>
         @record().@set("marks", maybe_text(marks));
@@ -28,7 +28,7 @@ internal sealed record marks_request(string marks)
 internal sealed record part_request(string part)
 {
     public static part_request from_json(json_value value) =>
-        new part_request(as_maybe_text(value.member("part"), "part_request.part"));
+        new part_request(json.as_maybe_text(value.member("part"), "part_request.part"));
 
     public json_value to_json() =>
         @record().@set("part", maybe_text(part));
@@ -40,7 +40,7 @@ internal sealed record signup_request(bool? enabled)
     /// Enabled is kept as a nullable flag, so a missing member can be told apart from false.
     /// </summary>
     public static signup_request from_json(json_value value) =>
-        new signup_request(as_maybe_flag(value.member("enabled"), "signup_request.enabled"));
+        new signup_request(json.as_maybe_flag(value.member("enabled"), "signup_request.enabled"));
 
     public json_value to_json() =>
         @record().@set("enabled", maybe_flag(enabled));
@@ -49,7 +49,7 @@ internal sealed record signup_request(bool? enabled)
 internal sealed record group_request(string name)
 {
     public static group_request from_json(json_value value) =>
-        new group_request(as_maybe_text(value.member("name"), "group_request.name"));
+        new group_request(json.as_maybe_text(value.member("name"), "group_request.name"));
 
     public json_value to_json() =>
         @record().@set("name", maybe_text(name));
@@ -61,7 +61,7 @@ internal sealed record made_group(string id)
     /// Unlike the request shapes, the id here is read as required text.
     /// </summary>
     public static made_group from_json(json_value value) =>
-        new made_group(as_text(value.member("id"), "made_group.id"));
+        new made_group(json.as_text(value.member("id"), "made_group.id"));
 
     public json_value to_json() =>
         @record().@set("id", text(id));
@@ -70,7 +70,7 @@ internal sealed record made_group(string id)
 internal sealed record group_password_request(string password)
 {
     public static group_password_request from_json(json_value value) =>
-        new group_password_request(as_maybe_text(value.member("password"), "group_password_request.password"));
+        new group_password_request(json.as_maybe_text(value.member("password"), "group_password_request.password"));
 
     public json_value to_json() =>
         @record().@set("password", maybe_text(password));
@@ -84,10 +84,10 @@ internal sealed record user_request(string email, List<string> groups, bool? inv
     /// </summary>
     public static user_request from_json(json_value value) =>
         new user_request(
-            as_maybe_text(value.member("email"), "user_request.email"),
-            as_maybe_list<string>(value.member("groups"), "user_request.groups", item => as_text(item, "user_request.groups")),
-            as_maybe_flag(value.member("invite"), "user_request.invite"),
-            as_maybe_list<string>(value.member("adminOf"), "user_request.adminOf", item => as_text(item, "user_request.adminOf")));
+            json.as_maybe_text(value.member("email"), "user_request.email"),
+            json.as_maybe_list<string>(value.member("groups"), "user_request.groups", item => json.as_text(item, "user_request.groups")),
+            json.as_maybe_flag(value.member("invite"), "user_request.invite"),
+            json.as_maybe_list<string>(value.member("adminOf"), "user_request.adminOf", item => json.as_text(item, "user_request.adminOf")));
 
     public json_value to_json() =>
         @record()
@@ -105,9 +105,9 @@ internal sealed record made_user(string id, [when_given] string preview, [when_g
 {
     public static made_user from_json(json_value value) =>
         new made_user(
-            as_text(value.member("id"), "made_user.id"),
-            as_maybe_text(value.member("preview"), "made_user.preview"),
-            as_maybe_text(value.member("warning"), "made_user.warning"));
+            json.as_text(value.member("id"), "made_user.id"),
+            json.as_maybe_text(value.member("preview"), "made_user.preview"),
+            json.as_maybe_text(value.member("warning"), "made_user.warning"));
 
     public json_value to_json() =>
         @record()

@@ -2,7 +2,6 @@ namespace Stimmig;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using static Program;
 
 /// <summary>Whole-piece changes to time and key, the same in every part.</summary>
 static class signature_edits

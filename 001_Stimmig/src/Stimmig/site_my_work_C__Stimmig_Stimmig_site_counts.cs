@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.StaticFiles;
-using NovaRuntime;
 using Photino.NET;
 using System.Collections.Concurrent;
 using System.ComponentModel.DataAnnotations;

@@ -177,12 +177,12 @@ internal static class take_analysis
         double missed = mean( bars.Select( bar => bar.missed ).ToList() );
         double cents = mean( bars.Select( bar => bar.cents ).ToList() );
         double late = mean( bars.Select( bar => bar.late ).ToList() );
-        passage_trouble trouble = missed > 0.5 ? passage_trouble.missed :
-            cents > 25 ? passage_trouble.flat :
-            cents < -25 ? passage_trouble.sharp :
+        passage_trouble trouble = missed > 0.5 ? passage_trouble.missing :
+            cents > 25 ? passage_trouble.sharp :
+            cents < -25 ? passage_trouble.flat :
             late > tolerance * 0.7 ? passage_trouble.late :
             late < -tolerance * 0.7 ? passage_trouble.early :
-            passage_trouble.slippery;
+            passage_trouble.unsure;
         return new weak_passage( bars[ 0 ].measure, bars[ bars.Count - 1 ].measure, trouble,
             trouble == passage_trouble.flat ? ( int )JavaScript.JsMath.round( -cents ) :
             trouble == passage_trouble.sharp ? ( int )JavaScript.JsMath.round( cents ) : 0 );

@@ -1,10 +1,6 @@
-using wav;
 using JavaScript;
 using static JavaScript.JsMath;
-using static JavaScript.JsConsole;
 using TypedArrays;
-using static TypedArrays.TypedArray;
-using NovaRuntime;
 
 namespace Stimmig;
 internal sealed record thinned(TypedArrays.Float32Array data, double rate);

@@ -1,5 +1,3 @@
-using Nova;
-using Nova.views;
 
 
 namespace Stimmig;

@@ -26,7 +26,7 @@ namespace Stimmig
         }
 
         // Where a pitch sits on a clef's staff, and the accidental it needs.
-        public static staff_head head(int midi, staff_clef clef, int? step)
+        public static staff_head head(int midi, staff_clef clef, int? step = null)
         {
             int ascending;
             if (step.HasValue)

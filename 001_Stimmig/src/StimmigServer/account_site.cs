@@ -90,7 +90,7 @@ sealed class account_site(accounts people, mailer mails, content_library pieces,
             await Task.Delay(400);
             throw new request_failed(401, "Das Passwort stimmt nicht.");
         }
-        stay kept = asked.remember == true ? stay.remembered : stay.one_sitting;
+        stay kept = asked.remember == true ? stay.remembered : stay.half_a_day;
         // The `!` holds because is_admin was only true when administration was not null.
         await here.enter(new caller("admin"), passwords.administration!.stamp, kept);
         // This is the only path that answers true.
@@ -195,7 +195,7 @@ sealed class account_site(accounts people, mailer mails, content_library pieces,
             waits = true;
         }
         // The visit is entered again with the new name and waiting flag; as_before is passed
-        // instead of remembered or one_sitting.
+        // instead of remembered or half_a_day.
         await here.enter(who with { name = name, asked = waits }, null, stay.as_before);
         return new guest_named(name, waits);
     }
@@ -229,7 +229,7 @@ sealed class account_site(accounts people, mailer mails, content_library pieces,
             return new mail_outcome(null, "Freigeschaltet. Eine Mail ging nicht hinaus, weil kein Mailversand eingerichtet ist: Die Person meldet sich mit ihrer E-Mail-Adresse an.");
         try
         {
-            string token = people.issue_link(guest.email, TimeSpan.FromDays(7), infinite: true);
+            string token = people.issue_link(guest.email, TimeSpan.FromDays(7), invited: true);
             return new mail_outcome(await mails.send(guest.email, "Du bist bei Stimmig freigeschaltet",
                 mailer.link_mail("Du bist freigeschaltet",
                     group_name.Length > 0 ? $"Du gehörst jetzt bei Stimmig zur Gruppe «{group_name}» und siehst, was für sie ist. Mit diesem Link meldest du dich an; er gilt 7 Tage und nur einmal." : "Du hast jetzt ein Konto bei Stimmig. Mit diesem Link meldest du dich an; er gilt 7 Tage und nur einmal.",
@@ -389,7 +389,7 @@ sealed class account_site(accounts people, mailer mails, content_library pieces,
             return new made_user(person.id, null, "Die Adresse ist eingetragen. Eine Einladung konnte nicht verschickt werden, weil kein Mailversand eingerichtet ist.");
         try
         {
-            string token = people.issue_link(person.email, TimeSpan.FromDays(7), infinite: true);
+            string token = people.issue_link(person.email, TimeSpan.FromDays(7), invited: true);
             string id = person.id;
             string? invited_code = await mails.send(person.email, "Einladung zu Stimmig",
                 mailer.link_mail("Du bist eingeladen", "Bei Stimmig findest du Noten und Übungshilfen. Mit diesem Link meldest du dich an; er gilt 7 Tage und nur einmal.",

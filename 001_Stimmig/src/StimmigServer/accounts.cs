@@ -237,7 +237,7 @@ namespace StimmigServer
             if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
             string temporary = file_location + ".tmp";
             // Written in full to the .tmp file first; if that throws, the old file is untouched.
-            File.WriteAllText(temporary, json.write(as_json(), readable: true), as_file);
+            File.WriteAllText(temporary, json.write(as_json(), indented: true), as_file);
             // Only after the full write does the new file take the old one's place.
             disk.insisting(() => File.Move(temporary, file_location, overwrite: true));
         }

@@ -7,7 +7,6 @@ using System.Text;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Stimmig;
-using TypedArrays = NovaRuntime.TypedArrays;
 
 /// <summary>The choir image: how large it may be, and which kinds of picture it may be.</summary>
 static class choir_image

@@ -914,7 +914,7 @@ internal sealed class content_library
 	/// </summary>
 	private static json_value copy_of(json_value value)
 	{
-		return json.parse(json.write(value, pretty: false));
+		return json.parse(json.write(value, indented: false));
 	}
 
 	/// <summary>
@@ -1555,6 +1555,151 @@ internal sealed class content_library
 		}
 		put("stimmig-export.json", json.write(mark));
 		return count;
+	}
+
+	/// <summary>
+	/// Brings back an archive that pack wrote: each "id/" folder is one piece. Gives null when the
+	/// upload is no ZIP or holds no stimmig-export.json, so it is brought in as one piece. A piece
+	/// whose id is in the library is replaced only when replace_existing is true, else kept; the
+	/// groups of a piece are matched by the names the export gives for them. A piece that cannot be
+	/// brought in is listed as failed and the rest go on.
+	/// </summary>
+	public brought_archive bring_all(Stream content, bool replace_existing)
+	{
+		ZipArchive zip;
+		try
+		{
+			zip = new ZipArchive(content, ZipArchiveMode.Read, leaveOpen: true);
+		}
+		catch (InvalidDataException)
+		{
+			return null;
+		}
+		using (zip)
+		{
+			ZipArchiveEntry marked = zip.GetEntry(archive_mark);
+			if (marked == null)
+			{
+				return null;
+			}
+			List<ZipArchiveEntry> entries = zip.Entries.Where((ZipArchiveEntry entry) => entry.Name.Length > 0 && !entry.Name.StartsWith('.') && !entry.FullName.StartsWith("__MACOSX/", StringComparison.Ordinal)).ToList();
+			if (entries.Count > most_archive_entries)
+			{
+				throw new request_failed(400, $"Das ZIP enthält zu viele Dateien (höchstens {most_archive_entries}).");
+			}
+			json_value names;
+			try
+			{
+				byte[] idea = unpacked(marked);
+				names = ((idea != null && json.parse(read_text(idea)) is { kind: json_kind.record } parsed) ? parsed : throw new FormatException()).member("groups");
+			}
+			catch (FormatException)
+			{
+				throw new request_failed(400, "Die stimmig-export.json im ZIP ist nicht lesbar.");
+			}
+			brought_archive brought = new brought_archive();
+			foreach (IGrouping<string, ZipArchiveEntry> folder in from entry in entries
+				where entry.FullName.Count((char letter) => letter == '/') == 1
+				group entry by entry.FullName.Substring(0, entry.FullName.IndexOf('/')) into folder
+				orderby folder.Key
+				select folder)
+			{
+				string id = folder.Key;
+				string shown = id;
+				try
+				{
+					if (!library_rules.is_safe_name(id))
+					{
+						throw new request_failed(400, "Ungültiger Name.");
+					}
+					json_value packed;
+					try
+					{
+						byte[] idea = (folder.FirstOrDefault((ZipArchiveEntry entry) => entry.Name.Equals("piece.json", StringComparison.OrdinalIgnoreCase)) is ZipArchiveEntry packed_manifest) ? unpacked(packed_manifest) : null;
+						packed = ((idea != null && json.parse(read_text(idea)) is { kind: json_kind.record } parsed) ? parsed : throw new FormatException());
+						piece_file.from_json(packed);
+					}
+					catch (FormatException)
+					{
+						throw new request_failed(400, "Die piece.json im ZIP ist nicht lesbar.");
+					}
+					if (said(packed.member("title")) is { Length: >0 } title)
+					{
+						shown = title;
+					}
+					if (!replace_existing && manifest(id) != null)
+					{
+						brought.existing.Add(shown);
+						continue;
+					}
+					Dictionary<string, ZipArchiveEntry> files = new Dictionary<string, ZipArchiveEntry>();
+					foreach (string file in files_of(packed))
+					{
+						if (folder.FirstOrDefault((ZipArchiveEntry entry) => entry.Name.Equals(file, StringComparison.OrdinalIgnoreCase)) is ZipArchiveEntry found)
+						{
+							files[file] = found;
+						}
+					}
+					if (said(packed.member("score")) is string notes && files.TryGetValue(notes, out ZipArchiveEntry score) && unfit(unpacked(score)) is string problem)
+					{
+						throw new request_failed(400, problem);
+					}
+					// The export names the groups it knew; they are matched outside the gate,
+					// because group_for takes the accounts' lock and may make the group. A group
+					// the export does not name keeps its id.
+					if (packed.member("groups") is json_value listed && listed.kind == json_kind.list)
+					{
+						packed.set("groups", json.list(listed.items.Select(said).OfType<string>().Select((string group) => (said(names?.member(group)) is string label && persons.group_for(label) is string here) ? here : group).Distinct().ToList(), json.text));
+					}
+					lock (gate)
+					{
+						Directory.CreateDirectory(library_folder);
+						json_value existing = manifest(id);
+						if (existing != null && !replace_existing)
+						{
+							brought.existing.Add(shown);
+							continue;
+						}
+						// Pieces with an owner cannot be replaced by an import.
+						if (said(existing?.member("owner")) is { Length: >0 })
+						{
+							throw new request_failed(403, "Das Stück gehört einer Person. Seine Dateien lassen sich nicht ersetzen.");
+						}
+						// A new piece keeps its id unless a folder or a history already has it.
+						string place = (existing == null && (Directory.Exists(Path.Combine(library_folder, id)) || Directory.Exists(Path.Combine(history_folder, id)))) ? new_id() : id;
+						string stage = Path.Combine(library_folder, ".incoming-" + Guid.NewGuid().ToString("N"));
+						Directory.CreateDirectory(stage);
+						try
+						{
+							foreach (KeyValuePair<string, ZipArchiveEntry> file in files)
+							{
+								extract(file.Value, Path.Combine(stage, file.Key));
+							}
+							write(Path.Combine(stage, "piece.json"), json.write(packed));
+							keep_version(place);
+							put_in_place(stage, Path.Combine(library_folder, place));
+						}
+						finally
+						{
+							if (Directory.Exists(stage))
+							{
+								disk.insisting(delegate
+								{
+									Directory.Delete(stage, recursive: true);
+								});
+							}
+						}
+						((existing == null) ? brought.added : brought.replaced).Add(shown);
+					}
+				}
+				catch (Exception ex) when (ex is request_failed || ex is FormatException || ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException)
+				{
+					noted($"The piece {id} was not brought in: {ex.Message}");
+					brought.failed.Add(shown);
+				}
+			}
+			return brought;
+		}
 	}
 
 	/// <summary>

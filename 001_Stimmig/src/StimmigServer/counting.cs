@@ -94,7 +94,7 @@ namespace StimmigServer
                     return Results.Text(gone, "text/plain; charset=utf-8", statusCode: 410);
                 });
 
-            app.MapPost("/api/stats/hit", (HttpContext context) => counting_endpoint(context, limit, "hits", () => counts.count("hits")));
+            app.MapPost("/api/stats/hit", Task<IResult> (HttpContext context) => counting_endpoint(context, limit, "hits", () => counts.count("hits")));
 
             // Whether started or finished, behind the tutorial player.
             app.MapPost("/api/stats/video/{id}/{happened}", async (string id, string happened, HttpContext context) =>

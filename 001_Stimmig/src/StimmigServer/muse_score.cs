@@ -51,16 +51,3 @@ internal static class muse_score
 
     public static bool is_dynamic(string name) => dynamics.Contains(name);
 }
-
-internal sealed class muse_score_bar
-{
-    public bool repeat_start;
-    public bool repeat_end;
-    public string? style;
-    public string? ending_start;
-    public string? ending_stop;
-    public string? ending_stop_type;
-    public int times = 2;
-}
-
-internal sealed record muse_score_sounded(XElement note, long at, int level, bool beamable);

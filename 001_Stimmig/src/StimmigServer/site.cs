@@ -7,7 +7,7 @@ using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.StaticFiles;
-using TypedArrays = NovaRuntime.TypedArrays;
+using Stimmig;
 
 /// <summary>The appearance routes: what the look is, and setting it, which only the administration may.</summary>
 sealed class appearance_site : Stimmig.appearance_api, Stimmig.asked_first

@@ -41,7 +41,7 @@ internal sealed class vote_store(string root)
         // still propagate.
         try
         {
-            return made(as_record(parse(File.ReadAllText(location)), "vote"));
+            return made(json.as_record(parse(File.ReadAllText(location)), "vote"));
         }
         catch (FormatException) { return null; }
         catch (IOException) { return null; }

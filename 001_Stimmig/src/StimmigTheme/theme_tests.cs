@@ -2,16 +2,8 @@ using System.Text.Json;
 using StimmigTheme;
 using Style;
 using TypedArrays;
-using static StimmigTheme.after_the_singing;
 using static StimmigTheme.derivation;
-using static StimmigTheme.images;
-using static StimmigTheme.pattern_rules;
-using static StimmigTheme.print_appearance;
 using static StimmigTheme.readability;
-using static StimmigTheme.theme_evaluation;
-using static StimmigTheme.theme_instructions;
-using static StimmigTheme.theme_persistence;
-using static StimmigTheme.theme_replies;
 using static StimmigTheme.theme_sheets;
 
 namespace StimmigTheme

@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace Style;
 
+// What a stylesheet is made of: a declaration, a comment, a rule or an at-rule.
+public abstract class css_part { }
+
 // One property and what it is set to, written `property: value;`. A property
 // the code does not know still reaches the page when it is given as verbatim
 // text; what this checks is the name, since a name holds nothing of its own
