@@ -1,0 +1,24 @@
+// The client example: does the browser page's part for each job of the Stimmig client, and no more.
+using Stimmig;
+
+switch (args)
+{
+    case ["pieces", var server, .. var password]:
+        // The library of a running server, read through site_requests over the HTTP transport,
+        // signed in first as the administration when its password is given.
+        using (var transport = new http_transport(new Uri(server)))
+        {
+            if (password is [var typed])
+                await new account_requests(transport).login(new login_request(typed, false));
+            var store = await remote_store.open(new site_requests(transport));
+            foreach (var piece in (await store.read()).pieces)
+                Console.WriteLine($"{piece.id}  {piece.title}");
+        }
+        return 0;
+    default:
+        Console.Error.WriteLine("""
+            usage: dotnet run --project 001_Stimmig/example -- JOB ...
+              pieces SERVER [ADMIN_PASSWORD]  the pieces of a running server's library (SERVER like http://127.0.0.1:5080)
+            """);
+        return 2;
+}
