@@ -5,16 +5,24 @@ using System.IO;
 using Microsoft.AspNetCore.Builder;
 
 /// <summary>
-/// The start. `password TEXT` prints the line to keep for that password; anything else runs the
-/// server with the installation's settings, and its arguments (such as `--urls`) go to the host.
+/// The start. `password TEXT` prints the line to keep for that password; `desktop` shows the site in
+/// its own window; anything else runs the server with the installation's settings, and its arguments
+/// (such as `--urls`) go to the host.
 /// </summary>
 internal static class start
 {
+	// The window needs a single-threaded apartment on Windows.
+	[STAThread]
 	static int Main(string[] arguments)
 	{
 		if (arguments is ["password", var text])
 		{
 			Console.WriteLine(password_hash.create(text));
+			return 0;
+		}
+		if (arguments is ["desktop", .. var rest])
+		{
+			desktop.run(installation.from_environment(), rest);
 			return 0;
 		}
 		installation.from_environment().application(arguments).Run();
