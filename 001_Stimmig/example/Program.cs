@@ -15,10 +15,14 @@ switch (args)
                 Console.WriteLine($"{piece.id}  {piece.title}");
         }
         return 0;
+    case ["play", var score, .. var rest] when rest is [] or [_, _]:
+        // The first scheduled sounds of the playback, then the analysis of a take of one part.
+        return sound.play(score, rest is [var take, _] ? take : null, rest is [_, var part] ? part : null);
     default:
         Console.Error.WriteLine("""
             usage: dotnet run --project 001_Stimmig/example -- JOB ...
               pieces SERVER [ADMIN_PASSWORD]  the pieces of a running server's library (SERVER like http://127.0.0.1:5080)
+              play SCORE.musicxml [TAKE.wav PART]  the first scheduled sounds of the playback; with a WAV take of a part (by name), its analysis
             """);
         return 2;
 }

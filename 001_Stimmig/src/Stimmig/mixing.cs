@@ -18,7 +18,7 @@ static class mixing
    public static double peak( play_event sounding, part_sound sound, bool with_dynamics )
    {
       // With dynamics, the base level is scaled by 0.7 times the event's level. Level 1 in a
-      // non-percussion part gives 0.26 × 0.7 = 0.182.
+      // part other than a piano gives 0.26 × 0.7 = 0.182.
       if ( sounding.kind != event_kind.chord ) return ( sound == part_sound.piano ? 0.2 :
          0.26 ) * ( with_dynamics ? 0.7 * sounding.level : 1f );
       // Velocity alone sets a struck chord; a velocity of 1 gives 0.15.

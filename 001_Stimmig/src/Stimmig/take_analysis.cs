@@ -169,8 +169,9 @@ internal static class take_analysis
     }
 
     /// Name one run of weak bars by its consistent trouble — mostly
-    /// missed, a consistent lean in pitch, late or early entries, and
-    /// anything else slippery.
+    /// missing, a consistent lean in pitch (cents are sung less written, so
+    /// above 25 is sharp and below -25 flat), late or early entries, and
+    /// anything else unsure.
     private static weak_passage passage( List< bar_verdict > bars, double tolerance )
     {
         // Order matters: missing outranks pitch lean, and pitch lean outranks timing.
