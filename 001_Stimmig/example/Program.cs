@@ -15,10 +15,15 @@ switch (args)
                 Console.WriteLine($"{piece.id}  {piece.title}");
         }
         return 0;
+    case ["engrave", var file, var svg_file]:
+        // The score of a MusicXML file engraved as the page shows it, written as SVG.
+        Stimmig.Example.engrave_page.write(file, svg_file);
+        return 0;
     default:
         Console.Error.WriteLine("""
             usage: dotnet run --project 001_Stimmig/example -- JOB ...
               pieces SERVER [ADMIN_PASSWORD]  the pieces of a running server's library (SERVER like http://127.0.0.1:5080)
+              engrave FILE OUT.svg            the MusicXML score FILE engraved in lines, written as SVG
             """);
         return 2;
 }

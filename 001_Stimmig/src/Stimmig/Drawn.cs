@@ -117,12 +117,12 @@ internal static class staff_layouts {
             }
             // Words already shown as the measure's tempo or expression are
             // not repeated here.
-            score_measure head = frame.score.measures[number];
+            score_measure shown = frame.score.measures[number];
             foreach (direction_mark mark in measure.marks) {
                 if (mark.kind != mark_kind.words) continue;
                 // An empty or missing value is always contained, so such words are never shown.
-                if (head.tempo_text.Contains(mark.value ?? "")) continue;
-                if (head.expression_text.Contains(mark.value ?? "")) continue;
+                if (shown.tempo_text.Contains(mark.value ?? "")) continue;
+                if (shown.expression_text.Contains(mark.value ?? "")) continue;
                 made.words.Add(new staff_sign(place.x(mark.at), mark.value ?? "", number, mark.at, mark.element));
             }
         }
