@@ -18,11 +18,16 @@ switch (args)
     case ["play", var score, .. var rest] when rest is [] or [_, _]:
         // The first scheduled sounds of the playback, then the analysis of a take of one part.
         return sound.play(score, rest is [var take, _] ? take : null, rest is [_, var part] ? part : null);
+    case ["engrave", var file, var svg_file]:
+        // The score of a MusicXML file engraved as the page shows it, written as SVG.
+        Stimmig.Example.engrave_page.write(file, svg_file);
+        return 0;
     default:
         Console.Error.WriteLine("""
             usage: dotnet run --project 001_Stimmig/example -- JOB ...
               pieces SERVER [ADMIN_PASSWORD]  the pieces of a running server's library (SERVER like http://127.0.0.1:5080)
               play SCORE.musicxml [TAKE.wav PART]  the first scheduled sounds of the playback; with a WAV take of a part (by name), its analysis
+              engrave FILE OUT.svg            the MusicXML score FILE engraved in lines, written as SVG
             """);
         return 2;
 }
