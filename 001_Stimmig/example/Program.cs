@@ -15,10 +15,16 @@ switch (args)
                 Console.WriteLine($"{piece.id}  {piece.title}");
         }
         return 0;
+    case ["check", var file, .. var range] when range.Length is 0 or 2:
+        return score_jobs.check(file, range);
+    case ["edit", var file, var written]:
+        return score_jobs.edit(file, written);
     default:
         Console.Error.WriteLine("""
             usage: dotnet run --project 001_Stimmig/example -- JOB ...
               pieces SERVER [ADMIN_PASSWORD]  the pieces of a running server's library (SERVER like http://127.0.0.1:5080)
+              check FILE [FROM TO]            the STIMMIG CHECK report of a MusicXML score (measures FROM to TO listed)
+              edit FILE OUT                   a tempo word on bar 1 of a MusicXML score, undone and redone; the score written to OUT
             """);
         return 2;
 }

@@ -121,7 +121,9 @@ namespace Stimmig
             {
                 var part_element = part_elements[part.index];
 
-                if (part.name.Length == 0)
+                // The file's own name: the score falls back to "Stimme" and the number where it has none.
+                var listed = this.document.root.query_all("part-list > score-part").Find(entry => entry.attribute("id") == part_element.attribute("id"));
+                if (loose.trimmed(listed?.child("part-name")?.text ?? "").Length == 0)
                 {
                     this.warnings.Add(
                         "part " + (part.index + 1) + " has no name (<part-name>)"

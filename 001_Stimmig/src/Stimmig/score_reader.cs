@@ -515,6 +515,4 @@ internal sealed class score_reader
         if (text_of(element, "bar-style") == "light-heavy" && repeat == null) measure.final = true;
         if (text_of(element, "bar-style") == "light-light") measure.double_bar = true;
     }
-
-    private record part_listing(string name, string abbreviation, part_sound sound);
 }
