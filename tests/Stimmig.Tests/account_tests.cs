@@ -117,8 +117,9 @@ public class account_tests
         Assert.Equal(401, await refused(() => guest.login_guest(new token_request(new string('x', 43)))));
         await guest.login_guest(new token_request(group.guest_token));
         Assert.Equal("Sopran 1", (await new site_requests(nobody).session()).guest!.group_name);
-        // Turning the link off changes the group's stamp, which ends the guest's session.
+        // Turned off and on again, the link is a new one with a new stamp for the group, which ends the guest's session.
         await admin.set_guest_link(id, new group_guest_link_request(false));
+        await admin.set_guest_link(id, new group_guest_link_request(true));
         Assert.False((await new site_requests(nobody).session()).authenticated);
         await admin.remove_group(id);
         Assert.Empty((await admin.overview()).groups);
