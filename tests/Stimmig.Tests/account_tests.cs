@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using StimmigServer;
+using static Stimmig.Tests.running_server;
 
 namespace Stimmig.Tests;
 
@@ -12,25 +13,6 @@ public class account_tests
         Assert.True((await admin.login(new login_request(running_server.admin_password, false))).admin);
         return admin;
     }
-
-    /// The sign-in link in a mail (a preview page or a received mail) and its code.
-    internal static (string link, string token, string code) link_in(string mail)
-    {
-        var link = Regex.Match(mail, @"href=""([^""]*/#/anmelden/([\w-]+))""");
-        return (link.Groups[1].Value, link.Groups[2].Value, Regex.Match(mail, @"\b[A-Z0-9]{2} [A-Z0-9]{3} [A-Z0-9]{3}\b").Value);
-    }
-
-    /// A person signed in through the link of the mail that the site keeps as a preview.
-    static async Task<http_transport> person(running_server server, string email)
-    {
-        var transport = new http_transport(server.address);
-        var account = new account_requests(transport);
-        var sent = await account.send_link(new email_request(email));
-        await account.redeem(new token_request(link_in(await server.client.GetStringAsync(sent.preview)).token));
-        return transport;
-    }
-
-    static async Task<int> refused(Func<Task> asked) => (await Assert.ThrowsAsync<request_failed>(asked)).status;
 
     [Fact]
     public async Task the_administration_signs_in_and_out_and_eight_attempts_a_minute_are_allowed()
@@ -65,7 +47,7 @@ public class account_tests
         Assert.Equal("eine@example.ch", (await new site_requests(first).session()).user!.email);
         // The code used the link up, and a link redeemed once does not sign in again.
         Assert.Equal(400, await refused(() => account.redeem(new token_request(token))));
-        using var second = await person(server, "zwei@example.ch");
+        using var second = await server.person("zwei@example.ch");
         Assert.Equal("zwei@example.ch", (await new site_requests(second).session()).user!.email);
         Assert.Equal(401, await refused(() => account.login(new login_request(code, false))));
         // Asked through a proxy, without mail settings, nothing is sent and no preview is shown.
@@ -186,7 +168,7 @@ public class account_tests
     public async Task a_person_keeps_own_settings_and_reads_them_back_through_the_session()
     {
         await using var server = await running_server.start();
-        using var seat = await person(server, "dora@example.ch");
+        using var seat = await server.person("dora@example.ch");
         var own = new account_requests(seat);
         await own.set_profile(new profile_request(name: " Dora ", voice: "alt", rounds: 20, venue: "hall", count_in: false));
         await own.show_shared("Ave", new shown_request(false));

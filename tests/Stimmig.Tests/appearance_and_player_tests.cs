@@ -10,7 +10,7 @@ public class appearance_and_player_tests
     public async Task the_choirs_colours_and_image_are_set_shown_in_theme_css_with_its_tag_and_taken_away()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         var looks = new appearance_requests(admin);
         var plain = await server.client.GetAsync("/theme.css");
         var light = new look_colours("#ffffff", "#000000", "#1b6670");
@@ -39,14 +39,14 @@ public class appearance_and_player_tests
     public async Task the_appearance_is_refused_to_nobody_and_for_unreadable_colours_and_images_of_another_kind_or_too_large()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         using var nobody = new http_transport(server.address);
         var looks = new appearance_requests(admin);
-        Assert.Equal(401, await around.refused(() => new appearance_requests(nobody).picture(around.of(png))));
-        Assert.Equal(400, await around.refused(() => looks.colour(new appearance_colours(new look_colours("#ffffff", "#eeeeee", "#1b6670"), null))));
-        Assert.Equal(400, await around.refused(() => looks.colour(new appearance_colours(null, new look_colours("schwarz", "#ffffff", "#72d3d8")))));
-        Assert.Equal(400, await around.refused(() => looks.picture(around.of("GIF89a"u8.ToArray()))));
-        Assert.Equal(413, await around.refused(() => looks.picture(around.of([.. png, .. new byte[2 * 1024 * 1024]]))));
+        Assert.Equal(401, await running_server.refused(() => new appearance_requests(nobody).picture(around.of(png))));
+        Assert.Equal(400, await running_server.refused(() => looks.colour(new appearance_colours(new look_colours("#ffffff", "#eeeeee", "#1b6670"), null))));
+        Assert.Equal(400, await running_server.refused(() => looks.colour(new appearance_colours(null, new look_colours("schwarz", "#ffffff", "#72d3d8")))));
+        Assert.Equal(400, await running_server.refused(() => looks.picture(around.of("GIF89a"u8.ToArray()))));
+        Assert.Equal(413, await running_server.refused(() => looks.picture(around.of([.. png, .. new byte[2 * 1024 * 1024]]))));
         Assert.Equal((null, null, null), (await looks.appearance()) is var now ? (now.light, now.dark, now.image) : default);
     }
 
@@ -55,7 +55,7 @@ public class appearance_and_player_tests
     {
         using var web = new around.web_folder();
         await using var server = await running_server.start(web: web.path);
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         var players = new player_requests(admin);
         Assert.Equal(("", ""), (await players.player()) is var none ? (none.host, none.link) : default);
         var set = await players.set_player(new player_setting(" Player.Example.CH. "));
@@ -81,13 +81,13 @@ public class appearance_and_player_tests
     public async Task the_player_is_refused_to_nobody_and_for_an_address_a_port_or_this_sites_own_name()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         using var nobody = new http_transport(server.address);
         var players = new player_requests(admin);
-        Assert.Equal(401, await around.refused(() => new player_requests(nobody).set_player(new player_setting("player.example.ch"))));
-        Assert.Equal(400, await around.refused(() => players.set_player(new player_setting("https://host/path"))));
-        Assert.Equal(400, await around.refused(() => players.set_player(new player_setting("host:8080"))));
-        Assert.Equal(400, await around.refused(() => players.set_player(new player_setting(server.address.Host))));
+        Assert.Equal(401, await running_server.refused(() => new player_requests(nobody).set_player(new player_setting("player.example.ch"))));
+        Assert.Equal(400, await running_server.refused(() => players.set_player(new player_setting("https://host/path"))));
+        Assert.Equal(400, await running_server.refused(() => players.set_player(new player_setting("host:8080"))));
+        Assert.Equal(400, await running_server.refused(() => players.set_player(new player_setting(server.address.Host))));
         Assert.Equal("", (await players.player()).host);
     }
 }

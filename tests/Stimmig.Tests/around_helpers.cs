@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text;
-using System.Text.RegularExpressions;
 using TypedArrays;
 
 namespace Stimmig.Tests;
@@ -13,14 +12,6 @@ static class around
         + "</score-part></part-list><part id=\"P1\"><measure number=\"1\"><attributes><divisions>1</divisions></attributes>"
         + "<note><pitch><step>C</step><octave>5</octave></pitch><duration>4</duration><type>whole</type></note></measure></part></score-partwise>";
 
-    /// A transport signed in as the administration.
-    public static async Task<http_transport> admin(running_server server)
-    {
-        var transport = new http_transport(server.address);
-        await new account_requests(transport).login(new login_request(running_server.admin_password, false));
-        return transport;
-    }
-
     /// Signs the raw client in as the administration, for what the requests classes do not show.
     public static Task sign_in(HttpClient client) => client.PostAsync("/api/login", new StringContent(
         $"{{\"password\": \"{running_server.admin_password}\"}}", Encoding.UTF8, "application/json"));
@@ -29,11 +20,7 @@ static class around
     public static async Task<http_transport> person(running_server server, http_transport admin, string email)
     {
         await new account_requests(admin).add_user(new user_request(email, [], false, null));
-        var transport = new http_transport(server.address);
-        var sent = await new account_requests(transport).send_link(new email_request(email));
-        var mail = await server.client.GetStringAsync(sent.preview);
-        await new account_requests(transport).redeem(new token_request(Regex.Match(mail, "anmelden/([^\"]+)").Groups[1].Value));
-        return transport;
+        return await server.person(email);
     }
 
     /// A piece of the library that is not private, so it goes into learning packages.
@@ -75,7 +62,4 @@ static class around
 
         public void Dispose() => Directory.Delete(path, true);
     }
-
-    /// The status a request is refused with.
-    public static async Task<int> refused(Func<Task> asked) => (await Assert.ThrowsAsync<request_failed>(asked)).status;
 }

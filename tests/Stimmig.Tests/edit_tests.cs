@@ -76,8 +76,7 @@ public class edit_tests
         Assert.False(editing.history.can_redo);
         // The page saves the edited score as the piece's score, from the one it started with.
         await using var server = await running_server.start();
-        using var transport = new http_transport(server.address);
-        await new account_requests(transport).login(new login_request(running_server.admin_password, false));
+        using var transport = await server.admin();
         var site = new site_requests(transport);
         var piece = await site.create("Lied", started);
         var edited = editing.score.document.write();

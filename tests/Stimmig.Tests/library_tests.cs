@@ -1,8 +1,8 @@
 using System.IO.Compression;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using TypedArrays;
+using static Stimmig.Tests.running_server;
 
 namespace Stimmig.Tests;
 
@@ -32,11 +32,7 @@ public class library_tests
         {
             var id = (await accounts.add_user(new user_request(email, [group], false, []))).id;
             if (leads) await accounts.set_groups(id, new user_request(email, [group], null, [group]));
-            var transport = new http_transport(server.address);
-            var sent = await new account_requests(transport).send_link(new email_request(email));
-            var mail = await server.client.GetStringAsync(sent.preview);
-            await new account_requests(transport).redeem(new token_request(Regex.Match(mail, "anmelden/([\\w-]+)").Groups[1].Value));
-            return new site_requests(transport);
+            return new site_requests(await server.person(email));
         }
 
         public async Task<site_requests> guest()
@@ -71,7 +67,6 @@ public class library_tests
         return bytes(kept.ToArray());
     }
 
-    static async Task<int> refused(Func<Task> asked) => (await Assert.ThrowsAsync<request_failed>(asked)).status;
 
     static async Task<piece_entry> entry(site_requests site, string id) => (await site.library()).pieces.Single(piece => piece.id == id);
 

@@ -48,7 +48,7 @@ public class mail_tests
         using var seat = new http_transport(server.address);
         var person = new account_requests(seat);
         Assert.Equal(new link_sent(true, null, false), await person.send_link(new email_request("sing@example.ch")));
-        var (link, token, code) = account_tests.link_in(smtp.mail(2));
+        var (link, token, code) = running_server.link_in(smtp.mail(2));
         Assert.StartsWith("To: sing@example.ch", smtp.mail(2));
         Assert.Equal("https://chor.example.ch/#/anmelden/" + token, link);
         Assert.NotEmpty(code);

@@ -11,7 +11,7 @@ public class takes_and_learning_tests
     public async Task a_take_is_shared_listed_heard_and_withdrawn()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         var piece = await around.piece(admin);
         var shared = new shared_requests(admin);
         var take = await shared.share(piece, around.take(note, around.wav_file()));
@@ -27,16 +27,16 @@ public class takes_and_learning_tests
     public async Task sharing_is_refused_to_nobody_for_unknown_pieces_and_takes_and_for_no_wav_or_too_much()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         using var nobody = new http_transport(server.address);
         var piece = await around.piece(admin);
         var shared = new shared_requests(admin);
-        Assert.Equal(401, await around.refused(() => new shared_requests(nobody).share(piece, around.take(note, around.wav_file()))));
-        Assert.Equal(404, await around.refused(() => shared.shared("nichtda")));
-        Assert.Equal(400, await around.refused(() => shared.share(piece, around.take(note, around.of(new byte[64])))));
-        Assert.Equal(400, await around.refused(() => shared.share(piece, around.take("{\"part\": \"Alt\", \"path\": []}", around.wav_file()))));
-        Assert.Equal(413, await around.refused(() => shared.share(piece, around.of(new byte[30 * 1024 * 1024 + 1]))));
-        Assert.Equal(404, await around.refused(() => shared.unshare(piece, new string('a', 32))));
+        Assert.Equal(401, await running_server.refused(() => new shared_requests(nobody).share(piece, around.take(note, around.wav_file()))));
+        Assert.Equal(404, await running_server.refused(() => shared.shared("nichtda")));
+        Assert.Equal(400, await running_server.refused(() => shared.share(piece, around.take(note, around.of(new byte[64])))));
+        Assert.Equal(400, await running_server.refused(() => shared.share(piece, around.take("{\"part\": \"Alt\", \"path\": []}", around.wav_file()))));
+        Assert.Equal(413, await running_server.refused(() => shared.share(piece, around.of(new byte[30 * 1024 * 1024 + 1]))));
+        Assert.Equal(404, await running_server.refused(() => shared.unshare(piece, new string('a', 32))));
     }
 
     /// An answers zip as the learning edition sends it back: one mp3 take and one ballot.
@@ -57,7 +57,7 @@ public class takes_and_learning_tests
     public async Task a_learning_package_holds_the_pieces_and_open_votes_and_its_answers_come_back_as_takes_and_ballots()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         var piece = await around.piece(admin);
         var votes = new votes_requests(admin);
         var poll = (await votes.open_vote(new vote_request("Offen", null, "", "", null))).poll;
@@ -83,13 +83,13 @@ public class takes_and_learning_tests
     public async Task learning_is_refused_to_nobody_for_nothing_to_pack_and_for_what_is_no_answer()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         using var nobody = new http_transport(server.address);
         var piece = await around.piece(admin);
         var learning = new learning_requests(admin);
-        Assert.Equal(401, await around.refused(() => new learning_requests(nobody).take_answers(new sent_file(around.of(answers(piece, "", ""))))));
+        Assert.Equal(401, await running_server.refused(() => new learning_requests(nobody).take_answers(new sent_file(around.of(answers(piece, "", ""))))));
         Assert.Null(await learning.learning_package(null, "nichtda"));
-        Assert.Equal(400, await around.refused(() => learning.take_answers(new sent_file(around.of("kein zip"u8.ToArray())))));
+        Assert.Equal(400, await running_server.refused(() => learning.take_answers(new sent_file(around.of("kein zip"u8.ToArray())))));
         var votes = new votes_requests(admin);
         var poll = (await votes.open_vote(new vote_request("Zu", null, "", "", null))).poll;
         await votes.end_vote(poll.id);

@@ -10,7 +10,7 @@ public class tutorials_and_statistics_tests
     public async Task tutorials_are_uploaded_described_given_posters_ordered_served_in_ranges_and_removed()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         var tutorials = new tutorials_requests(admin);
         var first = await tutorials.upload(" Einsingen ", new sent_file(around.of(tutorial_tests.mp4)));
         var second = await tutorials.upload("", new sent_file(around.of(tutorial_tests.webm)));
@@ -38,20 +38,20 @@ public class tutorials_and_statistics_tests
     public async Task tutorials_are_refused_to_nobody_for_other_bytes_a_changed_version_unknown_ids_and_a_wrong_order()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         using var nobody = new http_transport(server.address);
         var tutorials = new tutorials_requests(admin);
-        Assert.Equal(401, await around.refused(() => new tutorials_requests(nobody).upload("x", new sent_file(around.of(tutorial_tests.mp4)))));
-        Assert.Equal(400, await around.refused(() => tutorials.upload("x", new sent_file(around.of(new byte[64])))));
+        Assert.Equal(401, await running_server.refused(() => new tutorials_requests(nobody).upload("x", new sent_file(around.of(tutorial_tests.mp4)))));
+        Assert.Equal(400, await running_server.refused(() => tutorials.upload("x", new sent_file(around.of(new byte[64])))));
         var video = await tutorials.upload("x", new sent_file(around.of(tutorial_tests.mp4)));
         await tutorials.describe_video(video.id, new tutorial_text("y", null, 1));
         var stale = await Assert.ThrowsAsync<request_failed>(() => tutorials.describe_video(video.id, new tutorial_text("z", null, 1)));
         Assert.Equal((409, 2), (stale.status, tutorial_video.from_json(stale.current).version));
-        Assert.Equal(404, await around.refused(() => tutorials.describe_video("0123456789abcdef", new tutorial_text("z", null, 1))));
-        Assert.Equal(400, await around.refused(() => tutorials.poster(video.id, "1", around.of(tutorial_tests.mp4))));
-        Assert.Equal(413, await around.refused(() => tutorials.poster(video.id, "1", around.of([.. tutorial_tests.jpeg, .. new byte[1 << 20]]))));
-        Assert.Equal(400, await around.refused(() => tutorials.order_videos(new tutorial_order([video.id, video.id]))));
-        Assert.Equal(404, await around.refused(() => tutorials.remove_video("0123456789abcdef")));
+        Assert.Equal(404, await running_server.refused(() => tutorials.describe_video("0123456789abcdef", new tutorial_text("z", null, 1))));
+        Assert.Equal(400, await running_server.refused(() => tutorials.poster(video.id, "1", around.of(tutorial_tests.mp4))));
+        Assert.Equal(413, await running_server.refused(() => tutorials.poster(video.id, "1", around.of([.. tutorial_tests.jpeg, .. new byte[1 << 20]]))));
+        Assert.Equal(400, await running_server.refused(() => tutorials.order_videos(new tutorial_order([video.id, video.id]))));
+        Assert.Equal(404, await running_server.refused(() => tutorials.remove_video("0123456789abcdef")));
         Assert.Single((await tutorials.tutorials()).videos);
     }
 
@@ -68,7 +68,7 @@ public class tutorials_and_statistics_tests
     public async Task page_loads_video_starts_and_ends_and_downloads_are_counted_reported_for_thirty_days_and_kept_over_a_restart()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         var video = await new tutorials_requests(admin).upload("Atmen", new sent_file(around.of(tutorial_tests.mp4)));
         Directory.CreateDirectory(Path.Combine(server.data, "web", "downloads"));
         File.WriteAllBytes(Path.Combine(server.data, "web", "downloads", "Stimmig.exe"), new byte[1000]);
@@ -87,7 +87,7 @@ public class tutorials_and_statistics_tests
         var former = await server.client.GetAsync("/downloads/Stimmig-Mac.zip");
         Assert.Equal((HttpStatusCode.Gone, counting.gone), (former.StatusCode, await former.Content.ReadAsStringAsync()));
 
-        Assert.Equal(401, await around.refused(() => new statistics_requests(new http_transport(server.address)).statistics()));
+        Assert.Equal(401, await running_server.refused(() => new statistics_requests(new http_transport(server.address)).statistics()));
         var counted = await new statistics_requests(admin).statistics();
         Assert.Equal((1, 1, 0), (counted.total.hits, counted.total.windows, counted.total.mac));
         Assert.Equal(new video_count(video.id, 1, 1), counted.total.videos.Single());

@@ -6,7 +6,7 @@ public class votes_tests
     public async Task a_vote_is_opened_proposed_to_ranked_discussed_changed_ended_and_removed()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         var votes = new votes_requests(admin);
         var opened = await votes.open_vote(new vote_request("Sommerkonzert", "Was singen wir?", "", "", null, ranks: 2));
         string id = opened.poll.id;
@@ -36,30 +36,30 @@ public class votes_tests
     public async Task votes_are_refused_to_nobody_for_unknown_ids_and_songs_past_their_closing_and_beyond_their_rules()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         using var nobody = new http_transport(server.address);
         var votes = new votes_requests(admin);
-        Assert.Equal(401, await around.refused(() => new votes_requests(nobody).votes()));
-        Assert.Equal(404, await around.refused(() => votes.vote(new string('0', 32))));
-        Assert.Equal(400, await around.refused(() => votes.open_vote(new vote_request("Alt", null, "", "2000-01-01T00:00:00Z", null))));
+        Assert.Equal(401, await running_server.refused(() => new votes_requests(nobody).votes()));
+        Assert.Equal(404, await running_server.refused(() => votes.vote(new string('0', 32))));
+        Assert.Equal(400, await running_server.refused(() => votes.open_vote(new vote_request("Alt", null, "", "2000-01-01T00:00:00Z", null))));
 
         var closes = DateTimeOffset.UtcNow.AddSeconds(2);
         var closing = (await votes.open_vote(new vote_request("Kurz", null, "", closes.ToString("o"), null))).poll;
         var poll = (await votes.open_vote(new vote_request("Offen", null, "", "", null))).poll;
         var song = (await votes.propose(poll.id, new song_request(null, "Kanon", null, "", null, null))).poll.songs[0].id;
-        Assert.Equal(409, await around.refused(() => votes.propose(poll.id, new song_request(null, "kanon", null, "", null, null))));
-        Assert.Equal(400, await around.refused(() => votes.cast(poll.id, new ballot_request(song, song, ""))));
-        Assert.Equal(400, await around.refused(() => votes.cast(poll.id, new ballot_request("nichtda", "", ""))));
-        Assert.Equal(404, await around.refused(() => votes.withdraw(poll.id, "nichtda")));
+        Assert.Equal(409, await running_server.refused(() => votes.propose(poll.id, new song_request(null, "kanon", null, "", null, null))));
+        Assert.Equal(400, await running_server.refused(() => votes.cast(poll.id, new ballot_request(song, song, ""))));
+        Assert.Equal(400, await running_server.refused(() => votes.cast(poll.id, new ballot_request("nichtda", "", ""))));
+        Assert.Equal(404, await running_server.refused(() => votes.withdraw(poll.id, "nichtda")));
         await Task.Delay(TimeSpan.FromMilliseconds(Math.Max(0, (closes - DateTimeOffset.UtcNow).TotalMilliseconds + 200)));
-        Assert.Equal(409, await around.refused(() => votes.cast(closing.id, new ballot_request("", "", ""))));
+        Assert.Equal(409, await running_server.refused(() => votes.cast(closing.id, new ballot_request("", "", ""))));
     }
 
     [Fact]
     public async Task a_secret_poll_shows_a_persons_ballot_to_others_without_name_and_time_and_stays_secret()
     {
         await using var server = await running_server.start();
-        using var admin = await around.admin(server);
+        using var admin = await server.admin();
         using var lea = await around.person(server, admin, "lea@example.ch");
         var poll = (await new votes_requests(admin).open_vote(new vote_request("Geheim", null, "", "", null, secret: true))).poll;
         var song = (await new votes_requests(lea).propose(poll.id, new song_request(null, "Kanon", null, "", null, null))).poll.songs[0].id;
@@ -67,8 +67,8 @@ public class votes_tests
         Assert.NotEmpty(own.voter_name);
         var seen = (await new votes_requests(admin).vote(poll.id)).poll.ballots.Single();
         Assert.Equal(("", "", "", song), (seen.voter, seen.voter_name, seen.cast, seen.three));
-        Assert.Equal(409, await around.refused(() => new votes_requests(admin).change_vote(poll.id, new vote_request(null, null, null, null, null, secret: false))));
-        Assert.Equal(403, await around.refused(() => new votes_requests(lea).end_vote(poll.id)));
+        Assert.Equal(409, await running_server.refused(() => new votes_requests(admin).change_vote(poll.id, new vote_request(null, null, null, null, null, secret: false))));
+        Assert.Equal(403, await running_server.refused(() => new votes_requests(lea).end_vote(poll.id)));
     }
 
     [Fact]
