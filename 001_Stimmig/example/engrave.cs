@@ -1,12 +1,8 @@
-namespace Stimmig.Example;
-
 using Stimmig;
 
-/// <summary>
-/// The page's part of engraving: the score read from a MusicXML file, engraved at the page's width
-/// with every part shown and rests folded, and written as an SVG with the page's stylesheet, so a
-/// browser shows it as the page would. The music signs need a SMuFL font named Bravura.
-/// </summary>
+/// The page's part of engraving: the score read from a MusicXML file, engraved at the page's width with every
+/// part shown and rests folded, and written as an SVG with the page's stylesheet, so a browser shows it as the
+/// page would. The music signs need a SMuFL font named Bravura.
 static class engrave_page
 {
     // The page's look for the classes the engraving uses; tapping areas and tools stay invisible.

@@ -60,12 +60,8 @@ internal sealed class AssertionProgram
     private sealed class Leave(AssertionProgram scope) : IDisposable
     {
         /// <summary>
-        /// The outer scope comes back only if this one is still the innermost, so disposing out of
-        /// order leaves an inner scope in place.
+        /// The scope gives way to its outer one.
         /// </summary>
-        public void Dispose()
-        {
-            if (ReferenceEquals(current.Value, scope)) current.Value = scope.outer;
-        }
+        public void Dispose() => current.Value = scope.outer;
     }
 }

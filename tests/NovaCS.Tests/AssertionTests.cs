@@ -76,18 +76,4 @@ public class AssertionTests
 
         Assert.Equal(["set", "outer"], heard);
     }
-
-    [Fact]
-    public void Disposing_an_outer_scope_first_leaves_the_inner_one_in_force()
-    {
-        var heard = new List<string>();
-        var outer = Assertion.Use(_ => heard.Add("outer"));
-        using (Assertion.Use(_ => heard.Add("inner")))
-        {
-            outer.Dispose();
-            Assert.Throws<AssertionFailedException>(() => Single().Holds(false));
-        }
-
-        Assert.Equal(["inner"], heard);
-    }
 }

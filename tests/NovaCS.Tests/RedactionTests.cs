@@ -66,12 +66,12 @@ public class RedactionTests
     }
 
     [Fact]
-    public void LogRedact_makes_the_same_token_under_a_category_and_names_a_token_without_one_after_the_value()
+    public void LogRedact_makes_the_same_token_under_a_category_and_one_without_a_category_over_the_text_alone()
     {
         Log.Configure(new LogOptions { Sinks = { new ListSink() }, Sensitive = { Key = Key } });
 
         Assert.Equal(Token("Email", "ada@example.org"), LogRedact.Value("ada@example.org", Sensitivity.Anonymize, 0, 0, "Email"));
-        Assert.Equal(Token("value", "ada@example.org"), LogRedact.Text("ada@example.org", Sensitivity.Anonymize, 0, 0, null));
+        Assert.Equal(Token("", "ada@example.org"), LogRedact.Text("ada@example.org", Sensitivity.Anonymize, 0, 0, null));
         Assert.Equal("****.org", LogRedact.Text("ada@example.org", Sensitivity.Mask, 0, 4, null));
         Assert.Equal("***", LogRedact.Text(new Secret("s3cret"), Sensitivity.None, 0, 0, null));
     }

@@ -16,12 +16,12 @@ sealed class running_server : IAsyncDisposable
     public HttpClient client = null!;
     public const string admin_password = "geheim-genug";
 
-    public static async Task<running_server> start(bool with_admin = true, string? web = null, desktop_entry? desktop = null)
+    public static async Task<running_server> start(bool with_admin = true, string? web = null)
     {
         var server = new running_server();
         var settings = new installation(server.data, web ?? Path.Combine(server.data, "web"),
             with_admin ? password_hash.parse(password_hash.create(admin_password)) : null, null);
-        server.app = settings.application(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"], desktop);
+        server.app = settings.application(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
         await server.app.StartAsync();
         server.address = new Uri(server.app.Services.GetService(typeof(IServer)) is IServer host
             ? host.Features.Get<IServerAddressesFeature>()!.Addresses.First() : throw new InvalidOperationException());

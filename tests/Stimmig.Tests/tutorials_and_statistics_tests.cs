@@ -56,15 +56,6 @@ public class tutorials_and_statistics_tests
     }
 
     [Fact]
-    public async Task the_desktop_has_neither_tutorials_nor_statistics()
-    {
-        await using var server = await running_server.start(desktop: new desktop_entry("t", "stimmig.desktop", () => new desktop_person("p", "P")));
-        foreach (var (method, path) in new[] { ("GET", "/api/tutorials"), ("POST", "/api/stats/hit"), ("GET", "/api/admin/statistics") })
-            Assert.Equal(HttpStatusCode.NotFound, (await server.client.SendAsync(
-                new HttpRequestMessage(new HttpMethod(method), path) { Headers = { Host = "stimmig.desktop" } })).StatusCode);
-    }
-
-    [Fact]
     public async Task page_loads_video_starts_and_ends_and_downloads_are_counted_reported_for_thirty_days_and_kept_over_a_restart()
     {
         await using var server = await running_server.start();

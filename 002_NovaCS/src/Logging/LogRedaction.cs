@@ -81,7 +81,7 @@ public static class LogRedact
         var hub = LogHub.Shared;
         var settings = hub.Current;
 
-        var hole = new LogHole(nameof(value), Sensitivity: rule, ShowFirstChars: first, ShowLastChars: last, Category: category);
+        var hole = new LogHole(category!, Sensitivity: rule, ShowFirstChars: first, ShowLastChars: last, Category: category);
         // A null value has no type to consult, so only the passed marking applies.
         if (value != null) hole = Redaction.Effective(hole, value.GetType());
         return Redaction.Redact(hole, value, settings, hub, settings.Clock.GetUtcNow());
