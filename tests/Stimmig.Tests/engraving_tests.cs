@@ -102,6 +102,15 @@ public class engraving_tests
     }
 
     [Fact]
+    public void an_entry_mark_over_a_dynamic_stays_inside_the_room_above_its_staff()
+    {
+        string marked = "<direction placement=\"above\"><direction-type><rehearsal>1</rehearsal></direction-type></direction>"
+            + "<direction placement=\"below\"><direction-type><dynamics><p/></dynamics></direction-type></direction>" + quarters("la");
+        staff_layout staff = engrave(score([marked, .. sung(3)]), 600).systems[0].staves[0];
+        Assert.InRange(-staff.entry_y + staff.entry_height, 0, staff.above);
+    }
+
+    [Fact]
     public void a_score_that_cannot_be_drawn_is_refused_with_not_drawable()
     {
         Assert.Throws<not_drawable>(() => engrave(score(sung(3)), 600, options => options.range = new measure_range(2, 3)));

@@ -157,7 +157,7 @@ internal static class staff_layouts {
         ties(frame, system, made);
         hyphens(frame, made);
         // Above and below are distances from the top line. The lyric lines are 1.5 spaces apart.
-        made.above = (directed ? -made.dynamics_y + 1.7 * space : -Math.Min(made.top, 0) + 0.5 * space);
+        made.above = (directed ? Math.Max(-made.dynamics_y + 1.7 * space, -Math.Min(made.top, 0) + 0.5 * space) : -Math.Min(made.top, 0) + 0.5 * space);
         made.below = made.lyric_lines > 0 ? made.lyric_y + (made.lyric_lines - 1) * 1.5 * space + 0.7 * space : made.bottom + 0.5 * space;
         return made;
     }
