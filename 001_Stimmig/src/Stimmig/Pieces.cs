@@ -103,7 +103,7 @@ sealed class triplet_grid
 			double from = quarter * divisions, to = from + divisions;
 			// A quarter is a triplet only where the measure marks it and a group starts or
 			// ends inside it.
-			if (quarter < triplets.Count && triplets[quarter] && edges.Any(edge => edge > from && edge < to))
+			if (triplets != null && quarter < triplets.Count && triplets[quarter] && edges.Any(edge => edge > from && edge < to))
 			{
 				// Without an edge on the boundary, the run of the quarter before goes on.
 				grid.spans[quarter] = quarter > 0 && grid.triple(quarter - 1) && !edges.Contains(from)
