@@ -201,6 +201,10 @@ public class edit_tests
         Assert.Equal("Fine am Ende von Takt 2.", editing.made(new jump_edit(1, "end", "fine")).done);
         bars = editing.score.measures;
         Assert.Equal((true, true, "ds", "fine"), (bars[0].segno, bars[1].fine, bars[2].jump, bars[2].jump_to));
+        // A bar put in front of a first bar numbered 0 takes that number, and the rest count on.
+        foreach (var part in editing.score.parts) part.measures[0].element.set_attribute("number", "0");
+        editing.made(new measure_insertion(0, false));
+        Assert.Equal(["0", "1", "2", "3"], editing.score.measures.Select(bar => bar.number));
     }
 
     [Fact]

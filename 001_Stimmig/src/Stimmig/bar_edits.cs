@@ -115,6 +115,7 @@ static class bar_edits {
         if (attrs != null) made.insert_before(attrs, rest);
         var left = left_barline(bar);
         if (left != null) made.insert_before(left, rest);
+        if (bar.attribute("number") != null) made.set_attribute("number", bar.attribute("number"));
         bar.before(made);
       }
       renumber(part.element);
