@@ -1,3 +1,5 @@
+using StimmigServer;
+
 namespace Stimmig.Tests;
 
 public class votes_tests
@@ -69,6 +71,17 @@ public class votes_tests
         Assert.Equal(("", "", "", song), (seen.voter, seen.voter_name, seen.cast, seen.three));
         Assert.Equal(409, await running_server.refused(() => new votes_requests(admin).change_vote(poll.id, new vote_request(null, null, null, null, null, secret: false))));
         Assert.Equal(403, await running_server.refused(() => new votes_requests(lea).end_vote(poll.id)));
+    }
+
+    [Fact]
+    public void a_ballot_whose_voter_cannot_name_a_file_stays_in_the_vote_file_through_a_change()
+    {
+        var store = new vote_store(Directory.CreateTempSubdirectory("stimmig_votes_").FullName);
+        string id = new('a', 32);
+        store.add(new vote_poll(id, "Sommerkonzert", "", "", "", "", "", "", "", "", 0, [],
+            [new vote_ballot("Jörg Muster", "Jörg", "s", "", "", "")], []));
+        store.update(id, poll => poll with { title = "Herbstkonzert" });
+        Assert.Equal("Jörg Muster", store.find(id)!.ballots.Single().voter);
     }
 
     [Fact]

@@ -192,27 +192,36 @@ internal sealed class vote_store(string root)
         write_items(poll.id, "p-", poll.posts, before?.posts ?? new(),
             post => post.id, post => post.to_json(), companions);
 
-        // The vote file holds the vote without its records; it is written
-        // only when that part changed.
-        vote_poll bare = poll with
-        {
-            ballots = new(), songs = new(), posts = new()
-        };
+        // The vote file holds the vote without the records that have files
+        // of their own; it is written only when that part changed.
+        vote_poll bare = bare_of(poll);
 
         // A new vote is always written. With companions set, the file is rewritten bare, which
         // moves its records out into their own files.
         if (before is null || companions || json.write(bare.to_json(), false) != json.write(
-            (before with { ballots = new(), songs = new(), posts = new() }).to_json(), false))
+            bare_of(before).to_json(), false))
         { put(file_of(poll.id), bare.to_json()); }
     }
 
-    /// <summary>Whether the vote file still holds records itself.</summary>
+    /// <summary>The vote keeping only the records whose key cannot stand in a file name.</summary>
+    static vote_poll bare_of(vote_poll vote)
+    {
+        return vote with
+        {
+            ballots = vote.ballots.Where(ballot => !is_part(ballot.voter)).ToList(),
+            songs = vote.songs.Where(song => !is_part(song.id)).ToList(),
+            posts = vote.posts.Where(post => !is_part(post.id)).ToList()
+        };
+    }
+
+    /// <summary>Whether the vote file still holds records that belong in files of their own.</summary>
     bool has_items(string id)
     {
         // A missing file throws an IOException inside read and yields null here, so a new vote has
         // no companions.
         vote_poll? vote = read(file_of(id), vote_poll.from_json);
-        return vote is not null && (vote.ballots.Count > 0 || vote.songs.Count > 0 || vote.posts.Count > 0);
+        return vote is not null && (vote.ballots.Any(ballot => is_part(ballot.voter))
+            || vote.songs.Any(song => is_part(song.id)) || vote.posts.Any(post => is_part(post.id)));
     }
 
     /// <summary>Files this vote, plus its records; false when there are
