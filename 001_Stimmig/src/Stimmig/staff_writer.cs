@@ -374,7 +374,7 @@ internal sealed class staff_writer
     }
 
     /// <summary>
-    /// Heads must be ordered from highest to lowest and there must be at least one, since the first
+    /// Heads must be ordered from lowest to highest and there must be at least one, since the first
     /// and last are read directly.
     /// </summary>
     private string note(staff_layout made, placed_note placed)
@@ -384,8 +384,8 @@ internal sealed class staff_writer
         bool whole = sung.type == "whole";
         // A whole note's head counts as 0.85 space instead of the scale's head size.
         double head = whole ? 0.85 * space : this.head;
-        placed_head highest = placed.heads[0];
-        placed_head lowest = placed.heads[placed.heads.Count - 1];
+        placed_head lowest = placed.heads[0];
+        placed_head highest = placed.heads[placed.heads.Count - 1];
         // The halo's radius is at least 1.3 spaces, or half the chord's height plus 1.1 spaces if
         // that is larger. A chord 4 spaces tall gets 3.1.
         double reach = System.Math.Max(1.3 * space, (placed.bottom - placed.top) / 2 + 1.1 * space);
@@ -405,12 +405,12 @@ internal sealed class staff_writer
         double sprawl_right = placed.down ? 0 : sprawl;
         // Draws one ledger at every even row from -2 out to the head. A head inside the staff gets
         // none.
-        for (int step = -2; step >= highest.position; step -= 2)
+        for (int step = -2; step >= lowest.position; step -= 2)
         {
             parts.Add(svg_piece.line(x - head - 0.4 * space - sprawl_left, scale.y_of(step), x + head + 0.4 * space + sprawl_right, scale.y_of(step), "ledger"));
         }
         // Does the same on the other side, from row 10 out to the head.
-        for (int step = 10; step <= lowest.position; step += 2)
+        for (int step = 10; step <= highest.position; step += 2)
         {
             parts.Add(svg_piece.line(x - head - 0.4 * space - sprawl_left, scale.y_of(step), x + head + 0.4 * space + sprawl_right, scale.y_of(step), "ledger"));
         }
