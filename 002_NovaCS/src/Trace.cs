@@ -26,8 +26,7 @@ public sealed partial class TraceRecording(int steps = 20000, int characters = 4
         // The flag is set under the gate before listening begins, so a second Start throws. The
         // callback passed on clears it again when the returned handle is disposed.
         lock (gate) { if (listening) throw new InvalidOperationException("this recording listens already"); listening = true; }
-        var stop = TraceBuild.Listen(TraceBuild.Named(build), this, () => { lock (gate) listening = false; });
-        return stop;
+        return TraceBuild.Listen(TraceBuild.Named(build), this, () => { lock (gate) listening = false; });
     }
     /// <summary>
     /// hearing counts deliveries still in progress. Hears stays true while it is above zero, even

@@ -68,8 +68,8 @@ public sealed class LoggingOfAttribute : Attribute
     }
 
     /// <summary>
-    /// The type being marked, by its full name, spelled the way the compiler would spell
-    /// it: <c>Git.Tokens.Token</c> or <c>Shared+Token</c>.
+    /// The type being marked: "T:" and its full name, with nested types joined by '.' instead of
+    /// '+', such as <c>T:Git.Tokens.Token</c> or <c>T:Shared.Token</c>.
     /// </summary>
     public string Declaration { get; }
 

@@ -185,12 +185,12 @@ public sealed class LogHub
         ArgumentNullException.ThrowIfNull(options);
         // Settings.Of copies and checks everything and may throw. It and the loop check below run
         // before any state changes, so a refused configuration leaves the old settings in force.
-        var fixedPoint = Settings.Of(options);
+        var configured = Settings.Of(options);
 
         // Extensions logging is the system reading this hub's own output back, and a sink of the
         // configuration writes to it: each event would go round for ever.
-        if ((fixedPoint.Capture & Capture.ExtensionsLogging) != 0
-            && fixedPoint.Sinks.Any(sink => sink is IExtensionsLoggingSink))
+        if ((configured.Capture & Capture.ExtensionsLogging) != 0
+            && configured.Sinks.Any(sink => sink is IExtensionsLoggingSink))
             throw new ArgumentException(
                 "Capture.ExtensionsLogging takes in what Microsoft.Extensions.Logging writes, and a sink of the " +
                 "configuration writes to it: each event would go round for ever. Capture it, or forward to it, not both",
@@ -202,16 +202,16 @@ public sealed class LogHub
         {
             // This is published with Volatile.Write to pair with the Volatile.Read in Current, and
             // readers take no lock.
-            Volatile.Write(ref settings, fixedPoint);
+            Volatile.Write(ref settings, configured);
 
             // Configuring Trace again while a listener exists keeps that listener rather than
             // adding a second.
-            if ((fixedPoint.Capture & Capture.Trace) != 0 && listener == null)
+            if ((configured.Capture & Capture.Trace) != 0 && listener == null)
             {
                 listener = new TraceCapture(this);
                 Trace.Listeners.Add(listener);
             }
-            else if ((fixedPoint.Capture & Capture.Trace) == 0 && listener != null)
+            else if ((configured.Capture & Capture.Trace) == 0 && listener != null)
             {
                 Trace.Listeners.Remove(listener);
                 listener = null;

@@ -28,12 +28,12 @@ public static class LogMarkingRules
         // Each count must lie in 0..MostShown, only a mask may show characters, and a mask must
         // show at least one. (Mask, 4, 0) passes, while (Mask, 65, 0) and (None, 3, 0) both become
         // (Censor, 0, 0).
-        var count = first >= 0 && last >= 0 && first <= MostShown && last <= MostShown
+        var valid = first >= 0 && last >= 0 && first <= MostShown && last <= MostShown
             && (sensitivity == Sensitivity.Mask || first <= 0 && last <= 0)
             // a mask with nothing shown at either end is a censoring
             && !(sensitivity == Sensitivity.Mask && first == 0 && last == 0);
         // A failed check never weakens Never: it keeps its rule and loses its counts.
-        return !count
+        return !valid
             ? (sensitivity == Sensitivity.Never ? Sensitivity.Never : Sensitivity.Censor, 0, 0) : (sensitivity, first, last);
     }
 
@@ -47,16 +47,16 @@ public static class LogMarkingRules
         (Sensitivity Sensitivity, int First, int Last) other)
     {
         // Both sides are checked first, so a side out of range takes part as a censoring.
-        var (fixedWhat, firstWhat, lastWhat) = Valid(one.Sensitivity, one.First, one.Last);
-        var (moreWhat, firstMore, lastMore) = Valid(other.Sensitivity, other.First, other.Last);
+        var (oneRule, oneFirst, oneLast) = Valid(one.Sensitivity, one.First, one.Last);
+        var (otherRule, otherFirst, otherLast) = Valid(other.Sensitivity, other.First, other.Last);
         // When the rules differ, the higher enum value wins, so the order of Sensitivity's members
         // is the order of strictness.
-        if (fixedWhat != moreWhat)
-            return ((int)fixedWhat > (int)moreWhat ? (fixedWhat, firstWhat, lastWhat) : (moreWhat, firstMore, lastMore));
-        if (fixedWhat != Sensitivity.Mask)
-            return (fixedWhat, 0, 0);
-        var first = Math.Min(firstWhat, firstMore);
-        var last = Math.Min(lastWhat, lastMore);
+        if (oneRule != otherRule)
+            return ((int)oneRule > (int)otherRule ? (oneRule, oneFirst, oneLast) : (otherRule, otherFirst, otherLast));
+        if (oneRule != Sensitivity.Mask)
+            return (oneRule, 0, 0);
+        var first = Math.Min(oneFirst, otherFirst);
+        var last = Math.Min(oneLast, otherLast);
         // Each end is narrowed on its own, so two masks can cancel out: (Mask, 4, 0) with (Mask,
         // 0, 4) gives (0, 0), which is a censoring.
         return first == 0 && last == 0
@@ -116,13 +116,13 @@ public static class LogHoleTable
         var marked = new LogHole[holes.Length];
         // All four tables must match the holes in length. One wrong length censors every hole, not
         // only the unmatched ones.
-        var hasLookup = sensitivities.Length == holes.Length && showFirstChars.Length == holes.Length
+        var tablesMatch = sensitivities.Length == holes.Length && showFirstChars.Length == holes.Length
             && showLastChars.Length == holes.Length && categories.Length == holes.Length;
 
         for (var h = 0; h < holes.Length; h++)
         {
             var hole = holes[h];
-            if (!hasLookup) // a table that does not match the holes is not trusted
+            if (!tablesMatch) // a table that does not match the holes is not trusted
             {
                 marked[h] = hole with { Sensitivity = Sensitivity.Censor, ShowFirstChars = 0, ShowLastChars = 0 };
                 continue;

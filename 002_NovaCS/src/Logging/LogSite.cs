@@ -82,9 +82,9 @@ public sealed class LogSite
             throw new ArgumentException(
                 $"the hole '{hole.Name}' shows characters but is not masked", nameof(hole));
         }
-        if (hole.ShowFirstChars > 64 || hole.ShowLastChars > 64) {
+        if (hole.ShowFirstChars > LogMarkingRules.MostShown || hole.ShowLastChars > LogMarkingRules.MostShown) {
             throw new ArgumentException(
-                $"the hole '{hole.Name}' shows more than {64} characters at an end", nameof(hole));
+                $"the hole '{hole.Name}' shows more than {LogMarkingRules.MostShown} characters at an end", nameof(hole));
         }
         // Mask would write '***' for this hole anyway, so the site has to say Censor instead.
         if (hole.Sensitivity == Sensitivity.Mask && hole.ShowFirstChars == 0 && hole.ShowLastChars == 0) {
@@ -336,15 +336,15 @@ public sealed class LogSite
             // A marking on the runtime type of a value counts as well as the
             // one in the template: a contract that is marked as sensitive does
             // not have to be marked again at every place it is filled into.
-            var wished = values[at]?.GetType() is { } type
+            var effective = values[at]?.GetType() is { } type
                 ? Redaction.Effective(holes[at], type)
                 : holes[at];
             // A null value keeps the template's hole and comes back unredacted, rendered as
             // 'null'.
-            var value = Redaction.Redact(wished, values[at], now, hub, time);
+            var value = Redaction.Redact(effective, values[at], now, hub, time);
             // The property carries the effective sensitivity, so sinks see a stricter marking that
             // the type added.
-            properties[at] = new LogProperty(wished.Name, value, wished.Sensitivity);
+            properties[at] = new LogProperty(effective.Name, value, effective.Sensitivity);
         }
 
         // The message is rendered only from the redacted values in the properties.

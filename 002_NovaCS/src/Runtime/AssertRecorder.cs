@@ -208,12 +208,12 @@ public sealed class AssertRecorder
       // After an unevaluated node, its deeper descendants are skipped.
       floor = node.Evaluated ? int.MaxValue : node.Depth;
 
-      bool Written(int next) => nodes[next].Depth > node.Depth;
+      bool IsDeeper(int next) => nodes[next].Depth > node.Depth;
       bool HasSaid(int next) => !nodes[next].Evaluated || nodes[next].Notes.Count > 0 || nodes[next].Value is not null;
 
       if (!node.Evaluated) lines.Add((index, "not evaluated"));
       else if (HasSaid(index)) lines.Add((index, node.Value is null ? null : node.Value + (node.Failed ? Marked : "")));
-      else if (Enumerable.Range(index + 1, nodes.Count - index - 1).TakeWhile(Written).Any(HasSaid)) lines.Add((index, null));
+      else if (Enumerable.Range(index + 1, nodes.Count - index - 1).TakeWhile(IsDeeper).Any(HasSaid)) lines.Add((index, null));
     }
 
     var markers = new string(' ', shown.Length).ToCharArray();
@@ -222,8 +222,8 @@ public sealed class AssertRecorder
 
     // Pieces break only on spaces; a piece that cannot break there is cut at the width.
     var said = new StringBuilder();
-    // 86 is the 88-column width minus the two-space indent.
-    foreach (var (from, to) in Pieces(shown, 86))
+    // The width is Widest minus the two-space indent.
+    foreach (var (from, to) in Pieces(shown, Widest - 2))
     {
       said.Append("\n  ").Append(shown[from..to].TrimEnd());
       var marks = new string(markers, from, to - from).TrimEnd();

@@ -114,16 +114,16 @@ public sealed class TraceBuild
         private TraceBuild build;
         private TraceRecording recording;
         private Listening? before;
-        private TraceRecording? latest;
+        private TraceRecording? previous;
         private Action stopped;
         private int done;
 
-        public Stop(TraceBuild build, TraceRecording recording, Listening? before, TraceRecording? latest, Action stopped)
+        public Stop(TraceBuild build, TraceRecording recording, Listening? before, TraceRecording? previous, Action stopped)
         {
             this.build = build;
             this.recording = recording;
             this.before = before;
-            this.latest = latest;
+            this.previous = previous;
             this.stopped = stopped;
         }
 
@@ -137,7 +137,7 @@ public sealed class TraceBuild
             Flow.Value = before;
             // Restores the previous latest only if this recording is still the latest, so a newer
             // listen keeps its place.
-            Interlocked.CompareExchange(ref build.latest, latest, recording);
+            Interlocked.CompareExchange(ref build.latest, previous, recording);
             Interlocked.Decrement(ref Listeners);
             stopped();
         }
