@@ -11,7 +11,7 @@ static class sound
         var score = music_xml.parse(File.ReadAllText(score_file));
         var player = new playback(new score_sounds(score));
         var sounds = player.play(0, false);
-        for (double now = 0.025; now < 1; now += playback.tick_milliseconds / 1000.0) sounds.AddRange(player.tick(now));
+        for (double now = playback.tick_milliseconds / 1000.0; now < 1; now += playback.tick_milliseconds / 1000.0) sounds.AddRange(player.tick(now));
         Console.WriteLine("Zeit    Dauer  Klang");
         foreach (var sounding in sounds)
         {
