@@ -205,8 +205,7 @@ sealed class account_site(accounts people, mailer mails, content_library pieces,
     public Task<List<waiting_entry>> waitlist()
     {
         signed_in();
-        List<string>? own = this.deciding;
-        return Task.FromResult(people.waiting_for(own));
+        return Task.FromResult(people.waiting_for(deciding));
     }
 
     /// <summary>
@@ -390,12 +389,11 @@ sealed class account_site(accounts people, mailer mails, content_library pieces,
         try
         {
             string token = people.issue_link(person.email, TimeSpan.FromDays(7), invited: true);
-            string id = person.id;
             string? invited_code = await mails.send(person.email, "Einladung zu Stimmig",
                 mailer.link_mail("Du bist eingeladen", "Bei Stimmig findest du Noten und Übungshilfen. Mit diesem Link meldest du dich an; er gilt 7 Tage und nur einmal.",
                     site_address + "/#/anmelden/" + token, "Stimmig öffnen",
                     "Später meldest du dich mit deiner E-Mail-Adresse an und bekommst jeweils einen neuen Link.", null), shown);
-            return new made_user(id, invited_code, null);
+            return new made_user(person.id, invited_code, null);
         }
         catch (Exception problem) when (undeliverable(problem))
         {

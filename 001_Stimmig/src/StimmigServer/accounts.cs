@@ -85,7 +85,7 @@ namespace StimmigServer
         }
         public static accounts open(string location)
         {
-            return open(location, new Func<DateTimeOffset>(() => DateTimeOffset.UtcNow));
+            return open(location, () => DateTimeOffset.UtcNow);
         }
 
         // Reading is for the start, when nobody else has asked. A file this client wrote reads; one I have
@@ -302,7 +302,7 @@ namespace StimmigServer
         public mail_settings mail
         {
             // Null until both a host and a public URL are set; the other fields may be empty.
-            get { lock (gate) return mail_kept.host.Length > 0 && mail_kept.public_url.Length > 0 ? mail_kept : (mail_settings)null; }
+            get { lock (gate) return mail_kept.host.Length > 0 && mail_kept.public_url.Length > 0 ? mail_kept : null; }
         }
 
         public person_account find(string id)
@@ -657,7 +657,7 @@ namespace StimmigServer
             {
                 // The text is stored as sent, only trimmed, not rewritten from the parsed value. A
                 // record with no members counts as clearing.
-                try { json_value list = json.parse(text); if (list == null || list.kind != json_kind.record) return false; if (list.names.Count == 0) text = ""; }
+                try { json_value record = json.parse(text); if (record == null || record.kind != json_kind.record) return false; if (record.names.Count == 0) text = ""; }
                 catch (FormatException) { return false; } // Not a record — never saved under the piece's name to be read back as one.
             }
             lock (gate)
@@ -741,10 +741,10 @@ namespace StimmigServer
                 sent_link link = links.Find(link => link.hash == hash);
                 if (link == null) return null;
                 // The first two letters come from the address, so the same address always starts the same way.
-                byte[] account = SHA256.HashData(Encoding.UTF8.GetBytes(link.email));
+                byte[] address_hash = SHA256.HashData(Encoding.UTF8.GetBytes(link.email));
                 // code_letters has 25 characters; each of the first two hash bytes, modulo 25,
                 // picks one.
-                string prefix = $"{code_letters[account[0] % code_letters.Length]}{code_letters[account[1] % code_letters.Length]}";
+                string prefix = $"{code_letters[address_hash[0] % code_letters.Length]}{code_letters[address_hash[1] % code_letters.Length]}";
                 DateTimeOffset now = clock();
                 string code;
                 // Six random letters from 25 give 25^6 = 244,140,625 codes per prefix.

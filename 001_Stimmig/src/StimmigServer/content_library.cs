@@ -75,10 +75,10 @@ internal sealed class content_library
 
 	private static FileExtensionContentTypeProvider known_kinds()
 	{
-		FileExtensionContentTypeProvider out2 = new FileExtensionContentTypeProvider();
-		out2.Mappings[".musicxml"] = "application/vnd.recordare.musicxml+xml";
-		out2.Mappings[".mscz"] = "application/octet-stream";
-		return out2;
+		FileExtensionContentTypeProvider provider = new FileExtensionContentTypeProvider();
+		provider.Mappings[".musicxml"] = "application/vnd.recordare.musicxml+xml";
+		provider.Mappings[".mscz"] = "application/octet-stream";
+		return provider;
 	}
 
 	/// <summary>
@@ -125,7 +125,7 @@ internal sealed class content_library
 
 	public library read(access who)
 	{
-		choir_file choir = load(Path.Combine(library_folder, "chor.json"), choir_file.from_json) ?? new choir_file((string)null, (List<notice_file>)null);
+		choir_file choir = load(Path.Combine(library_folder, "chor.json"), choir_file.from_json) ?? new choir_file(null, null);
 		List<piece_entry> pieces = new List<piece_entry>();
 		if (Directory.Exists(library_folder))
 		{
@@ -255,11 +255,11 @@ internal sealed class content_library
 					Directory.Delete(aside, recursive: true);
 				});
 			}
-			catch (Exception ex3) when (ex3 is IOException || ex3 is UnauthorizedAccessException)
+			catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
 			{
 				// A failed delete leaves the ".outgoing-" folder behind; clear_leftovers removes
 				// it on a later run.
-				noted($"What {Path.GetFileName(target)} was before it was replaced is left in {aside}: {ex3.Message}");
+				noted($"What {Path.GetFileName(target)} was before it was replaced is left in {aside}: {error.Message}");
 			}
 		}
 	}
@@ -435,9 +435,9 @@ internal sealed class content_library
 			// The hash of the unedited score is recorded only on the first edit, when neither
 			// scoreOriginal nor scoreEdited exists yet; later saves keep the stored value, and
 			// null means there is nothing new to store.
-			string original = kept.member("scoreOriginal") is json_value clean && clean.kind == json_kind.text ? clean.text : ((!(kept.member("scoreEdited") is json_value ruled && ruled.kind == json_kind.text)) ? notes_hash.of(File.ReadAllText(location)) : null);
+			string original = kept.member("scoreOriginal") is json_value clean && clean.kind == json_kind.text ? clean.text : ((!(kept.member("scoreEdited") is json_value edited && edited.kind == json_kind.text)) ? notes_hash.of(File.ReadAllText(location)) : null);
 			File.Copy(location, Path.Combine(backup, taken.ToString("yyyyMMdd'T'HHmmssfff", CultureInfo.InvariantCulture) + ".musicxml"));
-			foreach (string excess in versions(id).SkipLast(30))
+			foreach (string excess in versions(id).SkipLast(kept_versions))
 			{
 				File.Delete(excess);
 			}
@@ -481,13 +481,13 @@ internal sealed class content_library
 			File.SetLastWriteTimeUtc(location, DateTime.UtcNow);
 			string restored = notes_hash.of(File.ReadAllText(location));
 			json_value kept = manifest(id);
-			if (kept.member("scoreOriginal") is json_value end && end.kind == json_kind.text)
+			if (kept.member("scoreOriginal") is json_value original && original.kind == json_kind.text)
 			{
-				if (end.text != restored && (!(kept.member("scoreEdited") is json_value start) || start.kind != json_kind.text))
+				if (original.text != restored && (!(kept.member("scoreEdited") is json_value edited) || edited.kind != json_kind.text))
 				{
 					kept.set("scoreEdited", json.text(DateTime.UtcNow.ToString("o")));
 				}
-				if (end.text == restored)
+				if (original.text == restored)
 				{
 					// Once the score matches its pre-edit hash again, it is no longer marked as
 					// edited; if no versions are left either, the original hash is dropped too,
@@ -585,8 +585,8 @@ internal sealed class content_library
 				return false;
 			}
 			bool gone = false;
-			string[] @case = new string[2] { "documents", "audio" };
-			foreach (string shelf in @case)
+			string[] shelves = new string[2] { "documents", "audio" };
+			foreach (string shelf in shelves)
 			{
 				if (kept.member(shelf) is json_value listed && listed.kind == json_kind.list)
 				{
@@ -747,7 +747,7 @@ internal sealed class content_library
 		lock (gate)
 		{
 			// Notices for groups that no longer exist are dropped when the choir is saved.
-			json_value kept = json.list(((IEnumerable<notice_request>)(choir.notices ?? new List<notice_request>())).Where((notice_request said) => string.IsNullOrEmpty(said.group) || persons.group_name(said.group) != null).ToList(), notice_json);
+			json_value kept = json.list((choir.notices ?? new List<notice_request>()).Where((notice_request said) => string.IsNullOrEmpty(said.group) || persons.group_name(said.group) != null).ToList(), notice_json);
 			json_value file = json.record().set("name", json.text((choir.name ?? "").Trim())).set("notices", kept);
 			Directory.CreateDirectory(library_folder);
 			write(choir_location, json.write(file));
@@ -782,7 +782,7 @@ internal sealed class content_library
 		}
 		// Each notice must carry no group or the chosen one; it is then stored under the chosen
 		// group.
-		if (((IEnumerable<notice_request>)(asked.notices ?? new List<notice_request>())).Any((notice_request said) => said.group != null && said.group != group))
+		if ((asked.notices ?? new List<notice_request>()).Any((notice_request said) => said.group != null && said.group != group))
 		{
 			throw new request_failed(400, "Die Mitteilungen müssen zur gewählten Gruppe gehören.");
 		}
@@ -793,12 +793,12 @@ internal sealed class content_library
 				throw new request_failed(400, "Diese Gruppe gibt es nicht mehr.");
 			}
 			json_value kept = load(choir_location, (json_value read) => read) ?? json.record();
-			List<json_value> notices = ((IEnumerable<json_value>)(kept.member("notices")?.items ?? new List<json_value>())).Where(delegate (json_value said)
+			List<json_value> notices = (kept.member("notices")?.items ?? new List<json_value>()).Where(delegate (json_value said)
 			{
-				string t = said.member("group")?.text ?? "";
-				return t != group && (t.Length == 0 || persons.group_name(t) != null);
+				string notice_group = said.member("group")?.text ?? "";
+				return notice_group != group && (notice_group.Length == 0 || persons.group_name(notice_group) != null);
 			}).ToList();
-			notices.AddRange(((IEnumerable<notice_request>)(asked.notices ?? new List<notice_request>())).Select((notice_request said) => notice_json(said with
+			notices.AddRange((asked.notices ?? new List<notice_request>()).Select((notice_request said) => notice_json(said with
 			{
 				group = group
 			})));
@@ -846,17 +846,17 @@ internal sealed class content_library
 		{
 			return kept.Item2;
 		}
-		List<string> it;
+		List<string> lines;
 		try
 		{
-			it = song_text.lines(xml.read(read_text(File.ReadAllBytes(location))));
+			lines = song_text.lines(xml.read(read_text(File.ReadAllBytes(location))));
 		}
 		catch (Exception ex) when (ex is FormatException || ex is IOException)
 		{
-			it = new List<string>();
+			lines = new List<string>();
 		}
-		words[id] = (stamp, it);
-		return it;
+		words[id] = (stamp, lines);
+		return lines;
 	}
 
 	/// <summary>
@@ -966,9 +966,9 @@ internal sealed class content_library
 	{
 		try
 		{
-			if (mxl.GetEntry("META-INF/container.xml") is ZipArchiveEntry container && container.Length < 1000000 && unpacked(container) is byte[] idea)
+			if (mxl.GetEntry("META-INF/container.xml") is ZipArchiveEntry container && container.Length < 1000000 && unpacked(container) is byte[] bytes)
 			{
-				foreach (string name in from file in xml.read(read_text(idea)).root.descendants("rootfile")
+				foreach (string name in from file in xml.read(read_text(bytes)).root.descendants("rootfile")
 					select file.attribute("full-path") ?? "")
 				{
 					string extension = Path.GetExtension(name).ToLowerInvariant();
@@ -982,7 +982,7 @@ internal sealed class content_library
 				}
 			}
 		}
-		catch (Exception ex2) when (ex2 is FormatException || ex2 is InvalidDataException)
+		catch (Exception error) when (error is FormatException || error is InvalidDataException)
 		{
 		}
 		return mxl.Entries.FirstOrDefault((ZipArchiveEntry entry) => !entry.FullName.StartsWith("META-INF/", StringComparison.OrdinalIgnoreCase) && Path.GetExtension(entry.Name).ToLowerInvariant() is ".xml" or ".musicxml");
@@ -1009,7 +1009,7 @@ internal sealed class content_library
 		for (int read = source.Read(piece); read > 0; read = source.Read(piece))
 		{
 			taken += read;
-			if (taken > 157286400)
+			if (taken > most_file)
 			{
 				throw new InvalidDataException(entry.Name + " ist zu gross.");
 			}
@@ -1032,9 +1032,9 @@ internal sealed class content_library
 			xml_element root = xml.read(read_text(notes)).root;
 			return (!(root.name == "score-partwise") || root.child("part") == null) ? "Die Datei ist keine MusicXML-Partitur." : null;
 		}
-		catch (Exception ex3)
+		catch (Exception error)
 		{
-			return "Die Noten sind kein gültiges XML: " + ex3.Message;
+			return "Die Noten sind kein gültiges XML: " + error.Message;
 		}
 	}
 
@@ -1063,7 +1063,7 @@ internal sealed class content_library
 		}
 		string backup = Directory.CreateDirectory(Path.Combine(history_folder, id)).FullName;
 		File.Copy(score, Path.Combine(backup, later_than_newest(id).ToString("yyyyMMdd'T'HHmmssfff", CultureInfo.InvariantCulture) + ".musicxml"));
-		foreach (string excess in versions(id).SkipLast(30))
+		foreach (string excess in versions(id).SkipLast(kept_versions))
 		{
 			File.Delete(excess);
 		}
@@ -1099,7 +1099,7 @@ internal sealed class content_library
 	public string bring_notes(Stream content, string name, string replace)
 	{
 		// 157286400 bytes is 150 × 1024 × 1024, the same limit used for archive entries.
-		if (content.Length > 157286400)
+		if (content.Length > most_file)
 		{
 			throw new request_failed(400, "Die Datei ist zu gross.");
 		}
@@ -1129,13 +1129,13 @@ internal sealed class content_library
 			// Folder entries (empty Name), hidden files and "__MACOSX/" entries are ignored before
 			// the limits apply.
 			List<ZipArchiveEntry> entries = zip.Entries.Where((ZipArchiveEntry entry) => entry.Name.Length > 0 && !entry.Name.StartsWith('.') && !entry.FullName.StartsWith("__MACOSX/", StringComparison.Ordinal)).ToList();
-			if (entries.Count > 80)
+			if (entries.Count > most_entries)
 			{
-				throw new request_failed(400, $"Das ZIP enthält zu viele Dateien (höchstens {80}).");
+				throw new request_failed(400, $"Das ZIP enthält zu viele Dateien (höchstens {most_entries}).");
 			}
 			// This checks the declared sizes; extract still counts the bytes actually read,
 			// because a declared size can differ from the real one.
-			if (entries.Any((ZipArchiveEntry entry) => entry.Length > 157286400))
+			if (entries.Any((ZipArchiveEntry entry) => entry.Length > most_file))
 			{
 				throw new request_failed(400, "Eine Datei im ZIP ist zu gross.");
 			}
@@ -1145,8 +1145,8 @@ internal sealed class content_library
 			{
 				try
 				{
-					byte[] idea = unpacked(packed_manifest);
-					packed = ((idea != null && json.parse(read_text(idea)) is { kind: json_kind.record } parsed) ? parsed : null);
+					byte[] bytes = unpacked(packed_manifest);
+					packed = ((bytes != null && json.parse(read_text(bytes)) is { kind: json_kind.record } parsed) ? parsed : null);
 				}
 				catch (FormatException)
 				{
@@ -1412,17 +1412,17 @@ internal sealed class content_library
 							// score_path finds nothing, so no version is kept.
 							keep_version(id);
 						}
-						catch (Exception ex4) when (ex4 is IOException || ex4 is InvalidDataException)
+						catch (Exception error) when (error is IOException || error is InvalidDataException)
 						{
-							throw new request_failed(400, "Das ZIP konnte nicht entpackt werden: " + ex4.Message);
+							throw new request_failed(400, "Das ZIP konnte nicht entpackt werden: " + error.Message);
 						}
 						try
 						{
 							put_in_place(stage, target);
 						}
-						catch (Exception ex5) when (ex5 is IOException || ex5 is UnauthorizedAccessException)
+						catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
 						{
-							noted($"The piece {id} was not put in its place: {ex5}");
+							noted($"The piece {id} was not put in its place: {error}");
 							throw new request_failed(503, "Das Stück liess sich gerade nicht ablegen, weil eine seiner Dateien benutzt wird. Bitte gleich noch einmal versuchen.");
 						}
 						return id;
@@ -1508,10 +1508,10 @@ internal sealed class content_library
 				{
 					continue;
 				}
-				string group = library_rules.folder_path(said(kept.member("folder")));
+				string piece_folder = library_rules.folder_path(said(kept.member("folder")));
 				// A folder filter also matches its subfolders: "a" takes "a" and "a/b" but not
 				// "ab".
-				if (prefix.Length != 0 && group != prefix && !group.StartsWith(prefix + "/", StringComparison.Ordinal))
+				if (prefix.Length != 0 && piece_folder != prefix && !piece_folder.StartsWith(prefix + "/", StringComparison.Ordinal))
 				{
 					continue;
 				}
@@ -1551,7 +1551,7 @@ internal sealed class content_library
 			.set("groups", names);
 		if (learning)
 		{
-			mark.set("name", json.text((load(Path.Combine(library_folder, "chor.json"), choir_file.from_json) ?? new choir_file((string)null, (List<notice_file>)null)).name ?? ""));
+			mark.set("name", json.text((load(Path.Combine(library_folder, "chor.json"), choir_file.from_json) ?? new choir_file(null, null)).name ?? ""));
 		}
 		put("stimmig-export.json", json.write(mark));
 		return count;
@@ -1590,8 +1590,8 @@ internal sealed class content_library
 			json_value names;
 			try
 			{
-				byte[] idea = unpacked(marked);
-				names = ((idea != null && json.parse(read_text(idea)) is { kind: json_kind.record } parsed) ? parsed : throw new FormatException()).member("groups");
+				byte[] bytes = unpacked(marked);
+				names = ((bytes != null && json.parse(read_text(bytes)) is { kind: json_kind.record } parsed) ? parsed : throw new FormatException()).member("groups");
 			}
 			catch (FormatException)
 			{
@@ -1615,8 +1615,8 @@ internal sealed class content_library
 					json_value packed;
 					try
 					{
-						byte[] idea = (folder.FirstOrDefault((ZipArchiveEntry entry) => entry.Name.Equals("piece.json", StringComparison.OrdinalIgnoreCase)) is ZipArchiveEntry packed_manifest) ? unpacked(packed_manifest) : null;
-						packed = ((idea != null && json.parse(read_text(idea)) is { kind: json_kind.record } parsed) ? parsed : throw new FormatException());
+						byte[] bytes = (folder.FirstOrDefault((ZipArchiveEntry entry) => entry.Name.Equals("piece.json", StringComparison.OrdinalIgnoreCase)) is ZipArchiveEntry packed_manifest) ? unpacked(packed_manifest) : null;
+						packed = ((bytes != null && json.parse(read_text(bytes)) is { kind: json_kind.record } parsed) ? parsed : throw new FormatException());
 						piece_file.from_json(packed);
 					}
 					catch (FormatException)

@@ -10,45 +10,45 @@ using TypedArrays;
 
 // What is asked of the site.
 internal sealed class site : site_api, asked_first {
-  content_library acs;
-  access act;
-  site_session acu;
-  string acv;
+  content_library pieces;
+  access who;
+  site_session told;
+  string uploads;
 
   public site(content_library pieces, access who, site_session told, string uploads = "") {
-    acs = pieces;
-    act = who;
-    acu = told;
-    acv = uploads;
+    this.pieces = pieces;
+    this.who = who;
+    this.told = told;
+    this.uploads = uploads;
   }
 
   public Task<health> health() { return Task.FromResult(new health("ok")); }
 
-  public Task<site_session> session() { return Task.FromResult(acu); }
+  public Task<site_session> session() { return Task.FromResult(told); }
 
   const string missing = "Das Stück gibt es nicht.";
   const string own_only = "Für eigene Stücke bitte mit der E-Mail-Adresse anmelden.";
   static readonly string too_many = "Mehr als 300 eigene Stücke gehen nicht.";
 
   void signed_in() {
-    if (!acu.authenticated) {
+    if (!told.authenticated) {
       throw new request_failed(401, "Bitte zuerst anmelden.");
     }
   }
 
   public Task<library> library() {
     signed_in();
-    return Task.FromResult(acs.read(act));
+    return Task.FromResult(pieces.read(who));
   }
 
   public Task<stored_file> content(string piece, string file) {
     signed_in();
-    return Task.FromResult(acs.file(piece, file, act));
+    return Task.FromResult(pieces.file(piece, file, who));
   }
 
   rights changing(string id) {
     signed_in();
-    var can = acs.rights_to(id, act);
+    var can = pieces.rights_to(id, who);
     if (can is null || !can.edit) {
       // No rights and no edit right give the same 404 as a missing piece, so a piece one may not
       // change cannot be told apart from one that does not exist.
@@ -59,14 +59,14 @@ internal sealed class site : site_api, asked_first {
 
   void administration() {
     signed_in();
-    if (!act.admin) {
+    if (!who.admin) {
       throw new request_failed(403, "Das kann nur die Verwaltung.");
     }
   }
 
   void making() {
     signed_in();
-    if (!act.admin && act.user is null) {
+    if (!who.admin && who.user is null) {
       throw new request_failed(403, own_only);
     }
   }
@@ -102,11 +102,11 @@ internal sealed class site : site_api, asked_first {
     }
     // A login may not pile pieces up without end. The
     // administration has no such limit.
-    if (act.user != null && acs.count_owned(act.user) >= 300) {
+    if (who.user != null && pieces.count_owned(who.user) >= content_library.most_own) {
       throw new request_failed(400, too_many);
     }
     // Pieces made by the administration have no owner, so they count toward no one's cap.
-    return Task.FromResult(new made_piece(acs.create(title, notes, act.admin ? null : act.user)));
+    return Task.FromResult(new made_piece(pieces.create(title, notes, who.admin ? null : who.user)));
   }
 
   public Task describe(string id, piece_request details) {
@@ -116,12 +116,12 @@ internal sealed class site : site_api, asked_first {
       throw new request_failed(400, problem);
     }
     // The stored notes are passed as a callback, so they are read only if the rule needs them.
-    var stored = library_rules.use_problem(details, can, () => acs.notes_of(id));
-    if (stored != null) {
-      throw new request_failed(400, stored);
+    var refusal = library_rules.use_problem(details, can, () => pieces.notes_of(id));
+    if (refusal != null) {
+      throw new request_failed(400, refusal);
     }
     // False here means the piece went away after the rights check.
-    if (!acs.change(id, library_rules.patch_for(details, can, act))) {
+    if (!pieces.change(id, library_rules.patch_for(details, can, who))) {
       throw new request_failed(404, missing);
     }
     return Task.CompletedTask;
@@ -130,29 +130,28 @@ internal sealed class site : site_api, asked_first {
   public Task<List<found_piece>> search(string? query) {
     signed_in();
     // A query shorter than 2 or longer than 100 characters gives an empty list, not an error.
-    var words = query != null && query.Length is >= 2 and <= 100 ? acs.search(act, query) : new List<found_piece>();
-    return Task.FromResult(words);
+    return Task.FromResult(query != null && query.Length is >= 2 and <= 100 ? pieces.search(who, query) : new List<found_piece>());
   }
 
   public Task<made_piece> copy(string id) {
     signed_in();
-    if (act.user is null) {
+    if (who.user is null) {
       throw new request_failed(403, own_only);
     }
     // "!= true" also covers null rights, when the piece is unknown.
-    if (acs.rights_to(id, act)?.see != true) {
+    if (pieces.rights_to(id, who)?.see != true) {
       throw new request_failed(404, missing);
     }
     // A copy may not pile pieces up without end, either.
-    if (acs.count_owned(act.user) >= 300) {
+    if (pieces.count_owned(who.user) >= content_library.most_own) {
       throw new request_failed(400, too_many);
     }
-    return Task.FromResult(new made_piece(acs.copy(id, act.user)));
+    return Task.FromResult(new made_piece(pieces.copy(id, who.user)));
   }
 
   void filing(string id) {
     signed_in();
-    var can = acs.rights_to(id, act);
+    var can = pieces.rights_to(id, who);
     if (can is null || !can.files) {
       throw new request_failed(404, missing);
     }
@@ -167,13 +166,13 @@ internal sealed class site : site_api, asked_first {
 
   public Task add_file(string id, string name, Uint8Array content) {
     filing(id);
-    acs.add_file(id, name, bytes_of(content));
+    pieces.add_file(id, name, bytes_of(content));
     return Task.CompletedTask;
   }
 
   public Task remove_file(string id, string file) {
     filing(id);
-    if (!acs.remove_file(id, file)) {
+    if (!pieces.remove_file(id, file)) {
       throw new request_failed(404, "Diese Datei hat das Stück nicht.");
     }
     return Task.CompletedTask;
@@ -181,13 +180,13 @@ internal sealed class site : site_api, asked_first {
 
   public Task add_link(string id, link_request added) {
     changing(id);
-    acs.add_link(id, added.url, added.label);
+    pieces.add_link(id, added.url, added.label);
     return Task.CompletedTask;
   }
 
   public Task remove_link(string id, string url) {
     changing(id);
-    if (!acs.remove_link(id, url)) {
+    if (!pieces.remove_link(id, url)) {
       throw new request_failed(404, "Diesen Link hat das Stück nicht.");
     }
     return Task.CompletedTask;
@@ -195,19 +194,19 @@ internal sealed class site : site_api, asked_first {
 
   public Task save_choir(choir_request choir) {
     administration();
-    acs.save_choir(choir);
+    pieces.save_choir(choir);
     return Task.CompletedTask;
   }
 
   public Task save_notices(notices_request asked) {
     signed_in();
-    acs.save_notices(asked, act);
+    pieces.save_notices(asked, who);
     return Task.CompletedTask;
   }
 
   public Task name_choir(person_named asked) {
     administration();
-    acs.name_choir(asked.name);
+    pieces.name_choir(asked.name);
     return Task.CompletedTask;
   }
 
@@ -215,29 +214,29 @@ internal sealed class site : site_api, asked_first {
   public Task<stored_file> pack(string folder, string piece) {
     administration();
     // A fresh name on each call keeps exports running at the same time from writing into one file.
-    var copy = Path.Combine(acv, Guid.NewGuid().ToString("N") + ".zip");
+    var location = Path.Combine(uploads, Guid.NewGuid().ToString("N") + ".zip");
     int count;
     try {
-      count = acs.pack(copy, folder, piece, false);
+      count = pieces.pack(location, folder, piece, false);
     } catch (Exception) {
       // A half-written zip is removed before the failure goes on.
-      File.Delete(copy);
+      File.Delete(location);
       throw;
     }
     // 0 if there is nothing to export.
     if (count == 0) {
-      File.Delete(copy);
+      File.Delete(location);
       throw new request_failed(404, "Hier gibt es nichts zu exportieren.");
     }
     return Task.FromResult<stored_file>(
-      new packed_file(copy, library_rules.export_file(piece == null ? null : acs.title_of(piece), piece, folder, $"{DateTime.UtcNow:yyyy-MM-dd}")));
+      new packed_file(location, library_rules.export_file(piece == null ? null : pieces.title_of(piece), piece, folder, $"{DateTime.UtcNow:yyyy-MM-dd}")));
   }
 
   // What is brought in: plain notes, a single piece, or a whole
   // library's archive at once.
   public async Task<brought_pieces> bring(string name, string? replace, string? existing, sent_file content) {
     administration();
-    var upload = Path.Combine(acv, Guid.NewGuid().ToString("N") + ".zip");
+    var upload = Path.Combine(uploads, Guid.NewGuid().ToString("N") + ".zip");
     try {
       // The upload is stored before the name check, but the finally removes it on every path,
       // including the 400.
@@ -247,22 +246,22 @@ internal sealed class site : site_api, asked_first {
       }
       // The stream belongs to the try block, so it is closed before the finally deletes the file.
       using var part = File.OpenRead(upload);
-      // What came in is plain text: brought in as notes, not as a
-      // score.
+      // A bare MusicXML file (.musicxml or .xml) is brought in as the
+      // piece's score.musicxml; a replaced piece keeps its PDF and source.
       if (content_library.plain_notes(name)) {
-        return new brought_pieces(acs.bring_notes(part, name, replace), null, null, null, null, null);
+        return new brought_pieces(pieces.bring_notes(part, name, replace), null, null, null, null, null);
       }
       // Without a piece to replace, the upload may carry a whole
       // library.
       if (replace == null) {
         // Only the exact value "replace" replaces existing pieces. A null result means this is not
         // a whole library, so it is brought in as one piece.
-        var what = acs.bring_all(part, existing == "replace");
+        var what = pieces.bring_all(part, existing == "replace");
         if (what != null) {
           return new brought_pieces(null, true, what.added, what.replaced, what.existing, what.failed);
         }
       }
-      return new brought_pieces(acs.bring(part, name, replace, false), null, null, null, null, null);
+      return new brought_pieces(pieces.bring(part, name, replace, false), null, null, null, null, null);
     } finally {
       File.Delete(upload);
     }
@@ -270,34 +269,34 @@ internal sealed class site : site_api, asked_first {
 
   public Task remove(string id) {
     changing(id);
-    acs.remove(id);
+    pieces.remove(id);
     return Task.CompletedTask;
   }
 
   public Task<kept_notes> save(string id, string? started, string notes) {
     changing(id);
-    return Task.FromResult(new kept_notes(acs.save_score(id, notes, started)));
+    return Task.FromResult(new kept_notes(pieces.save_score(id, notes, started)));
   }
 
   public Task<kept_notes> restore(string id, string? started) {
     changing(id);
-    return Task.FromResult(new kept_notes(acs.restore_score(id, started)));
+    return Task.FromResult(new kept_notes(pieces.restore_score(id, started)));
   }
 }
 
 // What pack() left on disk, under the name it is sent with. It can
 // only be sent as bytes.
 internal sealed class packed_file : stored_file {
-  string acw;
-  string acx;
+  string location;
+  string called;
 
   public packed_file(string location, string called) {
-    acw = location;
-    acx = called;
+    this.location = location;
+    this.called = called;
   }
 
-  public string path { get { return acw; } }
-  public string name { get { return acx; } }
+  public string path { get { return location; } }
+  public string name { get { return called; } }
   public string type { get { return "application/zip"; } }
 
   public Task<string> text() { throw new NotSupportedException("a packed file is bytes"); }
