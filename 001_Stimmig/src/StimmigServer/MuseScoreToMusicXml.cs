@@ -219,17 +219,17 @@ internal sealed class muse_score_converter(XElement score)
 				// this measure and the last one.
 				var hops = (int?)location?.Element("measures") ?? 1;
 				bool full = location?.Element("fractions") == null;
-				var start = Math.Clamp(
+				var stop = Math.Clamp(
 					place + hops - (full ? 1 : 0),
 					place,
 					bars.Count - 1
 				);
 
 				bar.ending_start = endings;
-				bars[start].ending_stop = endings;
+				bars[stop].ending_stop = endings;
 				// An end hook type of "1" closes the ending with a hook. Anything else leaves it
 				// open.
-				bars[start].ending_stop_type = (string?)spanner.Element("Volta")?.Element("endHookType") == "1"
+				bars[stop].ending_stop_type = (string?)spanner.Element("Volta")?.Element("endHookType") == "1"
 					? "stop"
 					: "discontinue";
 			}
@@ -250,7 +250,7 @@ internal sealed class muse_score_converter(XElement score)
 		int width = staves.Max(staff => staff.Count);
 		int number = 1;
 		/* Four quarters per whole bar is what we start with. */
-		long whole = this.whole;
+		long bar_length = this.whole;
 		int beats = 4;
 		int beat_type = 4;
 
@@ -266,18 +266,18 @@ internal sealed class muse_score_converter(XElement score)
 				beat_type = (int?)signature.Element("sigD") is { } type && type > 0 ? type : beat_type;
 				// Bar length in ticks. this.whole is a whole note. With div 480, 6/8 gives 6 ×
 				// 1920 / 8 = 1440.
-				whole = beats * this.whole / beat_type;
+				bar_length = beats * this.whole / beat_type;
 			}
 
 			// The actual length comes only from the first staff's measure.
 			var entry = fraction((string?)first?.Attribute("len"));
-			length = entry > 0 ? entry : whole;
+			length = entry > 0 ? entry : bar_length;
 
 			var measure = new XElement("measure");
 
 			// A first measure shorter than its bar is a pickup. It is numbered 0 and marked
 			// implicit, so the next measure becomes number 1.
-			if (place == 0 && length < whole)
+			if (place == 0 && length < bar_length)
 			{
 				measure.Add(
 					new XAttribute("number", "0"),
@@ -551,7 +551,7 @@ internal sealed class muse_score_converter(XElement score)
 
 	private long write_voice(XElement measure, XElement voice, int staff, int staff_count, int number, long length, int beats, int beat_type)
 	{
-		long checksum = 0;
+		long position = 0;
 		XElement? previous = null;
 		var fermata = false;
 		var once = false;
@@ -570,7 +570,7 @@ internal sealed class muse_score_converter(XElement score)
 					continue;
 
 				measure.Add(new XElement("forward", new XElement("duration", jumped)));
-				checksum += jumped;
+				position += jumped;
 			}
 			else if (name == "Clef")
 			{
@@ -626,18 +626,18 @@ internal sealed class muse_score_converter(XElement score)
 					2
 				);
 				var per_minute = bpm.ToString(CultureInfo.InvariantCulture);
-				var file = text(found.Element("text"));
+				var tempo_text = text(found.Element("text"));
 				// Empty text, or text drawn with symbols, is written as a metronome quarter mark.
 				// Other text is kept as words. The sound tempo is always set.
-				var bobbles =
-					file.Length == 0
+				var as_metronome =
+					tempo_text.Length == 0
 					|| found.Element("text") is {} descriptions && descriptions.Descendants("sym").Any();
-				var marking = bobbles
+				var marking = as_metronome
 					? new XElement("metronome",
 						new XElement("beat-unit", "quarter"),
 						new XElement("per-minute", per_minute)
 					)
-					: new XElement("words", file);
+					: new XElement("words", tempo_text);
 
 				measure.Add(
 					direction(
@@ -654,9 +654,9 @@ internal sealed class muse_score_converter(XElement score)
 
 				if (symbol != null)
 				{
-					var values = symbol.StartsWith("segno", StringComparison.Ordinal) ? "segno" : "coda";
+					var sign = symbol.StartsWith("segno", StringComparison.Ordinal) ? "segno" : "coda";
 
-					measure.Add(direction("above", new XElement(values), new XElement("sound", new XAttribute(values, values))));
+					measure.Add(direction("above", new XElement(sign), new XElement("sound", new XAttribute(sign, sign))));
 					continue;
 				}
 
@@ -796,7 +796,7 @@ internal sealed class muse_score_converter(XElement score)
 				// A measure rest takes its explicit duration, or the measure length when that is
 				// missing or zero.
 				long count = measuring
-					? (long)(fraction((string?)found.Element("duration")) is var explicit_length && explicit_length > 0
+					? (fraction((string?)found.Element("duration")) is var explicit_length && explicit_length > 0
 						? explicit_length
 						: length)
 					: scaled(counting, (int?)found.Element("dots") ?? 0, tuplets);
@@ -832,8 +832,8 @@ internal sealed class muse_score_converter(XElement score)
 				measure.Add(rest);
 				previous = rest;
 				// Rests are recorded as not beamable, so they break beam groups.
-				sung.Add(new muse_score_sounded(rest, checksum, 0, false));
-				checksum += count;
+				sung.Add(new muse_score_sounded(rest, position, 0, false));
+				position += count;
 			}
 			else if (name == "Chord")
 			{
@@ -844,18 +844,18 @@ internal sealed class muse_score_converter(XElement score)
 
 					return name == "acciaccatura" || name == "appoggiatura" || child.Name.LocalName.StartsWith("grace", StringComparison.Ordinal);
 				});
-				// Grace notes get no duration. They are not counted in checksum or sung, and never
+				// Grace notes get no duration. They are not counted in position or sung, and never
 				// become previous.
 				long chord_length = grouping == null ? scaled(counting, dots, tuplets) : 0;
 				XElement? first = null;
 
 				/* We create a note for each chord part. */
-				foreach (var chord in found.Elements("Note"))
+				foreach (var head in found.Elements("Note"))
 				{
-					var grace = new XElement("note");
+					var note = new XElement("note");
 
 					if (grouping != null)
-						grace.Add(
+						note.Add(
 							new XElement("grace",
 								grouping.Name.LocalName == "acciaccatura"
 									? new XAttribute("slash", "yes")
@@ -864,57 +864,57 @@ internal sealed class muse_score_converter(XElement score)
 						);
 
 					if (first != null)
-						grace.Add(new XElement("chord"));
+						note.Add(new XElement("chord"));
 
-					grace.Add(pitch(chord));
+					note.Add(pitch(head));
 
 					if (grouping == null)
-						grace.Add(new XElement("duration", chord_length));
+						note.Add(new XElement("duration", chord_length));
 
-					var spanners = chord.Elements("Spanner")
+					var spanners = head.Elements("Spanner")
 						.Where(spanner => (string?)spanner.Attribute("type") == "Tie")
 						.ToList();
 					bool stop = spanners.Any(tie => tie.Element("prev") != null);
 					// A Tie element on the note also starts a tie.
-					bool go = spanners.Any(tie => tie.Element("next") != null) || chord.Element("Tie") != null;
+					bool go = spanners.Any(tie => tie.Element("next") != null) || head.Element("Tie") != null;
 
 					// MusicXML wants the tie stop before the tie start on a note tied at both
 					// ends.
 					if (stop)
-						grace.Add(new XElement("tie", new XAttribute("type", "stop")));
+						note.Add(new XElement("tie", new XAttribute("type", "stop")));
 
 					if (go)
-						grace.Add(new XElement("tie", new XAttribute("type", "start")));
+						note.Add(new XElement("tie", new XAttribute("type", "start")));
 
-					grace.Add(
+					note.Add(
 						new XElement("voice", number),
 						new XElement("type", counting)
 					);
 
 					for (var dot = 0; dot < dots; dot++)
-						grace.Add(new XElement("dot"));
+						note.Add(new XElement("dot"));
 
-					var fit = text(chord.Element("Accidental")?.Element("subtype"));
+					var accidental = text(head.Element("Accidental")?.Element("subtype"));
 
-					if (fit?.Length > 0 && shown(fit) is { } sign)
-						grace.Add(new XElement("accidental", sign));
+					if (accidental?.Length > 0 && shown(accidental) is { } sign)
+						note.Add(new XElement("accidental", sign));
 
 					if (grouping == null && tuplets.Count > 0)
-						grace.Add(modification(tuplets));
+						note.Add(modification(tuplets));
 
 					if (staff_count > 1)
-						grace.Add(new XElement("staff", staff + 1));
+						note.Add(new XElement("staff", staff + 1));
 
 					if (stop)
-						notation(grace, new XElement("tied", new XAttribute("type", "stop")));
+						notation(note, new XElement("tied", new XAttribute("type", "stop")));
 
 					if (go)
-						notation(grace, new XElement("tied", new XAttribute("type", "start")));
+						notation(note, new XElement("tied", new XAttribute("type", "start")));
 
-					measure.Add(grace);
+					measure.Add(note);
 
 					if (first == null)
-						first = grace;
+						first = note;
 				}
 
 				if (first != null)
@@ -998,12 +998,12 @@ internal sealed class muse_score_converter(XElement score)
 						sung.Add(
 							new muse_score_sounded(
 								first,
-								checksum,
+								position,
 								Math.Max(0, muse_score.duration_index(counting) - 4),
 								true
 							)
 						);
-						checksum += chord_length;
+						position += chord_length;
 					}
 				}
 			}
@@ -1011,7 +1011,7 @@ internal sealed class muse_score_converter(XElement score)
 
 		beam(sung, beats, beat_type);
 
-		return checksum;
+		return position;
 	}
 
 	/// <summary>
@@ -1027,15 +1027,15 @@ internal sealed class muse_score_converter(XElement score)
 			index = 4;
 
 		long flat = index <= 4 ? div * (1L << (4 - index)) : div / (1L << (index - 4));
-		var beam = flat;
+		var ticks = flat;
 
 		for (var dot = 1; dot <= dots; dot++)
-			beam += flat >> dot;
+			ticks += flat >> dot;
 
 		foreach (var tup in tuplets)
-			beam = beam * tup.Item2 / tup.Item1;
+			ticks = ticks * tup.Item2 / tup.Item1;
 
-		return beam;
+		return ticks;
 	}
 
 	/// <summary>
@@ -1113,15 +1113,15 @@ internal sealed class muse_score_converter(XElement score)
 		if (meaning == null)
 			return null;
 
-		var highness = new XElement("clef",
+		var clef_element = new XElement("clef",
 			new XElement("sign", meaning.Value.Item1),
 			new XElement("line", meaning.Value.Item2)
 		);
 
 		if (meaning.Value.Item3 != 0)
-			highness.Add(new XElement("clef-octave-change", meaning.Value.Item3));
+			clef_element.Add(new XElement("clef-octave-change", meaning.Value.Item3));
 
-		return highness;
+		return clef_element;
 	}
 
 	private static XElement? harmony(XElement e)
@@ -1142,8 +1142,8 @@ internal sealed class muse_score_converter(XElement score)
 		if (root == null)
 			return null;
 
-		var symbols = text(analysis.Element("name"));
-		var values = symbols switch
+		var chord_name = text(analysis.Element("name"));
+		var kind = chord_name switch
 		{
 			"maj" or "Maj" or "M" or "" => "major",
 			"min" or "mi" or "-" or "m" => "minor",
@@ -1167,7 +1167,7 @@ internal sealed class muse_score_converter(XElement score)
 		};
 		var harmony = new XElement("harmony",
 			tone("root", root.Value),
-			new XElement("kind", symbols.Length > 0 ? new XAttribute("text", symbols) : null, values)
+			new XElement("kind", chord_name.Length > 0 ? new XAttribute("text", chord_name) : null, kind)
 		);
 		var base_tone = (int?)analysis.Element("base");
 
