@@ -33,17 +33,17 @@ internal sealed class player_store
         var info = new System.IO.FileInfo(file);
         // The write time and length in hex stand for the file's state, so a change that keeps both
         // is not seen. A missing file gives "none".
-        string asked = info.Exists ? $"{info.LastWriteTimeUtc.Ticks:x}-{info.Length:x}" : "none";
+        string current_stamp = info.Exists ? $"{info.LastWriteTimeUtc.Ticks:x}-{info.Length:x}" : "none";
         lock (gate)
         {
             // The stamp starts null, so the first call always reads, even when the file is
             // missing.
-            if (asked != stamp)
+            if (current_stamp != stamp)
             {
                 host = info.Exists ? read() : "";
                 // The stamp is kept even after a failed read, so a bad file is noted once per
                 // change rather than on every call.
-                stamp = asked;
+                stamp = current_stamp;
             }
             return host;
         }
@@ -58,10 +58,10 @@ internal sealed class player_store
             var record = json.parse(System.IO.File.ReadAllText(file));
             if (record?.kind == json_kind.record)
             {
-                json_value? proper = record.member("host");
-                if (proper?.kind == json_kind.text)
+                json_value? host_member = record.member("host");
+                if (host_member?.kind == json_kind.text)
                 {
-                    string? named = player_host.normalised(proper.text);
+                    string? named = player_host.normalised(host_member.text);
                     // A null or empty result counts as no hostname.
                     if (named is { Length: > 0 })
                         return named;

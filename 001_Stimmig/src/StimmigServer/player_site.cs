@@ -3,7 +3,7 @@ using Stimmig;
 
 namespace StimmigServer;
 
-internal sealed class player_site(player_store players, caller asking, string asked, bool desktop) : player_api
+internal sealed class player_site(player_store players, caller asking, string own_host, bool desktop) : player_api
 {
     /// <summary>The link the desktop site gives to the player, relative so that it leads there on whichever
     /// hostname the page was opened on.</summary>
@@ -33,7 +33,7 @@ internal sealed class player_site(player_store players, caller asking, string as
         if (named == null)
             throw new request_failed(400, player_host.not_a_host);
         // An empty name skips this check, so removing the player always works.
-        if (named.Length > 0 && string.Equals(named, asked, StringComparison.OrdinalIgnoreCase))
+        if (named.Length > 0 && string.Equals(named, own_host, StringComparison.OrdinalIgnoreCase))
             throw new request_failed(400, player_host.is_this_site);
 
         players.set(named);

@@ -1,6 +1,6 @@
 namespace StimmigServer;
 
-/// js's groupAccount.
+/// A singers' group: its id, name, password and guest token.
 sealed class group_account
 {
     public string? guest_token;
@@ -9,7 +9,7 @@ sealed class group_account
     public string password = "";
 }
 
-/// js's waitingGuest.
+/// A request to join a group, waiting for someone who runs the group to answer it.
 sealed class waiting_guest
 {
     public DateTimeOffset asked;
@@ -19,7 +19,7 @@ sealed class waiting_guest
     public string email = "";
 }
 
-/// js's personAccount.
+/// A person's account and settings.
 sealed class person_account
 {
     public DateTimeOffset created;
@@ -29,8 +29,7 @@ sealed class person_account
     public bool tint;
     public bool tune;
 
-    /// The name to greet them by — js's branch on an unset name falling back to the address's first
-    /// part.
+    /// The name to greet them by; with no name set, the part of the address before the @.
     public string called => name.Length > 0 ? name : email.Split('@')[0];
 
     public string id = "";
@@ -60,7 +59,7 @@ sealed class person_account
     public Dictionary<string, string> tours = [];
 }
 
-/// js's sentLink.
+/// A sign-in link sent by mail, kept by its hash, with an optional code to type instead.
 sealed class sent_link
 {
     public DateTimeOffset expires;
@@ -70,7 +69,7 @@ sealed class sent_link
     public string code = "";
 }
 
-/// js's config-loader.
+/// The mail settings: the server to send through and the sender.
 sealed class mail_settings
 {
     /// The password, or the environment variable it names after an `$env:` prefix — empty when that

@@ -106,16 +106,16 @@ sealed class shared_takes(string root)
         // A path of more than 5000 bars adds no bars, so the take is refused at the empty check
         // below.
         if (note.member("path") is { kind: json_kind.list } path && path.items is { Count: <= 5000 })
-            foreach (json_value bar in note.member("path")!.items!)
+            foreach (json_value bar in path.items)
             {
                 // One bad bar refuses the whole take: m must be a whole number in int range, sec
                 // must be given, and sec and len finite; a missing len counts as 0.
-                if (bar.kind != json_kind.record || bar.member("m") is not { kind: json_kind.number } metre
-                    || metre.number is < -2147483648 or > 2147483647 || metre.number != Math.Floor(metre.number)
+                if (bar.kind != json_kind.record || bar.member("m") is not { kind: json_kind.number } measure
+                    || measure.number is < int.MinValue or > int.MaxValue || measure.number != Math.Floor(measure.number)
                     || bar.member("sec") is not { kind: json_kind.number }
                     || kept_number(bar, "sec") is not { } start || kept_number(bar, "len") is not { } length)
                     return null;
-                bars.Add(new shared_bar((int)metre.number, start, length));
+                bars.Add(new shared_bar((int)measure.number, start, length));
             }
         if (bars.Count == 0 || kept_text(note, "part") is not { Length: > 0 } part
             || kept_number(note, "lead") is not { } lead)
@@ -145,16 +145,16 @@ sealed class shared_takes(string root)
     /// <summary>Who shared a take may withdraw it; <c>admin</c> reaches every one.</summary>
     public bool remove(string piece, string id, string? owner, bool admin)
     {
-        disk_file? note = sound(piece, id);
-        if (note is null) return false;
+        disk_file? sound_file = sound(piece, id);
+        if (sound_file is null) return false;
         lock (gate)
         {
-            string record = Path.ChangeExtension(note.path, ".json");
+            string note_file = Path.ChangeExtension(sound_file.path, ".json");
             // Ownership is read from the note; a missing or unreadable note refuses everyone but
             // the administration.
-            if (!admin && (owner is null || note_in(record)?.owner != owner)) return false;
-            File.Delete(note.path);
-            File.Delete(record);
+            if (!admin && (owner is null || note_in(note_file)?.owner != owner)) return false;
+            File.Delete(sound_file.path);
+            File.Delete(note_file);
             return true;
         }
     }

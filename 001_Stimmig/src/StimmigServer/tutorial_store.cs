@@ -30,8 +30,7 @@ internal sealed partial class tutorial_store
 		if (Directory.Exists(directory))
 			foreach (var scratch in Directory.EnumerateFiles(directory, "*.upload"))
 			{
-				var left = scratch;
-				disk.insisting(() => File.Delete(left));
+				disk.insisting(() => File.Delete(scratch));
 			}
 	}
 
@@ -185,9 +184,9 @@ internal sealed partial class tutorial_store
 		{
 			// The check and the change happen under one lock; changed takes the same lock again.
 			// An unknown id falls through to the 404 in changed.
-			var seen_version = kept().FirstOrDefault(video => video.id == id);
-			if (seen_version != null && seen_version.version != seen)
-				throw new request_failed(409, changed_elsewhere, id, seen_version.to_json());
+			var current = kept().FirstOrDefault(video => video.id == id);
+			if (current != null && current.version != seen)
+				throw new request_failed(409, changed_elsewhere, id, current.to_json());
 
 			return changed(id, video => video with
 			{

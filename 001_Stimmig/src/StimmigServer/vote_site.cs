@@ -94,8 +94,7 @@ internal sealed class vote_site : votes_api
     /// <summary>Jetzt, als Text, den alle Rechner gleich lesen.</summary>
     private string moment()
     {
-        DateTimeOffset now = clock();
-        return now.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
+        return clock().ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
     }
 
     /// <summary>Eine Gruppenabstimmung sieht, wer der Gruppe angehört; die Verwaltung und
@@ -174,12 +173,12 @@ internal sealed class vote_site : votes_api
     private static string text(string? said, int most, string refusal)
     {
         // Null counts as empty, and the length is measured after trimming.
-        string at = (said ?? "").Trim();
-        if (at.Length > most)
+        string trimmed = (said ?? "").Trim();
+        if (trimmed.Length > most)
         {
             throw new request_failed(400, refusal);
         }
-        return at;
+        return trimmed;
     }
 
     /// <summary>Ein Ende in der Zukunft, ausgerichtet auf UTC: der Vergleich geschieht auf dem
@@ -219,7 +218,7 @@ internal sealed class vote_site : votes_api
         {
             throw new request_failed(400, $"Wie vielen Liedern jemand Punkte gibt, ist eine Zahl von {1} bis {most_songs_of_a_vote}.");
         }
-        return said ?? 3;
+        return said ?? vote_rules.usual_ranks;
     }
 
     /// <summary>Wie viele Werte ein Lied von einer Person bekommt: null bis zweihundert, ohne

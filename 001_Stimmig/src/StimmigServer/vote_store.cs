@@ -5,7 +5,7 @@ using static Stimmig.json;
 namespace StimmigServer;
 
 /// <summary>
-/// The votes this machine hosts, one file each, in the advent's directory.
+/// The votes this machine hosts, one file each, in the votes directory.
 /// Ballots live in b-<voter>.json, songs in s-<id>.json and posts in
 /// p-<id>.json, kept in a directory next to the vote they belong to and
 /// stamped onto it when they are read.
@@ -16,7 +16,7 @@ internal sealed class vote_store(string root)
     /// once this many are here.</summary>
     public const int most = 500;
 
-    string adv = root;
+    string folder = root;
     readonly object gate = new();
     static readonly Encoding as_file = new UTF8Encoding(false);
 
@@ -31,8 +31,8 @@ internal sealed class vote_store(string root)
     static bool is_part(string text)
     { return text.Length > 0 && text.Length <= 64 && text.All(letter => letter is (>= 'A' and <= 'Z') or (>= 'a' and <= 'z') or (>= '0' and <= '9') or '-' or '_'); }
 
-    string file_of(string id) { return Path.Combine(adv, id + ".json"); }
-    string items_of(string id) { return Path.Combine(adv, id); }
+    string file_of(string id) { return Path.Combine(folder, id + ".json"); }
+    string items_of(string id) { return Path.Combine(folder, id); }
 
     static T? read<T>(string location, Func<json_value, T> made)
         where T : class
@@ -116,8 +116,8 @@ internal sealed class vote_store(string root)
         // Reads take the lock too, since a vote spans several files that write changes one by one.
         lock (gate)
         {
-            return Directory.Exists(adv)
-                ? Directory.EnumerateFiles(adv, "*.json")
+            return Directory.Exists(folder)
+                ? Directory.EnumerateFiles(folder, "*.json")
                     .Select(location => Path.GetFileNameWithoutExtension(location))
                     .Where(id => is_id(id))
                     .Select(id => whole(id))
@@ -140,15 +140,15 @@ internal sealed class vote_store(string root)
     static void put(string location, json_value value)
     {
         // A file already holding these bytes is left alone.
-        byte[] same = as_file.GetBytes(json.write(value, false));
+        byte[] bytes = as_file.GetBytes(json.write(value, false));
         // Skipping identical bytes leaves an unchanged file untouched, modification time included.
-        if (File.Exists(location) && File.ReadAllBytes(location).AsSpan().SequenceEqual(same))
+        if (File.Exists(location) && File.ReadAllBytes(location).AsSpan().SequenceEqual(bytes))
         { return; }
 
         // The bytes go to a side file that is then moved over the target, so a reader never sees a
         // half-written vote. The side file does not end in .json, so listings skip it.
         string temporary = location + ".new";
-        File.WriteAllBytes(temporary, same);
+        File.WriteAllBytes(temporary, bytes);
         File.Move(temporary, location, true);
     }
 
@@ -232,7 +232,7 @@ internal sealed class vote_store(string root)
         {
             // Every .json file in the directory counts toward most, including names that are not
             // vote ids.
-            if (Directory.Exists(adv) && Directory.EnumerateFiles(adv, "*.json").Count() >= most)
+            if (Directory.Exists(folder) && Directory.EnumerateFiles(folder, "*.json").Count() >= most)
             { return false; }
 
             write(poll, null);

@@ -42,8 +42,8 @@ static class web
         made.Use(async (context, next) =>
         {
             var head = context.Response.Headers;
-            var ride = context.Request.Path.StartsWithSegments(learning_edition) || player(context);
-            head.ContentSecurityPolicy = "default-src 'self'; " + (ride ? 
+            var loads_media = context.Request.Path.StartsWithSegments(learning_edition) || player(context);
+            head.ContentSecurityPolicy = "default-src 'self'; " + (loads_media ? 
                                    "media-src 'self' blob:; img-src 'self' blob: data:; " : "") +
                                    "base-uri 'self'; object-src 'none'; " +
                                    "frame-ancestors 'none'; form-action 'self'";
@@ -112,11 +112,11 @@ static class web
         pieces.clear_leftovers();
         site_endpoints.map(made, serve);
 
-        var web_feast = web_root.all;
-        made.UseDefaultFiles(new DefaultFilesOptions { FileProvider = web_feast });
+        var all_files = web_root.all;
+        made.UseDefaultFiles(new DefaultFilesOptions { FileProvider = all_files });
         made.UseStaticFiles(new StaticFileOptions
         {
-            FileProvider = web_feast, ContentTypeProvider = web_types.known
+            FileProvider = all_files, ContentTypeProvider = web_types.known
         });
     }
     
@@ -124,17 +124,17 @@ static class web
     private static caller caller_of(ClaimsPrincipal user)
     {
         // When the caller is not authenticated, the role is null and the caller is nobody.
-        var signed = user.Identity?.IsAuthenticated ?? false ?
+        var role = user.Identity?.IsAuthenticated ?? false ?
                 user.FindFirstValue(role_claim) : null;
-        var group = signed == "member" ? user.FindFirstValue(group_claim) : null;
-        var guest = user.HasClaim((asked_claim), "1");
-        return signed switch
+        var group = role == "member" ? user.FindFirstValue(group_claim) : null;
+        var asked = user.HasClaim((asked_claim), "1");
+        return role switch
         {
         "user" or "admin" => new caller(
-            signed, signed is "user" or "admin" ? user.FindFirstValue(id_claim) : null,
-            null, user.FindFirstValue(name_claim), guest),
-        "member" => new caller(signed, null, group,
-                user.FindFirstValue(name_claim), guest),
+            role, role is "user" or "admin" ? user.FindFirstValue(id_claim) : null,
+            null, user.FindFirstValue(name_claim), asked),
+        "member" => new caller(role, null, group,
+                user.FindFirstValue(name_claim), asked),
             _ => caller.nobody()
         };
     }
@@ -228,7 +228,7 @@ static class web
         var videos = desktop != null ? null :
                 new tutorial_store(Path.Combine(data, "tutorials")) { noted = warn };
         var counts = desktop == null ? new site_counts(data, null, null, warn) : null;
-        var counted = counting.limited();
+        var count_limit = counting.limited();
         if (counts != null)
         {
             // Counts are written every 30 seconds and disposed when the application stops.
@@ -243,7 +243,7 @@ static class web
         if (counts != null)
             loaded = context =>
             {
-                if (counting.as_a_page(context.Request) && counting.allowed(counted, context, "player"))
+                if (counting.as_a_page(context.Request) && counting.allowed(count_limit, context, "player"))
                     counts.count("player", null, null);
             };
         hosting_player(made, players, web_root, loaded);
@@ -275,7 +275,7 @@ static class web
             tutorial_files.map(made, videos);
             site_endpoints.map(made, statistics_api (HttpContext context) =>
                     new statistics_site(counts, videos, caller_of(context.User)));
-            counting.map(made, counts, videos, counted);
+            counting.map(made, counts, videos, count_limit);
         }
 
         made.MapGet("/api/player/certificate", (string? domain) =>

@@ -53,8 +53,8 @@ internal sealed class web_files ( IFileProvider all, IFileProvider learning )
         // All files share one time, kept to whole seconds because HTTP dates carry no finer time.
         var modified = System.DateTimeOffset.FromUnixTimeSeconds ( System.DateTimeOffset.UtcNow.ToUnixTimeSeconds ( ) );
         // Both views share the entries and this lock, but each caches bytes separately.
-        var one = new zip_files ( entries, "", modified, new ( ) );
-        return new ( one, one.below ( "lernen" ) );
+        var all_files = new zip_files ( entries, "", modified, new ( ) );
+        return new ( all_files, all_files.below ( "lernen" ) );
     }
 }
 
@@ -67,7 +67,7 @@ internal sealed class zip_files : IFileProvider
     readonly string subtree;
     readonly DateTimeOffset modified;
     readonly object reading;
-    readonly Dictionary<string,byte[]> read = new ( System.StringComparer.Ordinal );
+    readonly Dictionary<string,byte[]> cached = new ( System.StringComparer.Ordinal );
 
     public zip_files ( Dictionary<string,ZipArchiveEntry> entries, string root, DateTimeOffset modified, object reading ) { this.entries = entries; subtree = root; this.modified = modified; this.reading = reading; }
     /// <summary>
@@ -82,7 +82,7 @@ internal sealed class zip_files : IFileProvider
     /// <summary>
     /// Each entry is read once under the shared lock, and later reads come from the cache.
     /// </summary>
-    byte [ ] bytes ( string name ) { lock ( reading ) { if ( read.TryGetValue ( name, out var found ) ) return found; using var stream = entries [ name ].Open ( ) ; using var copy = new MemoryStream ( ); stream.CopyTo ( copy ); return read [ name ] = copy.ToArray ( ); } }
+    byte [ ] bytes ( string name ) { lock ( reading ) { if ( cached.TryGetValue ( name, out var found ) ) return found; using var stream = entries [ name ].Open ( ) ; using var copy = new MemoryStream ( ); stream.CopyTo ( copy ); return cached [ name ] = copy.ToArray ( ); } }
     /// <summary>
     /// Directories exist only as prefixes of file keys.
     /// </summary>
