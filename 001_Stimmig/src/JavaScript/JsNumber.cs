@@ -73,7 +73,7 @@ public static class JsNumber
         if ((radix == 0 || radix == 16) && start + 1 < text.Length
             && text[start] == '0' && text[start + 1] is 'x' or 'X') { radix = 16; start += 2; }
         if (radix == 0) radix = 10;
-        int digits = start;
+        int digits_start = start;
         double value = 0;
         while (start < text.Length)
         {
@@ -86,7 +86,7 @@ public static class JsNumber
             start++;
         }
         // "", "-" and a bare "0x" all end here.
-        if (start == digits) throw new FormatException($"parseInt gives NaN for '{text}', which an int cannot be");
+        if (start == digits_start) throw new FormatException($"parseInt gives NaN for '{text}', which an int cannot be");
         // The sign is applied last, so "-2147483648" fits even though its magnitude does not.
         if (negative) value = -value;
         if (value < int.MinValue || value > int.MaxValue)

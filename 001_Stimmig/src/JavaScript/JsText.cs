@@ -18,13 +18,13 @@ public static class JsText
         if (value < 0) return "-" + number(-value);
         if (double.IsPositiveInfinity(value)) return "Infinity";
         string round_trip = value.ToString("R", CultureInfo.InvariantCulture);
-        int exponent_sign = round_trip.IndexOf('E');
-        string mantissa = exponent_sign < 0 ? round_trip : round_trip[..exponent_sign];
+        int exponent_at = round_trip.IndexOf('E');
+        string mantissa = exponent_at < 0 ? round_trip : round_trip[..exponent_at];
         int at = mantissa.IndexOf('.');
         // The point's place counts digits before the decimal point, moved by the exponent.
         // "1.5E+300" gives 301, and "1E-06" gives -5.
         int point = (at < 0 ? mantissa.Length : at)
-            + (exponent_sign < 0 ? 0 : int.Parse(round_trip[(exponent_sign + 1)..], CultureInfo.InvariantCulture));
+            + (exponent_at < 0 ? 0 : int.Parse(round_trip[(exponent_at + 1)..], CultureInfo.InvariantCulture));
         string digits = mantissa.Replace(".", "");
         int leading = digits.Length - digits.TrimStart('0').Length;
         digits = digits[leading..].TrimEnd('0');

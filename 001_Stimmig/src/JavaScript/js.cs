@@ -19,7 +19,7 @@ public sealed class RegExpMatch
     /// The number of groups — the match itself and its captures, `arguments.length`.
     public int length => found.Groups.Count;
 
-    /// A group, js-numbered from one; nil when the group lies beyond the pattern's or didn't take.
+    /// A group by its js number, 0 being the whole match; nil when the group lies beyond the pattern's or didn't take.
     public string? this[int group] =>
         group < found.Groups.Count && found.Groups[group] is { Success: true } part
             ? part.Value
@@ -70,8 +70,8 @@ public static class RegExpText
     {
         // The cast is js's ToUint32: -1 becomes 4294967295, so the default overload splits without
         // a limit.
-        var left = (uint)limit;
-        if (left is 0)
+        var most = (uint)limit;
+        if (most is 0)
         {
             return [];
         }
@@ -104,7 +104,7 @@ public static class RegExpText
             pieces.Add(text[cut..at]);
             // The limit is checked after every piece and every group, so the result never holds
             // more than limit entries.
-            if (pieces.Count == left)
+            if (pieces.Count == most)
             {
                 return pieces.ToArray();
             }
@@ -114,7 +114,7 @@ public static class RegExpText
                 // A group that didn't take is spliced in as null, js's undefined, so later pieces
                 // keep their positions.
                 pieces.Add(found.Groups[group].Success ? found.Groups[group].Value : null!);
-                if (pieces.Count == left)
+                if (pieces.Count == most)
                 {
                     return pieces.ToArray();
                 }

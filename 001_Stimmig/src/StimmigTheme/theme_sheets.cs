@@ -16,7 +16,7 @@ public static class theme_sheets
         "/* The colours are Eltatix's: teal for what leads, cream for the paper, warm wood and soft gold for\n" +
         "   what should catch the eye, light teal for calm surfaces. */\n" +
         "/* Not of the site: its grey for what is said quietly, #5d7a7f, has a contrast of 4.28 to 1 on the paper of\n" +
-        "   the page and 4.16 on a folder; this one has 4.6 and more (bug 89 of ORIGINAL_BUGS.md). */\n" +
+        "   the page and 4.16 on a folder; this one has 4.6 and more. */\n" +
         ":root {\n" +
         "  --bg: #fbf6ec;\n  --surface: #fffdf8;\n  --raised: #fffdf8;\n  --text: #16363d;\n  --muted: #567378;\n" +
         "  --line: #e7dcc9;\n  --accent: #1b6670;\n  --accent-ink: #ffffff;\n  --fill: #1b6670;\n  --fill-ink: #ffffff;\n" +
@@ -96,7 +96,7 @@ public static class theme_sheets
         return Style.css.sheet(
         [
             Style.css.note("The colours are Eltatix's: teal for what leads, cream for the paper, warm wood and soft gold for\nwhat should catch the eye, light teal for calm surfaces."),
-            Style.css.note("Not of the site: its grey for what is said quietly, #5d7a7f, has a contrast of 4.28 to 1 on the paper of\nthe page and 4.16 on a folder; this one has 4.6 and more (bug 89 of ORIGINAL_BUGS.md)."),
+            Style.css.note("Not of the site: its grey for what is said quietly, #5d7a7f, has a contrast of 4.28 to 1 on the paper of\nthe page and 4.16 on a folder; this one has 4.6 and more."),
             Style.css.rule(":root", [.. colours(looks.light),
                 Style.css.note("the two glows behind the page, how strongly a singer's own line is tinted, the shadow under a card"),
                 .. effects(looks.light, declare_scheme: true)]),

@@ -78,7 +78,7 @@ namespace StimmigTheme
                 quiet(text, paper, new[] { paper, surface, raised }),
                 dark ? paper.mix(accent, 70d) : paper.mix(text, 86d),
                 accent,
-                white.contrast(accent) >= 4.5 ? white : accent.darken(55d),
+                white.contrast(accent) >= readability.needed ? white : accent.darken(55d),
                 filled(accent),
                 white,
                 basis.down,
@@ -123,7 +123,7 @@ namespace StimmigTheme
             // if no amount up to 99 reaches 4.5, black is returned.
             for (int amount = 0; amount < 100; amount++)
             {
-                if (white.contrast(accent.darken(amount)) >= 4.5)
+                if (white.contrast(accent.darken(amount)) >= readability.needed)
                     return accent.darken(amount);
             }
 
@@ -231,7 +231,7 @@ namespace StimmigTheme
             if (block.Length == 0)
                 return page;
 
-            int colours = page.IndexOf(colours_mark, StringComparison.Ordinal);
+            int colours_at = page.IndexOf(colours_mark, StringComparison.Ordinal);
             int icon_at = page.IndexOf(icon_mark, StringComparison.Ordinal);
             // The link ends at the first '>' after its mark, so an attribute value holding '>'
             // would cut it short.
@@ -240,7 +240,7 @@ namespace StimmigTheme
 
             // neither place may be missing or mixed up: the icon link comes
             // before the stylesheet.
-            if (colours < 0 || icon_close < 0 || icon_at > colours)
+            if (colours_at < 0 || icon_close < 0 || icon_at > colours_at)
             {
                 throw new InvalidOperationException(
                     "the offline edition has no place for the colours or for " +
@@ -256,13 +256,13 @@ namespace StimmigTheme
 
             // Splices in order: page up to the icon link, the new or kept link, the text between
             // that link and the colour mark, the filled style element, then the rest. The slices
-            // assume icon_at lies before colours, which the check above enforces.
+            // assume icon_at lies before colours_at, which the check above enforces.
             return page.Substring(0, icon_at) + tab +
-                page.Substring(icon_close + 1, colours - (icon_close + 1)) +
+                page.Substring(icon_close + 1, colours_at - (icon_close + 1)) +
                 "<style id=\"choirColours\">\n" +
                 block +
                 "</style>" +
-                page.Substring(colours + colours_mark.Length);
+                page.Substring(colours_at + colours_mark.Length);
         }
 
         /// the image carried over from another edition: only a data: link of

@@ -4,7 +4,7 @@ namespace StimmigTheme;
 /// paper, a wood tone and a soft gold for what should catch the eye, a light teal for calm surfaces.
 ///
 /// Not of the site: its grey for what is said quietly, #5d7a7f, has a contrast of 4.28 to 1 on the paper of the page and 4.16 on a
-/// folder; these keep `muted` at 4.6 and more (bug 89 of ORIGINAL_BUGS.md). In the dark it is what leads that is light, and it is
+/// folder; these keep `muted` at 4.6 and more. In the dark it is what leads that is light, and it is
 /// what is filled with it that stays dark. The page and the cards differ only in darkness: a card shows where it starts by being
 /// lighter than the page it stands on.
 ///

@@ -5,7 +5,8 @@ using System.Linq;
 namespace Style;
 
 // The things that stand in a stylesheet: colours, lengths and the values of
-// properties are in Css/Value; the rules and the sheet itself are in Css/Rule.
+// properties are in Style/Value.cs and Style/Value_forms.cs; the rules and the
+// sheet itself are in Style/Rule.cs.
 // Nothing here is HTML and nothing here is a page: a colour or a measure
 // cannot carry text in it, and a keyword is checked letter by letter, so
 // there is no passage a page could be smuggled through.
@@ -53,12 +54,12 @@ static class css_text
         // Thousandths, rounded half up, held in an int. finite keeps a number within a million,
         // and a million thousandths is 10^9, below the int limit. 1.5 becomes 1500, written as
         // 1.5.
-        var remaining = (int) Math.Floor(Math.Abs(value) * 1000 + 0.5);
-        if (remaining == 0)
+        var thousandths = (int) Math.Floor(Math.Abs(value) * 1000 + 0.5);
+        if (thousandths == 0)
             return "0";
 
-        var whole = remaining / 1000;
-        var decimals = remaining % 1000;
+        var whole = thousandths / 1000;
+        var decimals = thousandths % 1000;
         var digits = decimals.ToString("D3");
         while (digits.EndsWith("0", StringComparison.Ordinal))
             digits = digits[..^1];

@@ -186,8 +186,8 @@ public sealed class colour : css_value
     // Returns NaN for a number that does not stand.
     static double decimal_number(string text)
     {
-        double whole = 0;
-        double part = 1;
+        double digits_value = 0;
+        double divisor = 1;
         var digits = 0;
         var after_point = false;
         for (var i = 0; i < text.Length; i++)
@@ -198,17 +198,17 @@ public sealed class colour : css_value
                 after_point = true;
             else if (character >= '0' && character <= '9')
             {
-                whole = whole * 10 + (character - '0');
+                digits_value = digits_value * 10 + (character - '0');
                 digits++;
                 if (after_point)
-                    part *= 10;
+                    divisor *= 10;
             }
             else
                 return double.NaN;
         }
         // Twelve digits stay below 10^12, which a double holds exactly, so only the last division
         // rounds: "12.5" is 125 / 10. A lone point or empty text has no digits and is refused.
-        return digits == 0 || digits > 12 ? double.NaN : whole / part;
+        return digits == 0 || digits > 12 ? double.NaN : digits_value / divisor;
     }
 
     public string to_css()
