@@ -1,7 +1,6 @@
 namespace Stimmig;
 
 using static glyph;
-using Jt = JavaScript.JsMath;
 
 // One syllable, measured for hyphenation between syllables.
 internal sealed record drawn_syllable(double x, double width, bool hyphen);
@@ -138,7 +137,7 @@ internal static class staff_layouts {
         // dynamics, wedges or words.
         if (made.entries.Count > 0) {
             made.entry_y = Math.Min(made.top, 0) - (directed ? 3.6 : 1.1) * space;
-            made.entry_pixels = (int)Jt.round(space * 1.35);
+            made.entry_pixels = (int)JavaScript.JsMath.round(space * 1.35);
             made.entry_height = 1.9 * space;
             made.reach(made.entry_y - made.entry_height - 0.3 * space);
         }
@@ -147,12 +146,12 @@ internal static class staff_layouts {
             bool end = wedge.last_measure <= system.last;
             // A wedge starting on a dynamic begins 1.7 spaces after it; otherwise it begins 0.4
             // spaces before its point.
-            double a = start ? places[wedge.first_measure].x(wedge.first_at) + (dynamic_at(made, wedge.first_measure, wedge.first_at) ? 1.7 * space : -0.4 * space) : system.notes_start;
-            double b = end ? places[wedge.last_measure].x(wedge.last_at) - (dynamic_at(made, wedge.last_measure, wedge.last_at) ? 1.5 * space : 0.5 * space) : system.end - 0.4 * space;
+            double from_x = start ? places[wedge.first_measure].x(wedge.first_at) + (dynamic_at(made, wedge.first_measure, wedge.first_at) ? 1.7 * space : -0.4 * space) : system.notes_start;
+            double to_x = end ? places[wedge.last_measure].x(wedge.last_at) - (dynamic_at(made, wedge.last_measure, wedge.last_at) ? 1.5 * space : 0.5 * space) : system.end - 0.4 * space;
             // Every wedge is at least 1.5 spaces long.
-            if (b - a < 1.5 * space) b = a + 1.5 * space;
+            if (to_x - from_x < 1.5 * space) to_x = from_x + 1.5 * space;
             bool crescendo = wedge.kind == "crescendo";
-            made.hairpins.Add(new hairpin(a, b, crescendo ? a : b, crescendo ? b : a, made.dynamics_y - 0.45 * space, 0.45 * space, new tapped_mark(mark_type.wedge, part.index, wedge.first_measure){element=wedge.first_element}));
+            made.hairpins.Add(new hairpin(from_x, to_x, crescendo ? from_x : to_x, crescendo ? to_x : from_x, made.dynamics_y - 0.45 * space, 0.45 * space, new tapped_mark(mark_type.wedge, part.index, wedge.first_measure){element=wedge.first_element}));
         }
         ties(frame, system, made);
         hyphens(frame, made);
@@ -189,12 +188,12 @@ internal static class staff_layouts {
             List<placed_note> group = groups[n];
             // The head farthest from the middle line turns the stems; when
             // none is, the sum of the first heads does.
-            int feather = 0;
+            int farthest = 0;
             // The farthest head wins; on equal distance the first one found is kept.
-            foreach (placed_note note in group) foreach (placed_head head_check in note.heads) if (Math.Abs(head_check.position - 4) > Math.Abs(feather)) feather = head_check.position - 4;
+            foreach (placed_note note in group) foreach (placed_head head_check in note.heads) if (Math.Abs(head_check.position - 4) > Math.Abs(farthest)) farthest = head_check.position - 4;
             // Heads above the middle line turn the stems down. An exact tie in the sum turns them
             // down too.
-            bool below = feather > 0 ? true : feather < 0 ? false : group.Sum(note => note.heads[0].position - 4) >= 0;
+            bool below = farthest > 0 ? true : farthest < 0 ? false : group.Sum(note => note.heads[0].position - 4) >= 0;
             // Down stems stand on the head's left, up stems on its right.
             double off = below ? -head + 0.06 * space : head - 0.06 * space;
             placed_note first = group[0];
@@ -231,7 +230,7 @@ internal static class staff_layouts {
             // from their own begin and end, and their hooks.
             for (int level = 2; level <= 3; level++) {
                 // Level 2 sits 0.75 spaces toward the heads, level 3 1.5 spaces.
-                double above = (level - 1) * 0.75 * space * (below ? -1 : 1);
+                double level_offset = (level - 1) * 0.75 * space * (below ? -1 : 1);
                 placed_note? begun = null;
                 foreach (placed_note note in group) {
                     string value = beam(note, $"{level}");
@@ -241,7 +240,7 @@ internal static class staff_layouts {
                     if (value == "end" && begun != null) { x_from = begun.x + off - 0.06 * space; into = note.x + off + 0.06 * space; begun = null; }
                     else if (value == "forward hook") { x_from = note.x + off; into = note.x + off + 1.1 * space; }
                     else if (value == "backward hook") { x_from = note.x + off - 1.1 * space; into = note.x + off; }
-                    if (!double.IsNaN(x_from)) drawn.beams.Add(new beam_bar(x_from, joint + slope * (x_from - left) / width_safe + above, into, joint + slope * (into - left) / width_safe + above, grow));
+                    if (!double.IsNaN(x_from)) drawn.beams.Add(new beam_bar(x_from, joint + slope * (x_from - left) / width_safe + level_offset, into, joint + slope * (into - left) / width_safe + level_offset, grow));
                 }
             }
         }
@@ -299,16 +298,16 @@ internal static class staff_layouts {
             // An up first stem, or a tuplet of rests only, puts the sign above the highest mark,
             // no lower than the top line. Otherwise it goes below the lowest mark, no higher than
             // the bottom line.
-            bool below = notes.Count > 0 ? !notes[0].down : true;
+            bool above = notes.Count > 0 ? !notes[0].down : true;
             // The bracket is left out only when every item is a note of one beamed group.
             bool unbroken = notes.Count == open.items.Count && notes.All(note => note.beamed && note.group == notes[0].group);
             double left = open.items[0].x - scale.head;
             double right = open.items[open.items.Count - 1].x + scale.head;
-            double extreme = below ? 0.0 : 4.0 * space;
-            foreach (placed_note note in notes) extreme = below ? Math.Min(extreme, note.upper) : Math.Max(extreme, note.lower);
-            double place = extreme + (below ? -0.7 : 0.7) * space;
-            int pixels = (int)Jt.round(space * 1.25);
-            drawn.tuplets.Add(new tuplet_sign(open.number, !unbroken, left, right, (left + right) / 2, place, (below ? 0.5 : -0.5) * space, 0.9 * space, pixels));
+            double extreme = above ? 0.0 : 4.0 * space;
+            foreach (placed_note note in notes) extreme = above ? Math.Min(extreme, note.upper) : Math.Max(extreme, note.lower);
+            double place = extreme + (above ? -0.7 : 0.7) * space;
+            int pixels = (int)JavaScript.JsMath.round(space * 1.25);
+            drawn.tuplets.Add(new tuplet_sign(open.number, !unbroken, left, right, (left + right) / 2, place, (above ? 0.5 : -0.5) * space, 0.9 * space, pixels));
             made.reach(place - pixels * 0.6);
             made.reach(place + pixels * 0.6);
             open = null;
@@ -331,12 +330,12 @@ internal static class staff_layouts {
     static void slurs(engraving_frame frame, system_line system, staff_layout made, Dictionary<note_event, placed_note> by_event) {
         double space = frame.scale.space;
         foreach (slur_span slur in made.part.slurs) {
-            placed_note? x = by_event.GetValueOrDefault(slur.first);
-            placed_note? y = by_event.GetValueOrDefault(slur.last);
+            placed_note? first_note = by_event.GetValueOrDefault(slur.first);
+            placed_note? last_note = by_event.GetValueOrDefault(slur.last);
             // Slurs with neither end on this staff in this system are skipped.
-            if (x == null && y == null) continue;
+            if (first_note == null && last_note == null) continue;
             // The slur runs above if either end's stem goes down.
-            bool above = (x ?? y)!.down || (y ?? x)!.down;
+            bool above = (first_note ?? last_note)!.down || (last_note ?? first_note)!.down;
             double end_x(placed_note note, int side) {
                 if (!above || note.down) return note.x + side * 0.2 * space;
                 if (!note.stemmed) return note.x;
@@ -348,10 +347,10 @@ internal static class staff_layouts {
                 return note.top - 0.9 * space;
             }
             // A missing end takes the other end's height.
-            double from_x = x != null ? end_x(x, 1) : system.notes_start - 0.5 * space;
-            double from_y = x != null ? end_y(x) : end_y(y!);
-            double to_x = y != null ? end_x(y, -1) : system.end - 2;
-            double to_y = y != null ? end_y(y) : end_y(x!);
+            double from_x = first_note != null ? end_x(first_note, 1) : system.notes_start - 0.5 * space;
+            double from_y = first_note != null ? end_y(first_note) : end_y(last_note!);
+            double to_x = last_note != null ? end_x(last_note, -1) : system.end - 2;
+            double to_y = last_note != null ? end_y(last_note) : end_y(first_note!);
             double width = Math.Max(to_x - from_x, space);
             // The arc height is a tenth of the width, within 0.9…2.4 spaces. A width of 12 spaces
             // gives 1.2 spaces.
@@ -412,10 +411,9 @@ internal static class staff_layouts {
                 double left = syllables[at].x + syllables[at].width / 2;
                 // After the last syllable, the hyphen falls within 1.5 spaces.
                 double right = at + 1 < syllables.Count ? syllables[at + 1].x - syllables[at + 1].width / 2 : left + 1.5 * space;
-                double gap = right;
                 // Gaps of half a space or less get no hyphen.
-                if (gap - left <= 0.5 * space) continue;
-                made.hyphens.Add(new lyric_hyphen((left + gap) / 2, verse));
+                if (right - left <= 0.5 * space) continue;
+                made.hyphens.Add(new lyric_hyphen((left + right) / 2, verse));
             }
         }
     }

@@ -60,7 +60,7 @@ sealed class engrave_options
     public List<double> staff_gap = new List<double>();
     public List<double> system_gap = new List<double>();
 
-    public static engrave_options all_of(music_score score) { return new engrave_options { visible = score.parts.Select(score_part => score_part.index).ToList() }; }
+    public static engrave_options all_of(music_score score) { return new engrave_options { visible = score.parts.Select(part => part.index).ToList() }; }
 }
 
 static class staff_sizes
@@ -152,10 +152,10 @@ sealed class engraving_frame
         // This check must come before clef_changes, which reads every score measure from each
         // visible part.
         if (frame.parts.Any(part => part.measures.Count < score.measures.Count)) throw new not_drawable("a part of the score has fewer measures than the score");
-        var space = frame.scale;
+        var scale = frame.scale;
         // Uses the widest bold abbreviation, rounded up, plus one space. With labels on there must
         // be at least one visible part, because Max throws on an empty sequence.
-        frame.label_width = options.no_label ? 1 : System.Math.Ceiling(frame.parts.Max(part => measurer.width(part.abbreviation, space.label_pixels, true))) + space.space;
+        frame.label_width = options.no_label ? 1 : System.Math.Ceiling(frame.parts.Max(part => measurer.width(part.abbreviation, scale.label_pixels, true))) + scale.space;
         frame.clef_changes = Enumerable.Range(0, score.measures.Count).Select(measure => frame.parts.Any(part => part.measures[measure].clef_change)).ToList();
         frame.first_bar = options.range != null ? options.range.first : 0;
         frame.last_bar = options.range != null ? options.range.last : score.measures.Count - 1;

@@ -74,7 +74,7 @@ namespace Stimmig {
     internal sealed class bar_writer {
         private readonly score_part part;
         private readonly int measure;
-        private readonly scanned_bar mark;
+        private readonly scanned_bar bar;
         private readonly double length;
         private readonly int fifths;
         private string voice;
@@ -83,7 +83,7 @@ namespace Stimmig {
         public bar_writer(music_score score, score_part part, int measure, scanned_bar bar, double length) {
             this.part = part;
             this.measure = measure;
-            mark = bar;
+            this.bar = bar;
             this.length = length;
             fifths = score.measures[this.measure].fifths;
             voice = "1";
@@ -92,7 +92,7 @@ namespace Stimmig {
 
         public void write(List<planned_note> notes, List<note_group> groups, List<plan_item> plan,
             List<table_grace> graces, double beat) {
-            xml_element first = mark.element.child("note");
+            xml_element first = bar.element.child("note");
             string said = note_writing.said(first, "voice");
             // An empty or missing voice keeps the default "1".
             if (said is { Length: > 0 }) voice = said;
@@ -126,7 +126,7 @@ namespace Stimmig {
             }
             bar_beams.assign(built, beat);
             insert(built);
-            note_writing.renotate(mark.element, fifths, null, null);
+            note_writing.renotate(bar.element, fifths, null, null);
         }
 
         /// A written tie into the bar stays only if the planned note still
@@ -135,7 +135,7 @@ namespace Stimmig {
         private void keep_ties(List<planned_note> notes) {
             note_event before = measure > 0 ? part.measures[measure - 1].events.LastOrDefault() : null;
             note_event after = measure + 1 < part.measures.Count ? part.measures[measure + 1].events.FirstOrDefault() : null;
-            foreach (scanned_note old in mark.notes) {
+            foreach (scanned_note old in bar.notes) {
                 // A note counts as the same only if it comes from this scanned note and keeps its
                 // pitch. A repitched note loses its ties.
                 planned_note fresh = notes.Find(note => ReferenceEquals(note.from, old) && note.midi == old.midi);
@@ -170,7 +170,7 @@ namespace Stimmig {
                 if (group == null) continue;
                 // The grace's source is reused only if it was scanned in this bar; any other
                 // source gets a fresh note.
-                xml_element old = grace.source != null && this.mark.graces.Any(scanned => ReferenceEquals(scanned.source, grace.source))
+                xml_element old = grace.source != null && this.bar.graces.Any(scanned => ReferenceEquals(scanned.source, grace.source))
                     ? grace.source : null;
                 if (old != null && note_writing.midi_of(old) != grace.midi)
                     note_writing.write_pitch(old, note_writing.spell(grace.midi, fifths, 1));
@@ -200,7 +200,7 @@ namespace Stimmig {
             bool lost(xml_element sign) {
                 // A half outside this bar never counts as lost, since its note is not rewritten
                 // here.
-                if (!ReferenceEquals(sign.closest("measure"), mark.element)) return false;
+                if (!ReferenceEquals(sign.closest("measure"), bar.element)) return false;
                 xml_element note = sign.closest("note");
                 // A slur sign not inside any note is treated as lost.
                 return note == null || !kept.Contains(note);
@@ -347,13 +347,13 @@ namespace Stimmig {
         /// its start, and harmonies get the offset that keeps them on their
         /// beat, counted from the notes written before them.
         private void insert(List<built_value> built) {
-            xml_element holder = mark.element;
+            xml_element holder = bar.element;
             foreach (xml_element note in holder.children("note")) note.remove();
             foreach (built_value value in built)
                 foreach (xml_element node in value.leading.Concat(value.notes)) {
                     // An element standing at the value's start is not picked, so it stays ahead of
                     // the value.
-                    bar_other other = mark.others.Find(other => other.at > value.start && ReferenceEquals(other.element.parent, holder));
+                    bar_other other = bar.others.Find(other => other.at > value.start && ReferenceEquals(other.element.parent, holder));
                     holder.insert_before(node, other?.element);
                 }
             double beat = 0;
@@ -363,7 +363,7 @@ namespace Stimmig {
                     if (inside.child("grace") == null && inside.child("chord") == null)
                         beat += note_writing.number_of(inside, "duration", 0);
                 } else if (inside.name == "harmony"
-                    && mark.others.Find(other => ReferenceEquals(other.element, inside)) is { } there) {
+                    && bar.others.Find(other => ReferenceEquals(other.element, inside)) is { } there) {
                     // The old offset is removed first so it is never counted twice.
                     inside.child("offset")?.remove();
                     // Offset is the harmony's beat minus the notes before it. A harmony at 2 after

@@ -79,19 +79,19 @@ namespace Stimmig
             if (options.line_tools && options.range == null)
             {
                 // One loop control for a whole line of the score: it covers every staff of its line, in the label column.
-                for (int of = 0; of < systems.Count; of++)
+                for (int line = 0; line < systems.Count; line++)
                 {
                     // The icon is centred in the label column but never closer than 10 px to the
                     // left edge, so the 9 px circle is not cut off. A 40 px column gives x = 20, a
                     // 12 px column gives x = 10.
-                    double band = Math.Max(10, label_width / 2.0);
-                    double top_band = systems[of].number_y - 0.35 * space;
-                    pieces.Add("<g class=\"linetool\" data-loopline=\"" + of + "\"><rect x=\"0\" y=\"" + svg_piece.tenth(systems[of].number_y - space) +
-                        "\" width=\"" + svg_piece.tenth(label_width) + "\" height=\"" + svg_piece.tenth(systems[of].bottom - systems[of].number_y + space) + "\"/>");
+                    double icon_x = Math.Max(10, label_width / 2.0);
+                    double icon_y = systems[line].number_y - 0.35 * space;
+                    pieces.Add("<g class=\"linetool\" data-loopline=\"" + line + "\"><rect x=\"0\" y=\"" + svg_piece.tenth(systems[line].number_y - space) +
+                        "\" width=\"" + svg_piece.tenth(label_width) + "\" height=\"" + svg_piece.tenth(systems[line].bottom - systems[line].number_y + space) + "\"/>");
                     // The 24 px icon scaled by .6 is 14.4 px wide, so shifting it by half of that,
                     // 7.2, centres it on the circle.
-                    pieces.Add("<circle cx=\"" + svg_piece.tenth(band) + "\" cy=\"" + svg_piece.tenth(top_band) + "\" r=\"9\"/><path transform=\"translate(" +
-                        svg_piece.tenth(band - 7.2) + " " + svg_piece.tenth(top_band - 7.2) + ") scale(.6)\" d=\"" + loop_icon +
+                    pieces.Add("<circle cx=\"" + svg_piece.tenth(icon_x) + "\" cy=\"" + svg_piece.tenth(icon_y) + "\" r=\"9\"/><path transform=\"translate(" +
+                        svg_piece.tenth(icon_x - 7.2) + " " + svg_piece.tenth(icon_y - 7.2) + ") scale(.6)\" d=\"" + loop_icon +
                         "\"/><title>" + "Diese Zeile in der Schleife wiederholen" + "</title></g>");
                 }
             }
@@ -171,16 +171,16 @@ namespace Stimmig
                 }
                 for (int slot = 0; slot < system.staves.Count; slot++)
                 {
-                    staff_layout place = system.staves[slot];
-                    score_part part = place.part;
+                    staff_layout staff = system.staves[slot];
+                    score_part part = staff.part;
                     // The player's own part gets a band behind it when the score has several parts.
                     if (frame.parts.Count > 1 && part.index == options.mine)
-                        pieces.Add("<rect class=\"mine-band pc" + (part.index % 6) + "\" x=\"0\" y=\"" + svg_piece.tenth(place.y - place.above) +
-                            "\" width=\"" + frame.width + "\" height=\"" + svg_piece.tenth(place.above + place.below) + "\" rx=\"6\"/>");
+                        pieces.Add("<rect class=\"mine-band pc" + (part.index % 6) + "\" x=\"0\" y=\"" + svg_piece.tenth(staff.y - staff.above) +
+                            "\" width=\"" + frame.width + "\" height=\"" + svg_piece.tenth(staff.above + staff.below) + "\" rx=\"6\"/>");
                     // Part colours cycle through six classes by part index, so parts 0 and 6 share
                     // a colour.
                     pieces.Add("<g class=\"staff pc" + (part.index % 6) + " " + (part.index == options.mine ? "mine" : "other") +
-                        (options.silent.Contains(part.index) ? " silent" : "") + "\" transform=\"translate(0 " + svg_piece.tenth(place.y) + ")\">");
+                        (options.silent.Contains(part.index) ? " silent" : "") + "\" transform=\"translate(0 " + svg_piece.tenth(staff.y) + ")\">");
                     // The label sits inside the translated group, so its y is measured from the
                     // staff's own origin, as are the engraved rows.
                     if (!options.no_label) pieces.Add(svg_piece.label(label_width - 0.7 * space, 2 * space + scale.label_pixels * 0.36,
@@ -190,20 +190,20 @@ namespace Stimmig
                     // Every part has its own controls: edit it, move it up or down, add a part below it.
                     if (options.part_tools && options.range == null)
                     {
-                        double click = Math.Max(9, label_width / 2);
+                        double button_x = Math.Max(9, label_width / 2);
                         string name = svg_piece.escaped(part.name);
-                        // The part tools sit outside the staff group and so add place.y
+                        // The part tools sit outside the staff group and so add staff.y
                         // themselves.
-                        pieces.Add("<g class=\"partools\"><rect x=\"0\" y=\"" + svg_piece.tenth(place.y - place.above) + "\" width=\"" + svg_piece.tenth(label_width + space) + "\" height=\"" + svg_piece.tenth(place.above + place.below) + "\"/>");
+                        pieces.Add("<g class=\"partools\"><rect x=\"0\" y=\"" + svg_piece.tenth(staff.y - staff.above) + "\" width=\"" + svg_piece.tenth(label_width + space) + "\" height=\"" + svg_piece.tenth(staff.above + staff.below) + "\"/>");
                         // The attribute text is written straight after the class attribute, so it
                         // must begin with a space.
-                        pieces.Add(button(" data-editpart=\"" + part.index + "\"", click, place.y + 2 * space, "M" + svg_piece.tenth(click - 4.5) + "," + svg_piece.tenth(place.y + 2 * space + 4.5) + " l1,-3.2 l5.6,-5.6 l2.2,2.2 l-5.6,5.6 z", engraved_words.edit_part(name)));
+                        pieces.Add(button(" data-editpart=\"" + part.index + "\"", button_x, staff.y + 2 * space, "M" + svg_piece.tenth(button_x - 4.5) + "," + svg_piece.tenth(staff.y + 2 * space + 4.5) + " l1,-3.2 l5.6,-5.6 l2.2,2.2 l-5.6,5.6 z", engraved_words.edit_part(name)));
                         // Up is offered only below the first part and down only above the last,
                         // counted over frame.score.parts rather than frame.parts.
-                        if (part.index > 0) pieces.Add(button(" data-part=\"" + part.index + "\" data-move=\"-1\"", click, place.y - 0.2 * space, "M" + svg_piece.tenth(click - 4) + "," + svg_piece.tenth(place.y - 0.2 * space + 2) + " l4,-4.5 l4,4.5", engraved_words.move_up(name)));
-                        if (part.index < frame.score.parts.Count - 1) pieces.Add(button(" data-part=\"" + part.index + "\" data-move=\"1\"", click, place.y + 4.2 * space, "M" + svg_piece.tenth(click - 4) + "," + svg_piece.tenth(place.y + 4.2 * space - 2) + " l4,4.5 l4,-4.5", engraved_words.move_down(name)));
+                        if (part.index > 0) pieces.Add(button(" data-part=\"" + part.index + "\" data-move=\"-1\"", button_x, staff.y - 0.2 * space, "M" + svg_piece.tenth(button_x - 4) + "," + svg_piece.tenth(staff.y - 0.2 * space + 2) + " l4,-4.5 l4,4.5", engraved_words.move_up(name)));
+                        if (part.index < frame.score.parts.Count - 1) pieces.Add(button(" data-part=\"" + part.index + "\" data-move=\"1\"", button_x, staff.y + 4.2 * space, "M" + svg_piece.tenth(button_x - 4) + "," + svg_piece.tenth(staff.y + 4.2 * space - 2) + " l4,4.5 l4,-4.5", engraved_words.move_down(name)));
                         // The add button sits 20 px below the move-down button.
-                        pieces.Add(button(" data-after=\"" + part.index + "\"", click, place.y + 4.2 * space + 20, "M" + svg_piece.tenth(click - 4.5) + "," + svg_piece.tenth(place.y + 4.2 * space + 20) + " h9 M" + svg_piece.tenth(click) + "," + svg_piece.tenth(place.y + 4.2 * space + 20 - 4.5) + " v9", engraved_words.add_below(name)));
+                        pieces.Add(button(" data-after=\"" + part.index + "\"", button_x, staff.y + 4.2 * space + 20, "M" + svg_piece.tenth(button_x - 4.5) + "," + svg_piece.tenth(staff.y + 4.2 * space + 20) + " h9 M" + svg_piece.tenth(button_x) + "," + svg_piece.tenth(staff.y + 4.2 * space + 20 - 4.5) + " v9", engraved_words.add_below(name)));
                         pieces.Add("</g>");
                     }
                     // The player's cursor stands at their part, on the system the measure played is on, so the score says where playing is.
@@ -214,7 +214,7 @@ namespace Stimmig
                     if (cursor != null && cursor.part == part.index && cursor.measure >= system.first && cursor.measure <= system.last)
                     {
                         double x = places[cursor.measure].x(cursor.at);
-                        pieces.Add(svg_piece.line(x, place.y - 1.5 * space, x, place.y + 5.5 * space, "cursor"));
+                        pieces.Add(svg_piece.line(x, staff.y - 1.5 * space, x, staff.y + 5.5 * space, "cursor"));
                     }
                 }
             }

@@ -105,13 +105,13 @@ internal sealed class staff_writer
     /// </summary>
     private static string digits(int number)
     {
-        string burned = "";
+        string glyphs = "";
         string spelled = number.ToString();
         for (int at = 0; at < spelled.Length; at++)
         {
-            burned += glyph.time_digit(spelled[at] - '0');
+            glyphs += glyph.time_digit(spelled[at] - '0');
         }
-        return burned;
+        return glyphs;
     }
 
     // The time signature's two numbers, centred one space right of x.
@@ -151,33 +151,33 @@ internal sealed class staff_writer
     public string staff(system_line system, staff_layout made)
     {
         score_part part = made.part;
-        double width = frame.label_width;
+        double label_width = frame.label_width;
         var parts = new List<string>();
         for (int count = 0; count < 5; count++)
         {
-            parts.Add(svg_piece.line(width, count * space, system.end, count * space, "staffline"));
+            parts.Add(svg_piece.line(label_width, count * space, system.end, count * space, "staffline"));
         }
         score_measure first_measure = frame.score.measures[system.first];
         staff_clef first_clef = part.measures[system.first].clef;
-        clef(parts, width + 0.6 * space, first_clef, em);
+        clef(parts, label_width + 0.6 * space, first_clef, em);
         // The key starts 3.1 spaces past the clef, which itself stands 0.6 space past the label
         // column.
-        double x = key(parts, width + 0.6 * space + 3.1 * space, first_measure.fifths, staff_layouts.key_shift(first_clef));
+        double x = key(parts, label_width + 0.6 * space + 3.1 * space, first_measure.fifths, staff_layouts.key_shift(first_clef));
         if (first_measure.show_time)
         {
             time(parts, x, first_measure.time);
         }
-        foreach (staff_measure final in made.measures)
+        foreach (staff_measure bar in made.measures)
         {
-            measure_geometry place = places[final.index];
-            score_measure measure = frame.score.measures[final.index];
-            part_measure written = part.measures[final.index];
-            if (final.index != system.first)
+            measure_geometry place = places[bar.index];
+            score_measure measure = frame.score.measures[bar.index];
+            part_measure written = part.measures[bar.index];
+            if (bar.index != system.first)
             {
                 double at = place.left + 0.5 * space;
                 // The frame's flag reserves clef room even when this part has no change of its
                 // own. What follows then starts at the same x as in a part that does change clef.
-                if (frame.clef_changes[final.index])
+                if (frame.clef_changes[bar.index])
                 {
                     if (written.clef_change)
                     {
@@ -205,7 +205,7 @@ internal sealed class staff_writer
                 parts.Add(svg_piece.line(place.inner + 0.85 * space, 0, place.inner + 0.85 * space, 4 * space, "barline"));
                 parts.Add(repeat_dots(place.inner + 1.4 * space));
             }
-            multi_rest? multi = final.multi;
+            multi_rest? multi = bar.multi;
             if (multi != null)
             {
                 // A multi-measure rest: a heavy bar between two thin ends, its count above the staff.
@@ -219,7 +219,7 @@ internal sealed class staff_writer
             }
             // A measure folded into a run draws its barline and contents only when it is the run's
             // last measure. A multi-measure rest therefore closes with a single barline.
-            if (!frame.runs.folded(final.index) || frame.runs.last[final.index] == final.index)
+            if (!frame.runs.folded(bar.index) || frame.runs.last[bar.index] == bar.index)
             {
                 // An end repeat takes precedence over a final barline, and both take precedence
                 // over a double bar.
@@ -245,7 +245,7 @@ internal sealed class staff_writer
                     }
                     parts.Add(svg_piece.line(place.right, 0, place.right, 4 * space, "barline"));
                 }
-                foreach (placed_rest placed in final.rests)
+                foreach (placed_rest placed in bar.rests)
                 {
                     parts.Add(svg_piece.sign(placed.x, placed.y, placed.sign, em, "rest"));
                     // One dot every half space from three quarters of a space past the rest's centre.
@@ -256,28 +256,28 @@ internal sealed class staff_writer
                     }
                 }
                 // A beam is a band of its own thickness between its two ends.
-                foreach (beam_bar steel in final.beams)
+                foreach (beam_bar beam in bar.beams)
                 {
                     // The thickness is added to the y at both ends, so the band keeps the slope
                     // from one end to the other.
-                    parts.Add("<polygon class=\"beam\" points=\"" + svg_piece.tenth(steel.from_x) + "," + svg_piece.tenth(steel.from_y)
-                        + " " + svg_piece.tenth(steel.to_x) + "," + svg_piece.tenth(steel.to_y)
-                        + " " + svg_piece.tenth(steel.to_x) + "," + svg_piece.tenth(steel.to_y + steel.thickness)
-                        + " " + svg_piece.tenth(steel.from_x) + "," + svg_piece.tenth(steel.from_y + steel.thickness) + "\"/>");
+                    parts.Add("<polygon class=\"beam\" points=\"" + svg_piece.tenth(beam.from_x) + "," + svg_piece.tenth(beam.from_y)
+                        + " " + svg_piece.tenth(beam.to_x) + "," + svg_piece.tenth(beam.to_y)
+                        + " " + svg_piece.tenth(beam.to_x) + "," + svg_piece.tenth(beam.to_y + beam.thickness)
+                        + " " + svg_piece.tenth(beam.from_x) + "," + svg_piece.tenth(beam.from_y + beam.thickness) + "\"/>");
                 }
-                foreach (tuplet_sign coming in final.tuplets)
+                foreach (tuplet_sign tuplet in bar.tuplets)
                 {
-                    if (coming.bracket)
+                    if (tuplet.bracket)
                     {
                         // Draws a hook at each end and a line broken by gap on either side of the
                         // middle, which leaves room for the number.
-                        parts.Add("<path class=\"bracket\" d=\"M" + svg_piece.tenth(coming.from_x) + "," + svg_piece.tenth(coming.y + coming.hook) + " V" + svg_piece.tenth(coming.y)
-                            + " H" + svg_piece.tenth(coming.middle - coming.gap) + " M" + svg_piece.tenth(coming.middle + coming.gap) + "," + svg_piece.tenth(coming.y)
-                            + " H" + svg_piece.tenth(coming.to_x) + " V" + svg_piece.tenth(coming.y + coming.hook) + "\"/>");
+                        parts.Add("<path class=\"bracket\" d=\"M" + svg_piece.tenth(tuplet.from_x) + "," + svg_piece.tenth(tuplet.y + tuplet.hook) + " V" + svg_piece.tenth(tuplet.y)
+                            + " H" + svg_piece.tenth(tuplet.middle - tuplet.gap) + " M" + svg_piece.tenth(tuplet.middle + tuplet.gap) + "," + svg_piece.tenth(tuplet.y)
+                            + " H" + svg_piece.tenth(tuplet.to_x) + " V" + svg_piece.tenth(tuplet.y + tuplet.hook) + "\"/>");
                     }
                     // Lowering the baseline by 0.36 of the font size brings the number down into
                     // that gap.
-                    parts.Add(svg_piece.label(coming.middle, coming.y + coming.pixels * 0.36, $"{coming.number}", "tuplet", coming.pixels, "middle"));
+                    parts.Add(svg_piece.label(tuplet.middle, tuplet.y + tuplet.pixels * 0.36, $"{tuplet.number}", "tuplet", tuplet.pixels, "middle"));
                 }
             }
         }
@@ -310,23 +310,23 @@ internal sealed class staff_writer
         {
             // The same point means the same measure and a start within a millionth. Otherwise the
             // word stands 0.6 space left of its x.
-            bool day = made.dynamics.Any((staff_sign dynamic) => dynamic.measure == said.measure && System.Math.Abs(dynamic.at - said.at) < 1e-06);
+            bool beside_dynamic = made.dynamics.Any((staff_sign dynamic) => dynamic.measure == said.measure && System.Math.Abs(dynamic.at - said.at) < 1e-06);
             var (add, lit) = tappable(new tapped_mark(mark_type.words, part.index, said.measure) { element = said.element });
-            parts.Add("<text class=\"expr mk" + lit + "\"" + add + " x=\"" + svg_piece.tenth(said.x + (day ? 1.5 : -0.6) * space)
+            parts.Add("<text class=\"expr mk" + lit + "\"" + add + " x=\"" + svg_piece.tenth(said.x + (beside_dynamic ? 1.5 : -0.6) * space)
                 + "\" y=\"" + svg_piece.tenth(made.dynamics_y) + "\" font-size=\"" + scale.lyric_pixels + "\">" + svg_piece.escaped(said.value) + "</text>");
         }
-        foreach (staff_sign dot in made.entries)
+        foreach (staff_sign entry in made.entries)
         {
-            var (add, lit) = tappable(new tapped_mark(mark_type.entry, part.index, dot.measure) { element = dot.element });
+            var (add, lit) = tappable(new tapped_mark(mark_type.entry, part.index, entry.measure) { element = entry.element });
             // The box is the text width plus 0.9 space, but never narrower than it is high, so a
             // short entry gets a box as wide as it is high.
-            double box_width = System.Math.Max(made.entry_height, frame.measurer.width(dot.value, made.entry_pixels, true) + 0.9 * space);
+            double box_width = System.Math.Max(made.entry_height, frame.measurer.width(entry.value, made.entry_pixels, true) + 0.9 * space);
             parts.Add("<g class=\"entry mk" + lit + "\"" + add + ">");
             // Box and text are both centred on x plus the head size.
-            parts.Add("<rect x=\"" + svg_piece.tenth(dot.x - box_width / 2 + head) + "\" y=\"" + svg_piece.tenth(made.entry_y - made.entry_height)
+            parts.Add("<rect x=\"" + svg_piece.tenth(entry.x - box_width / 2 + head) + "\" y=\"" + svg_piece.tenth(made.entry_y - made.entry_height)
                 + "\" width=\"" + svg_piece.tenth(box_width) + "\" height=\"" + svg_piece.tenth(made.entry_height) + "\" rx=\"" + svg_piece.tenth(0.3 * space) + "\"/>");
-            parts.Add("<text x=\"" + svg_piece.tenth(dot.x + head) + "\" y=\"" + svg_piece.tenth(made.entry_y - 0.48 * space)
-                + "\" font-size=\"" + made.entry_pixels + "\" text-anchor=\"middle\">" + svg_piece.escaped(dot.value) + "</text></g>");
+            parts.Add("<text x=\"" + svg_piece.tenth(entry.x + head) + "\" y=\"" + svg_piece.tenth(made.entry_y - 0.48 * space)
+                + "\" font-size=\"" + made.entry_pixels + "\" text-anchor=\"middle\">" + svg_piece.escaped(entry.value) + "</text></g>");
         }
         // A hairpin's two arms meet at its point.
         foreach (hairpin wedge in made.hairpins)
@@ -344,11 +344,11 @@ internal sealed class staff_writer
         foreach (tie_arc curve in made.ties)
         {
             // The tie's ends sit three quarters of a space off the head, on its own side.
-            double beam = curve.y + curve.direction * 0.75 * space;
+            double end_y = curve.y + curve.direction * 0.75 * space;
             // The control point lies halfway along, a further 0.9 space out on the same side.
-            string shaped = "M" + svg_piece.tenth(curve.from_x) + "," + svg_piece.tenth(beam) + " Q"
-                + svg_piece.tenth((curve.from_x + curve.to_x) / 2) + "," + svg_piece.tenth(beam + curve.direction * 0.9 * space)
-                + " " + svg_piece.tenth(curve.to_x) + "," + svg_piece.tenth(beam);
+            string shaped = "M" + svg_piece.tenth(curve.from_x) + "," + svg_piece.tenth(end_y) + " Q"
+                + svg_piece.tenth((curve.from_x + curve.to_x) / 2) + "," + svg_piece.tenth(end_y + curve.direction * 0.9 * space)
+                + " " + svg_piece.tenth(curve.to_x) + "," + svg_piece.tenth(end_y);
             // A tie without a mark is drawn plain. It gets no hit path and takes no data-mark
             // number.
             if (curve.mark == null)
@@ -421,21 +421,21 @@ internal sealed class staff_writer
         // left.
         List<int> columns = accidentals.columns(sung.heads);
         var marked = new HashSet<int>();
-        foreach (placed_head mine in placed.heads)
+        foreach (placed_head chord_head in placed.heads)
         {
-            if (mine.head.accidental != null)
+            if (chord_head.head.accidental != null)
             {
                 // The glyph's width in spaces puts its right edge at the column's edge. An
                 // accidental with no glyph prints nothing.
-                parts.Add(svg_piece.sign(beyond - columns[mine.index] * scale.accidental_column - glyph.accidental_width(mine.head.accidental) * space,
-                    mine.y, glyph.accidental(mine.head.accidental) ?? "", em));
+                parts.Add(svg_piece.sign(beyond - columns[chord_head.index] * scale.accidental_column - glyph.accidental_width(chord_head.head.accidental) * space,
+                    chord_head.y, glyph.accidental(chord_head.head.accidental) ?? "", em));
             }
             // Whole and half notes take their own heads. Every other type takes the black head.
-            parts.Add(svg_piece.sign(x + mine.shift - head, mine.y,
-                whole ? "\uE0A2" : sung.type == "half" ? "\uE0A3" : "\uE0A4", em, "", " data-h=\"" + mine.index + "\""));
+            parts.Add(svg_piece.sign(x + chord_head.shift - head, chord_head.y,
+                whole ? "\uE0A2" : sung.type == "half" ? "\uE0A3" : "\uE0A4", em, "", " data-h=\"" + chord_head.index + "\""));
             // A head on a line puts its dots in the space beside it, and each space takes its
             // dots once.
-            int at = mine.position % 2 == 0 ? mine.position + 1 : mine.position;
+            int at = chord_head.position % 2 == 0 ? chord_head.position + 1 : chord_head.position;
             // Heads on rows 4 and 5 both dot at row 5, and those dots are drawn once.
             if (sung.dots > 0 && !marked.Contains(at))
             {
@@ -529,7 +529,7 @@ internal sealed class staff_writer
         // Grace stems always point up, ending 2.4 spaces above the highest head.
         double tip = lines.Min() - 2.4 * space;
         // The stem stands at the heads' right edge.
-        double beam = x + head - 0.05 * space;
+        double stem_x = x + head - 0.05 * space;
         foreach (note_head one in written.heads)
         {
             int at = one.step - bottom_line;
@@ -554,13 +554,13 @@ internal sealed class staff_writer
                 written.type == "half" ? "\uE0A3" : "\uE0A4", small));
         }
         // The stem starts 0.1 space above the lowest head's centre.
-        parts.Add(svg_piece.line(beam, lines.Max() - 0.1 * space, beam, tip, "stem"));
+        parts.Add(svg_piece.line(stem_x, lines.Max() - 0.1 * space, stem_x, tip, "stem"));
         switch (written.type)
         {
             case "eighth":
             case "16th":
                 // Only eighth and 16th graces take a flag, and always the up-stem glyph.
-                parts.Add(svg_piece.sign(beam - 0.04 * space, tip, written.type == "eighth" ? "\uE240" : "\uE242", small));
+                parts.Add(svg_piece.sign(stem_x - 0.04 * space, tip, written.type == "eighth" ? "\uE240" : "\uE242", small));
                 break;
             default:
                 break;
@@ -568,7 +568,7 @@ internal sealed class staff_writer
         if (written.slash)
         {
             // One short stroke across the stem.
-            parts.Add(svg_piece.line(beam - 0.65 * space, tip + 1.55 * space, beam + 0.85 * space, tip + 0.5 * space, "stem"));
+            parts.Add(svg_piece.line(stem_x - 0.65 * space, tip + 1.55 * space, stem_x + 0.85 * space, tip + 0.5 * space, "stem"));
         }
     }
 }

@@ -19,22 +19,22 @@ internal static class svg_piece
         double total = scaled + large;
         double tail = total - scaled;
         double carried = scaled - (total - tail) + (large - tail);
-        double product = System.Math.Floor(magnitude * 10);
-        // Raises product until twenty times the magnitude falls below 2·product+1, so product ends
+        double tenths = System.Math.Floor(magnitude * 10);
+        // Raises tenths until twenty times the magnitude falls below 2·tenths+1, so tenths ends
         // as ten times the magnitude rounded, with a half going up. For 0.25 the sum is exactly 5,
         // which lifts floor(2.5)=2 to 3 and gives "0.3".
-        while (total - (2 * product + 1) + carried >= 0)
+        while (total - (2 * tenths + 1) + carried >= 0)
         {
-            product += 1;
+            tenths += 1;
         }
-        // Lowers a product that came out one too high. It never goes below zero.
-        while (product > 0 && total - (2 * product - 1) + carried < 0)
+        // Lowers tenths when it came out one too high. It never goes below zero.
+        while (tenths > 0 && total - (2 * tenths - 1) + carried < 0)
         {
-            product -= 1;
+            tenths -= 1;
         }
-        // A product of 123 splits into 12 and the digit 3, which reads "12.3".
-        double whole = System.Math.Floor(product / 10);
-        return (value < 0 ? "-" : "") + JavaScript.JsText.number(whole) + "." + JavaScript.JsText.number(product - whole * 10);
+        // A tenths value of 123 splits into 12 and the digit 3, which reads "12.3".
+        double whole = System.Math.Floor(tenths / 10);
+        return (value < 0 ? "-" : "") + JavaScript.JsText.number(whole) + "." + JavaScript.JsText.number(tenths - whole * 10);
     }
 
     // Escapes text for SVG, the ampersand first.
