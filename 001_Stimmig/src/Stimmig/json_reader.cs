@@ -7,25 +7,25 @@ internal sealed class json_reader {
     /// the whole text being read; 'at' is the index of the next character to look at and only moves
     /// forward.
     /// </summary>
-    private string arc;
+    private string text;
     private int at;
     private int depth;
     public json_reader(string text) =>
-        arc = text;
+        this.text = text;
 
     private System.Exception problem(string message) {
-        string a = arc.Substring(0, at);
-        int b = a.Split('\n').Length;
-        return new System.FormatException($"JSON, line {b}, column {at - a.LastIndexOf('\n')}: {message}");
+        string before = text.Substring(0, at);
+        int line = before.Split('\n').Length;
+        return new System.FormatException($"JSON, line {line}, column {at - before.LastIndexOf('\n')}: {message}");
     }
 
     private void space() {
-        while (at < arc.Length && char.IsWhiteSpace(arc[at]))
+        while (at < text.Length && char.IsWhiteSpace(text[at]))
             at++;
     }
 
     private bool word(string expected) {
-        if (at + expected.Length > arc.Length || arc.Substring(at, expected.Length) != expected)
+        if (at + expected.Length > text.Length || text.Substring(at, expected.Length) != expected)
             return false;
         at += expected.Length;
         return true;
@@ -33,20 +33,20 @@ internal sealed class json_reader {
 
     public void end() {
         space();
-        if (at < arc.Length)
+        if (at < text.Length)
             throw problem("the text goes on behind its value");
     }
 
     public json_value value() {
         space();
-        if (at >= arc.Length)
+        if (at >= text.Length)
             throw problem("a value expected");
-        char c = arc[at];
+        char c = text[at];
         if (c == '[' || c == '{') {
             // at most 64 lists or records may be open at once; the 65th opener is refused before
             // it is read.
-            if (depth == 64)
-                throw problem($"lists and records are in one another more than {64} deep");
+            if (depth == json.deepest)
+                throw problem($"lists and records are in one another more than {json.deepest} deep");
             depth++;
             var made = c == '{' ? @record() : list();
             depth--;
@@ -76,26 +76,26 @@ internal sealed class json_reader {
         space();
         // an empty record is only taken right after '{'. After a ',' a name is required, so a
         // trailing comma is an error.
-        if (at < arc.Length && arc[at] == '}') {
+        if (at < text.Length && text[at] == '}') {
             at++;
             return made;
         }
         while (true) {
             space();
-            if (at >= arc.Length || arc[at] != '"')
+            if (at >= text.Length || text[at] != '"')
                 throw problem("the name of a member expected");
             string name = quoted();
             space();
-            if (at >= arc.Length || arc[at] != ':')
+            if (at >= text.Length || text[at] != ':')
                 throw problem("':' expected");
             at++;
             made.@set(name, value());
             space();
-            if (at < arc.Length && arc[at] == ',') {
+            if (at < text.Length && text[at] == ',') {
                 at++;
                 continue;
             }
-            if (at < arc.Length && arc[at] == '}') {
+            if (at < text.Length && text[at] == '}') {
                 at++;
                 return made;
             }
@@ -110,18 +110,18 @@ internal sealed class json_reader {
         space();
         // as with records, ']' is only taken when no item came before; after a ',' it fails in
         // value().
-        if (at < arc.Length && arc[at] == ']') {
+        if (at < text.Length && text[at] == ']') {
             at++;
             return made;
         }
         while (true) {
             made.items.Add(value());
             space();
-            if (at < arc.Length && arc[at] == ',') {
+            if (at < text.Length && text[at] == ',') {
                 at++;
                 continue;
             }
-            if (at < arc.Length && arc[at] == ']') {
+            if (at < text.Length && text[at] == ']') {
                 at++;
                 return made;
             }
@@ -133,10 +133,10 @@ internal sealed class json_reader {
         int start = at;
         // the run of number characters is taken loosely here; json.number_of alone decides whether
         // it is a number.
-        while (at < arc.Length && (char.IsDigit(arc[at]) || arc[at] == '-' || arc[at] == '+' || arc[at] == '.' ||
-                arc[at] == 'e' || arc[at] == 'E'))
+        while (at < text.Length && (char.IsDigit(text[at]) || text[at] == '-' || text[at] == '+' || text[at] == '.' ||
+                text[at] == 'e' || text[at] == 'E'))
             at++;
-        return json.number_of(arc.Substring(start, at - start));
+        return json.number_of(text.Substring(start, at - start));
     }
 
     // a string, between its quotes, with the escapes decoded.
@@ -147,19 +147,19 @@ internal sealed class json_reader {
         var parts = new System.Collections.Generic.List<string>();
         int startPart = at;
         while (true) {
-            if (at >= arc.Length)
+            if (at >= text.Length)
                 throw problem("the text has no end");
-            char c = arc[at];
+            char c = text[at];
             at++;
             if (c == '"')
                 break;
             if (c != '\\')
                 continue;
             // at is already past the backslash, hence the - 1.
-            parts.Add(arc.Substring(startPart, at - 1 - startPart));
-            if (at >= arc.Length)
+            parts.Add(text.Substring(startPart, at - 1 - startPart));
+            if (at >= text.Length)
                 throw problem("the text has no end");
-            char e = arc[at];
+            char e = text[at];
             at++;
             if (e == 'n')
                 parts.Add("\n");
@@ -172,13 +172,13 @@ internal sealed class json_reader {
             else if (e == 'f')
                 parts.Add("\f");
             else if (e == 'u') {
-                if (at + 4 > arc.Length)
+                if (at + 4 > text.Length)
                     throw problem("the text has no end");
                 int code = 0;
                 for (int i = 0; i < 4; i++) {
                     // reads one character, case folded, so both "00E9" and "00e9" give 233 (14 *
                     // 16 + 9).
-                    int one = "0123456789abcdef".IndexOf(arc.Substring(at + i, at + i + 1 - (at + i)).ToLower());
+                    int one = "0123456789abcdef".IndexOf(text.Substring(at + i, at + i + 1 - (at + i)).ToLower());
                     if (one < 0)
                         throw problem("four hexadecimal digits expected behind \\u");
                     code = code * 16 + one;
@@ -189,7 +189,7 @@ internal sealed class json_reader {
                 parts.Add($"{e}");
             startPart = at;
         }
-        parts.Add(arc.Substring(startPart, at - 1 - startPart));
+        parts.Add(text.Substring(startPart, at - 1 - startPart));
         // with no escape there is one part, and it is returned without joining.
         if (parts.Count == 1)
             return parts[0];

@@ -3,7 +3,8 @@ namespace Stimmig;
 
 /// <summary>One `clef` of the MusicXML file, condensed to the one mark that decides how the
 ///   staff reads: the sign letter, the line it sits on, and its octave shift. The common
-///   pairs have names (`learning.cs` decides which); anything else shows its own letter.</summary>
+///   pairs have names (G8, G and F in choir_checker's clef_text); anything else shows its sign
+///   and line, as C3.</summary>
 internal sealed record staff_clef(string sign, int line, int octave);
 
 /// <summary>The `time` element, condensed to what the timeline needs: how many quarter beats
@@ -28,10 +29,9 @@ internal sealed class tempo_change
 }
 
 
-/// <summary>One ending's brackets — v2013's memory: the MusicXML `volta` the browser note
-///   remembered, each `ending` carried the brackets it opened or closed (numbers, type, and the
-///   pass count a `stop` said), so an ending drew the right corners and the closing sound one
-///   marker span the whole group once. `last` is the pass count on whichever bracket reads it.</summary>
+/// <summary>The ending bracket over one measure: the ending's `numbers`, whether the bracket
+///   starts in this measure (`first`), and in `last` the ending's stop type ("stop" or
+///   "discontinue") where the bracket ends, else null or empty.</summary>
 internal sealed record volta_bracket(List<int> numbers, bool first, string? last);
 
 /// <summary>One chord name — v2013's `chordsymbol`: whose ear it goes in and where the name reads,
@@ -122,7 +122,7 @@ internal sealed class score_measure
         expression_text = "";
         tempos = [];
         // 120 bpm holds at the measure's start until a tempo says otherwise.
-        tempo_start = 120;
+        tempo_start = music_xml.default_tempo;
         chords = [];
     }
 
@@ -139,10 +139,9 @@ internal sealed class score_measure
     }.Where(said => said.Length > 0));
 }
 
-/// <summary>One `note` element's pitches — every head of a chord is here (`step` is the
-///   staff line, `alter` the accidental as the file wrote it; rests and unpitched heads have
-///   none). `midi` and `name` say what is heard and written: #s up, flats down, sharps as
-///   `#`/`b` spelling — on the staff and in the notename column (sounds match the embedded player, since the player reads the ABC rendered from the same file).</summary>
+/// <summary>One head of a `note` element or chord: `step` is the staff position (7 per octave),
+///   `midi` the pitch number heard, `name` the note name shown, and `accidental` the sharp, flat
+///   or natural the file wrote, else null.</summary>
 internal sealed class note_head
 {
     public readonly xml_element element;
@@ -165,8 +164,8 @@ internal sealed class note_head
     }
 }
 
-/// <summary>One `grace` note or grace chord before an event — heads only, the way the ABC
-///   export writes it (`{cAG}`); no beat is lost (grace elements carry no `duration`).</summary>
+/// <summary>One `grace` note or grace chord before an event — heads only, with its slash and
+///   type; no beat is lost (grace elements carry no `duration`).</summary>
 internal sealed class grace_note
 {
     public readonly List<note_head> heads;
@@ -194,9 +193,8 @@ internal sealed class lyric_syllable
     public readonly string text;
     public readonly string syllabic;
     public readonly bool spoken;
-    /// <summary>True when this syllable hangs on an earlier verse's takes — MusicXML repeats no
-    ///   lyrics, so the reader lends the takes and the row draws them grey (the word lent); the
-    ///   v2013 draw logic used to carry grey lines by hand (v2013-rekonstruktion).</summary>
+    /// <summary>True for a copy made by lent(): with spoken words on, a written syllable whose
+    ///   verse has no phonetic line is kept as such a copy.</summary>
     public readonly bool borrowed;
     /// <summary>
     /// Verse is not a constructor argument and stays writable, so it can be assigned after
@@ -223,8 +221,8 @@ internal sealed class lyric_syllable
 
 
 
-/// <summary>A `tuplet` bracket pair — v2013's `xnotetupletstart`/`xnotetupletstop`, angled
-///   over the notes above their numbers (`tupletmarkers.da`).</summary>
+/// <summary>The `tuplet` brackets on one event: `start` holds the tuplet's count where a bracket
+///   begins, and `stop` is set where one ends.</summary>
 internal sealed class tuplet_mark
 {
     /// <summary>
@@ -235,12 +233,9 @@ internal sealed class tuplet_mark
 }
 
 
-/// <summary>One timeline event — a `note` element or a `<forward>` hole (v2017's `TONHOEHE #`,
-///   plus v2013's stumm-events standing in for the forwards v2013 drew the line through,
-///   `graphicmeasures.da`), timed in beats from the piece's beginning: a bundle of heads
-///   (chord members share `at`), the face the file gave (`whole` stands for a full
-///   measure, the way it does in MusicXML), the dots, whether it is a rest, and the ties
-///   across a chord — v2017's four drawing boxes, kept until the score is drawn.</summary>
+/// <summary>One timeline event — a `note` element, timed in beats from the piece's beginning:
+///   a bundle of heads (chord members share `at`), the type the file gave (`whole` when it gave
+///   none), the dots, whether it is a rest, its graces, articulations, beams, lyrics and tuplet.</summary>
 internal sealed class note_event
 {
     public readonly xml_element element;
@@ -252,9 +247,8 @@ internal sealed class note_event
     public string type;
     public int dots;
     public bool rest;
-    /// <summary>A whole measure's pause, whatever face it wears (`measure="yes"`,
-    ///   musicxml.md): v2013's `#P` — one gap long enough for the measure though only
-    ///   a beat long (`componieren`'s monitor) — not reading.</summary>
+    /// <summary>A whole measure's rest: a rest with `measure="yes"` or with no `type`, drawn as a
+    ///   whole rest in the middle of the measure.</summary>
     public bool measure_rest;
     public List<note_head> heads;
     public List<grace_note> graces;
@@ -288,11 +282,9 @@ internal sealed class note_event
     }
 }
 
-/// <summary>A `direction` child that says a word or a marking — v2017's `#PU`/`_y5` lines
-///   ("PU " plus the words, `!breath` for a breath mark, `!fermata` for a fermata over its
-///   note, `!sound pizz.=ppiz.` for a pizzicato, `!sound ();` for a visible "unused" dot):
-///   what it carries for the snippet gutter. (v2013 letters a rehearsal figure's words
-///   black on a one-line colour — a highlight, de-adopted; letters are plain black.)</summary>
+/// <summary>A `direction` child kept as a mark at its beat: `kind` is dynamic, wedge, entry (a
+///   numbered rehearsal mark) or words, and `value` holds the dynamic's name, the wedge type or
+///   the text.</summary>
 internal sealed record direction_mark(double at, mark_kind kind, string value, xml_element element);
 
 /// <summary>One measure of one part — what the timeline events are built from: the
@@ -301,7 +293,6 @@ internal sealed record direction_mark(double at, mark_kind kind, string value, x
 internal sealed record part_measure(xml_element element, List<note_event> events,
     List<direction_mark> marks, staff_clef clef, bool clef_change);
 
-/// <summary>A slur's start and end — the way v2013 drew it: a convex arc over the notes,
-///   from one shoulder height to the other, with inner tips that slope down and in
-///   under the staff (musicxml.md); the heights vary per slur (v2013-rekonstruktion).</summary>
+/// <summary>A slur's start and end: the events it begins and ends on. A slur that starts and
+///   stops on the same note is not kept.</summary>
 internal sealed record slur_span(note_event first, note_event last);

@@ -167,11 +167,11 @@ internal sealed class notation_reader
                     // Each entry needs an id before '='. The id may not contain a space or look
                     // like a measure header, and it needs a name after '='. Every id may be
                     // declared once.
-                    int is_ = added.IndexOf('=');
-                    string id = is_ > 0 ? added.Substring(0, is_).Trim()
+                    int equals_at = added.IndexOf('=');
+                    string id = equals_at > 0 ? added.Substring(0, equals_at).Trim()
                                         : "",
-                           name_of = is_ > 0
-                                     ? loose.trimmed(added.Substring(is_ + 1))
+                           name_of = equals_at > 0
+                                     ? loose.trimmed(added.Substring(equals_at + 1))
                                      : "";
                     if (id.Length == 0 || name_of.Length == 0
                         || id.Contains(' ') || id[0] == 'm' && id.Length > 1
@@ -191,10 +191,10 @@ internal sealed class notation_reader
             case "clefs":
                 foreach (string written in value.Split(','))
                 {
-                    int is_ = written.IndexOf('=');
-                    string id = is_ > 0 ? written.Substring(0, is_).Trim() : "",
-                           clef = is_ > 0
-                                  ? written.Substring(is_ + 1).Trim() : "";
+                    int equals_at = written.IndexOf('=');
+                    string id = equals_at > 0 ? written.Substring(0, equals_at).Trim() : "",
+                           clef = equals_at > 0
+                                  ? written.Substring(equals_at + 1).Trim() : "";
                     // A clef can only name a voice already declared, so 'clefs:' must come after
                     // 'parts:'.
                     if (!this.part_ids.Contains(id))
@@ -564,23 +564,23 @@ internal sealed class notation_reader
                bass = slash >= 0 ? said.Substring(slash + 1) : null;
         (string letter, int alter, string kind)? root
             = notation_reader.root_of(name),
-             lowered = bass == null ? null
+             bass_root = bass == null ? null
                                     : notation_reader.root_of(bass);
         // A bass after '/' is a root with no kind of its own, as in C/E.
-        if (root == null || bass != null && (lowered == null
-                                             || lowered.Value.kind.Length > 0))
+        if (root == null || bass != null && (bass_root == null
+                                             || bass_root.Value.kind.Length > 0))
         {
             this.problem(line, "'[chord " + said
                 + "]' is no chord symbol: a root C to B with # or b, what it is (m, 7, maj7, m7, dim, aug, sus4, 6 …), and a bass behind '/'");
             return null;
         }
         // A kind that chord_symbols does not know is written as "other", keeping the written text.
-        string kind2 = chord_symbols.kind_of(root.Value.kind),
-               kind_xml = kind2 != null
-                          ? $"<kind text=\"{xml.escaped_attribute(root.Value.kind)}\">{kind2}</kind>"
+        string musicxml_kind = chord_symbols.kind_of(root.Value.kind),
+               kind_xml = musicxml_kind != null
+                          ? $"<kind text=\"{xml.escaped_attribute(root.Value.kind)}\">{musicxml_kind}</kind>"
                           : "<kind text=\"" + xml.escaped_attribute(root.Value.kind) + "\">other</kind>",
-               bass_xml = lowered == null ? ""
-                                          : $"<bass><bass-step>{lowered.Value.letter}</bass-step>{alter_xml("bass", lowered.Value.alter)}</bass>";
+               bass_xml = bass_root == null ? ""
+                                          : $"<bass><bass-step>{bass_root.Value.letter}</bass-step>{alter_xml("bass", bass_root.Value.alter)}</bass>";
         return $"<harmony><root><root-step>{root.Value.letter}</root-step>{alter_xml("root", root.Value.alter)}</root>{kind_xml}{bass_xml}</harmony>";
     }
 
@@ -667,23 +667,23 @@ internal sealed class notation_reader
             int colon = groups.IndexOf(':');
             // A bare 't' is 3 in the time of 2. With only the first number given, t2 → 2:3, t4 →
             // 4:3, t5 to t7 → :4 and t9 → :8. Any other count needs its second number.
-            int? three = groups.Length == 0 ? 3
+            int? actual = groups.Length == 0 ? 3
                        : notation_reader.whole(
                             colon >= 0 ? groups.Substring(0, colon) : groups),
-                 two = groups.Length == 0 ? 2
+                 normal = groups.Length == 0 ? 2
                        : (colon >= 0
                           ? notation_reader.whole(groups.Substring(colon + 1))
-                          : three == 2 ? 3 : three == 4 ? 3
-                          : three >= 5 && three <= 7 ? 4
-                          : three == 9 ? 8 : (int?)null);
-            if (three.GetValueOrDefault() <= 1 || two.GetValueOrDefault() <= 0)
+                          : actual == 2 ? 3 : actual == 4 ? 3
+                          : actual >= 5 && actual <= 7 ? 4
+                          : actual == 9 ? 8 : (int?)null);
+            if (actual.GetValueOrDefault() <= 1 || normal.GetValueOrDefault() <= 0)
             {
                 this.problem(line, "'" + token
                     + "': a tuplet is 't' (three in the time of two), 't5' or 't5:4'");
                 return null;
             }
-            event_.actual = three.GetValueOrDefault(3);
-            event_.normal = two.GetValueOrDefault(2);
+            event_.actual = actual.GetValueOrDefault(3);
+            event_.normal = normal.GetValueOrDefault(2);
         }
         foreach (char at in more)
             if (at == '~')
@@ -768,12 +768,12 @@ internal sealed class notation_reader
             // dotted quarter is 20160 × 3 / 2 = 30240 and a double-dotted one is 20160 × 7 / 4 =
             // 35280.
             int whole = notation_rules.type_ticks[event_.type] * ((1 << event_.dots + 1) - 1),
-                per_measure = 1 << event_.dots;
+                dot_divisor = 1 << event_.dots;
             // A length is refused rather than rounded if it has more than three dots, or if its
             // dots or tuplet would not give a whole number of ticks. This keeps the sums that
             // length_of compares exact.
-            if (event_.dots > 3 || whole % per_measure != 0
-                || event_.actual > 0 && whole / per_measure * event_.normal % event_.actual != 0)
+            if (event_.dots > 3 || whole % dot_divisor != 0
+                || event_.actual > 0 && whole / dot_divisor * event_.normal % event_.actual != 0)
             {
                 this.problem(line, "'" + token + "' has a length that cannot be written");
                 return null;
@@ -781,8 +781,8 @@ internal sealed class notation_reader
             // A tuplet scales the dotted length by normal/actual. A triplet eighth is 10080 × 2 /
             // 3 = 6720, so three of them fill one quarter.
             event_.ticks = event_.actual > 0
-                ? whole / per_measure * event_.normal / event_.actual
-                : whole / per_measure;
+                ? whole / dot_divisor * event_.normal / event_.actual
+                : whole / dot_divisor;
         }
         if (said != null)
             foreach (string verse in said.Split('|'))
@@ -828,7 +828,7 @@ internal sealed class notation_reader
     {
         System.Collections.Generic.List<int> keys
             = new System.Collections.Generic.List<int>();
-        System.Collections.Generic.List<int[]> begins
+        System.Collections.Generic.List<int[]> signatures
             = new System.Collections.Generic.List<int[]>();
         int key = this.fifths;
         int[] signature = this.time ?? this.measures[0].time;
@@ -837,7 +837,7 @@ internal sealed class notation_reader
             key = measure.fifths.GetValueOrDefault(key);
             signature = measure.time ?? signature;
             keys.Add(key);
-            begins.Add(signature);
+            signatures.Add(signature);
         }
         foreach (string part in this.part_ids)
         {
@@ -939,14 +939,14 @@ internal sealed class notation_reader
                         // and F5 are independent. The first time a position appears, the key
                         // signature is the reference. After that, the last alter written at that
                         // position within this measure is the reference.
-                        int name_of = head.octave * 7 + head.letter,
-                            position;
-                        int expect = written.TryGetValue(name_of, out position)
-                            ? position
+                        int position = head.octave * 7 + head.letter,
+                            last_alter;
+                        int expect = written.TryGetValue(position, out last_alter)
+                            ? last_alter
                             : notation_rules.key_alter(keys[at], head.letter);
                         if (head.alter != expect)
                             head.accidental = notation_rules.accidental_name(head.alter);
-                        written[name_of] = head.alter;
+                        written[position] = head.alter;
                     }
                     // Stops are put before starts so that a note which ends one slur and begins
                     // another frees the old number first.
@@ -974,13 +974,13 @@ internal sealed class notation_reader
                             event_.slurs[start] = $"stop {open_slurs[open_slurs.Count - 1]}";
                             open_slurs.RemoveAt(open_slurs.Count - 1);
                         }
-                    for (int deg = 0; deg < event_.verses.Count; deg++)
+                    for (int verse = 0; verse < event_.verses.Count; verse++)
                     {
                         // Verses are tracked per voice. A verse that appears later starts with no
                         // word open.
-                        while (hanging_verse.Count <= deg)
+                        while (hanging_verse.Count <= verse)
                             hanging_verse.Add(false);
-                        string syllable = event_.verses[deg];
+                        string syllable = event_.verses[verse];
                         // An empty verse keeps its place in syllabic and extend, so verse numbers
                         // stay aligned. It does not change whether the verse's word is open.
                         if (syllable == null)
@@ -996,26 +996,26 @@ internal sealed class notation_reader
                         bool extend = syllable.EndsWith("_", System.StringComparison.Ordinal);
                         if (extend)
                             syllable = syllable.Substring(0, syllable.Length - 1);
-                        bool word_begins = syllable.EndsWith("-", System.StringComparison.Ordinal)
+                        bool goes_on = syllable.EndsWith("-", System.StringComparison.Ordinal)
                                            && syllable.Length > 1;
-                        if (word_begins)
+                        if (goes_on)
                             syllable = syllable.Substring(0, syllable.Length - 1);
-                        bool word_ends = syllable.StartsWith("-", System.StringComparison.Ordinal)
+                        bool continues_word = syllable.StartsWith("-", System.StringComparison.Ordinal)
                                          && syllable.Length > 1;
-                        if (word_ends)
+                        if (continues_word)
                             syllable = syllable.Substring(1);
-                        if (word_ends && !hanging_verse[deg])
-                            this.problem(event_.line, $"m{measure.number} {part}: '-{syllable}' continues a word, but the syllable before it in verse {deg + 1} has no '-' at its end");
-                        else if (!word_ends && hanging_verse[deg])
-                            this.problem(event_.line, $"m{measure.number} {part}: '{syllable}' in verse {deg + 1} follows a syllable that ends with '-': write '-{syllable}' where it is the rest of that word, or take the '-' away");
-                        event_.verses[deg] = syllable;
+                        if (continues_word && !hanging_verse[verse])
+                            this.problem(event_.line, $"m{measure.number} {part}: '-{syllable}' continues a word, but the syllable before it in verse {verse + 1} has no '-' at its end");
+                        else if (!continues_word && hanging_verse[verse])
+                            this.problem(event_.line, $"m{measure.number} {part}: '{syllable}' in verse {verse + 1} follows a syllable that ends with '-': write '-{syllable}' where it is the rest of that word, or take the '-' away");
+                        event_.verses[verse] = syllable;
                         // Whether the syllable before was open ("-" at its end) and whether this
                         // one is open give begin, middle, end or single.
-                        event_.syllabic.Add(hanging_verse[deg]
-                            ? word_begins ? "middle" : "end"
-                              : word_begins ? "begin" : "single");
+                        event_.syllabic.Add(hanging_verse[verse]
+                            ? goes_on ? "middle" : "end"
+                              : goes_on ? "begin" : "single");
                         event_.extend.Add(extend);
-                        hanging_verse[deg] = word_begins;
+                        hanging_verse[verse] = goes_on;
                     }
                 }
                 // Tuplet brackets are made per measure, so a bracket never crosses a bar line.
@@ -1059,17 +1059,17 @@ internal sealed class notation_reader
                 this.problem(line, id + ": the hairpin begun here is not ended with [/]; Stimmig leaves out a hairpin without an end");
         for (int at = 0; at < this.measures.Count; at++)
         {
-            this.length_of(this.measures[at], begins[at]);
+            this.length_of(this.measures[at], signatures[at]);
             // A pickup is counted from the end of its measure, so beats fall where they would in a
             // full measure. A one-quarter pickup in 3/4 gets an offset of 60480 − 20160 = 40320
             // and starts on the third beat.
-            int ticks = begins[at][0] * 4 * 20160 / begins[at][1],
+            int ticks = signatures[at][0] * 4 * notation_rules.quarter / signatures[at][1],
                 offset = this.measures[at].pickup
                          && this.measures[at].length < ticks
                          ? ticks - this.measures[at].length : 0;
             foreach (string part in this.part_ids)
                 notation_reader.beams_of(
-                    this.measures[at].voices[part], begins[at], offset);
+                    this.measures[at].voices[part], signatures[at], offset);
         }
     }
 
@@ -1083,7 +1083,7 @@ internal sealed class notation_reader
     void length_of(notation_measure measure,
                    int[] signature)
     {
-        int per_measure = signature[0] * 4 * 20160 / signature[1];
+        int per_measure = signature[0] * 4 * notation_rules.quarter / signature[1];
         System.Collections.Generic.Dictionary<string, int> each
             = new System.Collections.Generic.Dictionary<string, int>();
         foreach (string part in this.part_ids)
@@ -1106,8 +1106,7 @@ internal sealed class notation_reader
         // written while there is a problem.
         if (each.Values.Distinct().Count() > 1)
         {
-            int report_line = measure.line;
-            this.problem(report_line, $"m{measure.number}: the voices are not equally long: {string.Join(", ", each.Select((System.Collections.Generic.KeyValuePair<string, int> entry) => entry.Key + " " + notation_rules.quarters(entry.Value)))} quarters");
+            this.problem(measure.line, $"m{measure.number}: the voices are not equally long: {string.Join(", ", each.Select((System.Collections.Generic.KeyValuePair<string, int> entry) => entry.Key + " " + notation_rules.quarters(entry.Value)))} quarters");
             return;
         }
         // If each is empty, every voice has R, so a pickup or shortened measure would have no
@@ -1147,7 +1146,7 @@ internal sealed class notation_reader
     {
         // The beat for beaming is a dotted quarter (30240) when the lower number is 8 and the
         // upper one divides by 3 (3/8, 6/8, 9/8, 12/8). Otherwise it is a quarter (20160).
-        int unit = signature[1] == 8 && signature[0] % 3 == 0 ? 30240 : 20160;
+        int beat_ticks = signature[1] == 8 && signature[0] % 3 == 0 ? notation_rules.quarter * 3 / 2 : notation_rules.quarter;
         System.Collections.Generic.List<notation_event> group
             = new System.Collections.Generic.List<notation_event>();
         void close()
@@ -1173,7 +1172,7 @@ internal sealed class notation_reader
                         }
             group = new System.Collections.Generic.List<notation_event>();
         }
-        int at_tick = offset, group_unit = -1;
+        int at_tick = offset, group_beat = -1;
         foreach (notation_item item in items)
         {
             notation_event event_ = item.note;
@@ -1183,19 +1182,19 @@ internal sealed class notation_reader
                 continue;
             bool beamed = !event_.rest
                           && notation_rules.beam_levels.ContainsKey(event_.type);
-            int measure_unit = at_tick / unit;
+            int beat = at_tick / beat_ticks;
             // A rest, a length with no beam level, a new beat, or a note that runs past the end of
             // its beat closes the group. The note's last tick (start + ticks − 1) decides which
             // beat it ends in.
-            if (!beamed || measure_unit != group_unit
-                || (at_tick + event_.ticks - 1) / unit != measure_unit)
+            if (!beamed || beat != group_beat
+                || (at_tick + event_.ticks - 1) / beat_ticks != beat)
                 close();
             // A note that crosses a beat boundary stays unbeamed even though it closed the group
             // before it.
-            if (beamed && (at_tick + event_.ticks - 1) / unit == measure_unit)
+            if (beamed && (at_tick + event_.ticks - 1) / beat_ticks == beat)
             {
                 group.Add(event_);
-                group_unit = measure_unit;
+                group_beat = beat;
             }
             at_tick += event_.ticks;
         }
@@ -1225,11 +1224,11 @@ internal sealed class notation_reader
             if (event_.actual == 0)
                 continue;
             open.Add(event_);
-            // of_it is the note's length without the tuplet ratio, for example 6720 × 3 / 2 =
+            // plain_ticks is the note's length without the tuplet ratio, for example 6720 × 3 / 2 =
             // 10080 for a triplet eighth.
-            int of_it = event_.ticks * event_.actual / event_.normal;
-            written += of_it;
-            shortest = shortest == 0 ? of_it : System.Math.Min(shortest, of_it);
+            int plain_ticks = event_.ticks * event_.actual / event_.normal;
+            written += plain_ticks;
+            shortest = shortest == 0 ? plain_ticks : System.Math.Min(shortest, plain_ticks);
             // A bracket is full once its notes add up to actual × the shortest note among them.
             // Three triplet eighths give 3 × 10080 ≥ 3 × 10080. A triplet quarter plus a triplet
             // eighth also closes it: 20160 + 10080 ≥ 3 × 10080.
@@ -1249,7 +1248,7 @@ internal sealed class notation_reader
     {
         // The greatest length that divides every note of the piece,
         // in ticks, of which a quarter has 20160.
-        int scale = 20160;
+        int scale = notation_rules.quarter;
         foreach (notation_measure measure in this.measures)
             foreach (System.Collections.Generic.List<notation_item> items in
                      measure.voices.Values)
@@ -1289,7 +1288,7 @@ internal sealed class notation_reader
             string id = this.part_ids[part];
             lines.Add($"  <part id=\"P{part + 1}\">");
             for (int at = 0; at < this.measures.Count; at++)
-                this.measure_xml(lines, this.measures[at], at, part, id, 20160 / scale);
+                this.measure_xml(lines, this.measures[at], at, part, id, notation_rules.quarter / scale);
             lines.Add("  </part>");
         }
         lines.Add("</score-partwise>");
@@ -1330,10 +1329,10 @@ internal sealed class notation_reader
         if (part == 0 && measure.mark != null)
             lines.Add("      <direction placement=\"above\"><direction-type><rehearsal>"
                       + xml.escaped(measure.mark) + "</rehearsal></direction-type></direction>");
-        int per_tick = 20160 / divisions;
+        int ticks_per_division = notation_rules.quarter / divisions;
         foreach (notation_item item in measure.voices[id])
             lines.Add("      " + (item.direction
-                ?? notation_reader.note_xml(item.note, per_tick)));
+                ?? notation_reader.note_xml(item.note, ticks_per_division)));
         System.Collections.Generic.List<string> right = new System.Collections.Generic.List<string>();
         // A repeat end always draws light-heavy, whatever bar_style says.
         if (measure.repeat_end)

@@ -80,14 +80,14 @@ internal sealed class score_reader
             score.parts.Add(part(element, score.parts.Count, found ?? new part_listing("", "", part_sound.voice)));
         }
 
-        score_measure? empty = score.measures.FirstOrDefault(measure => measure.tempos.Count > 0);
-        // The starting tempo is the earliest change in the first measure that has any, or 120 when
+        score_measure? first_with_tempo = score.measures.FirstOrDefault(measure => measure.tempos.Count > 0);
+        // The starting tempo is the earliest change in the first measure that has any, or music_xml.default_tempo when
         // there is none.
-        double running = empty?.tempos.OrderBy(change => change.at).First().bpm ?? 120;
+        double running = first_with_tempo?.tempos.OrderBy(change => change.at).First().bpm ?? music_xml.default_tempo;
         score.tempo = running;
         int fifths = 0;
-        time_signature atime = new(4, 4);
-        double mstart = 0;
+        time_signature time = new(4, 4);
+        double measure_start = 0;
         List<int>? ending = null;
         for (int index = 0; index < score.measures.Count; index++)
         {
@@ -96,9 +96,9 @@ internal sealed class score_reader
             // flagged as showing a key; later ones only when the key changes.
             if (!measure.show_key) measure.fifths = fifths;
             else measure.show_key = index > 0 && measure.fifths != fifths;
-            if (!measure.show_time) measure.time = atime;
+            if (!measure.show_time) measure.time = time;
             fifths = measure.fifths;
-            atime = measure.time;
+            time = measure.time;
             // An empty ending list closes a bracket. A non-empty one opens a bracket that carries
             // on to the following measures until an ending stop or a backward repeat.
             if (measure.endings != null) ending = measure.endings.Count > 0 ? measure.endings : null;
@@ -106,9 +106,9 @@ internal sealed class score_reader
             if (!string.IsNullOrEmpty(measure.ending_stop) || measure.repeat_end) ending = null;
             // A missing length comes from the time signature in quarters: 3/8 gives 1.5, 6/8 gives
             // 3.
-            if (!(measure.duration > 0)) measure.duration = atime.beats * 4.0 / atime.beat_type;
-            measure.start = mstart;
-            mstart += measure.duration;
+            if (!(measure.duration > 0)) measure.duration = time.beats * 4.0 / time.beat_type;
+            measure.start = measure_start;
+            measure_start += measure.duration;
 
             measure.tempos = measure.tempos.OrderBy(change => change.at).ToList();
             measure.chords = measure.chords.OrderBy(chord => chord.at).ToList();
@@ -124,7 +124,7 @@ internal sealed class score_reader
             if (measure.jump != null && measure.jump_to == null)
                 measure.jump_to = score.measures.Any(other => other.to_coda) ? "coda" : score.measures.Any(other => other.fine) ? "fine" : "";
         }
-        score.duration = mstart;
+        score.duration = measure_start;
 
         // Verse labels sort by their leading number, then as text, so "10" comes after "2".
         List<string> numbers = verse_numbers.OrderBy(label => loose.leading_whole(label)).ThenBy(label => label, System.StringComparer.Ordinal).ToList();
@@ -133,15 +133,15 @@ internal sealed class score_reader
         score.verse_numbers = both ? numbers.SelectMany(label => new[] { "p" + label, label }).ToList() : spoken_mode == spoken_words.on ? numbers.Select(label => "p" + label).ToList() : numbers;
         score.phonetic = spoken_mode;
 
-        foreach (score_part available in score.parts)
+        foreach (score_part each_part in score.parts)
         {
             direction_mark? start = null;
-            int id = 0;
-            for (int index = 0; index < available.measures.Count; index++)
+            int start_measure = 0;
+            for (int index = 0; index < each_part.measures.Count; index++)
             {
-                foreach (note_event sung in available.measures[index].events)
+                foreach (note_event sung in each_part.measures[index].events)
                 {
-                    if (!sung.rest) available.has_notes = true;
+                    if (!sung.rest) each_part.has_notes = true;
                     foreach (lyric_syllable line in sung.lyrics) line.verse = numbers.IndexOf(line.number);
                     foreach (lyric_syllable spoken in sung.spoken) spoken.verse = numbers.IndexOf(spoken.number.Substring(1));
                     if (sung.spoken.Count > 0) score.has_phonetic = true;
@@ -161,15 +161,15 @@ internal sealed class score_reader
                     }
                 }
 
-                foreach (direction_mark new_mark in available.measures[index].marks.OrderBy(found => found.at).ToList())
+                foreach (direction_mark new_mark in each_part.measures[index].marks.OrderBy(found => found.at).ToList())
                 {
                     if (new_mark.kind != mark_kind.wedge) continue;
                     // A wedge start without a stop is replaced by the next start. A stop with no
                     // start is ignored. Spans may cross measures but not parts.
-                    if (new_mark.value != "stop") { start = new_mark; id = index; }
+                    if (new_mark.value != "stop") { start = new_mark; start_measure = index; }
                     else if (start != null)
                     {
-                        available.wedges.Add(new wedge_span(start.value, id, start.at, start.element, index, new_mark.at, new_mark.element));
+                        each_part.wedges.Add(new wedge_span(start.value, start_measure, start.at, start.element, index, new_mark.at, new_mark.element));
                         start = null;
                     }
                 }
@@ -252,14 +252,14 @@ internal sealed class score_reader
                         // positions stay correct.
                         string voice = text_of(inside, "voice") ?? "1";
                         voice_one ??= voice;
-                        xml_element? small = inside.child("grace");
-                        if (small != null)
+                        xml_element? grace = inside.child("grace");
+                        if (grace != null)
                         {
                             if (voice != voice_one) break;
                             if (inside.child("chord") != null && pending.Count > 0)
                                 pending[^1].heads.Add(head(inside));
                             else
-                                pending.Add(new grace_note(head(inside), small.attribute("slash") == "yes", text_of(inside, "type") ?? "eighth"));
+                                pending.Add(new grace_note(head(inside), grace.attribute("slash") == "yes", text_of(inside, "type") ?? "eighth"));
                             break;
                         }
                         // A chord note shares the previous note's start and never moves the

@@ -30,7 +30,7 @@ internal static class xml
 	/// <summary>Turns the line ends into LF and resolves the entity references of a text.</summary>
 	public static string decoded(string raw) => resolved(line_ends(raw));
 
-	/// <summary>Resolves a badge's value the way XML 1.0 asks it: line ends and tabs turned into spaces, entities resolved.</summary>
+	/// <summary>Resolves an attribute's value the way XML 1.0 asks it: line ends and tabs turned into spaces, entities resolved.</summary>
 	public static string attribute_value(string raw)
 	{
 		// Line ends are turned into LF first, so "\r\n" becomes one space.
@@ -89,7 +89,7 @@ internal static class xml
 	}
 }
 
-/// <summary>Reads a text of XML into a document, keeping names, badges and trivia - see <c>xml.read</c>.</summary>
+/// <summary>Reads a text of XML into a document, keeping names, attributes and trivia - see <c>xml.read</c>.</summary>
 internal sealed class xml_reader
 {
 	private string source;
@@ -104,16 +104,16 @@ internal sealed class xml_reader
 	private Exception problem(string message, int where)
 	{
 		int line = 1;
-		int row = 0;
+		int line_start = 0;
 		int next = source.IndexOf('\n');
 		while (next >= 0 && next < where)
 		{
 			line++;
-			row = next + 1;
+			line_start = next + 1;
 			next = source.IndexOf('\n', next + 1);
 		}
 
-		return new FormatException($"XML, line {line}, column {where - row + 1}: {message}");
+		return new FormatException($"XML, line {line}, column {where - line_start + 1}: {message}");
 	}
 
 	private static bool is_space(char letter) => letter == ' ' || letter == '\n' || letter == '\r' || letter == '\t';
@@ -215,8 +215,8 @@ internal sealed class xml_reader
 					if (close < 0) throw problem("the comment has no end", at);
 					// An "--" is found no later than the "-->", so this also rejects a comment
 					// ending in "--->".
-					int custom = source.IndexOf("--", at + 4, StringComparison.Ordinal);
-					if (custom < close) throw problem("'--' inside a comment", custom);
+					int dashes_at = source.IndexOf("--", at + 4, StringComparison.Ordinal);
+					if (dashes_at < close) throw problem("'--' inside a comment", dashes_at);
 					at = close + 3;
 					take(new xml_markup(xml_markup_kind.comment, source[from..at]), ref open, ref top);
 				}
@@ -288,7 +288,7 @@ internal sealed class xml_reader
 		return document;
 	}
 
-	// The badges behind the name, up to '>' or '/>'.
+	// The attributes behind the name, up to '>' or '/>'.
 	private void attributes_of(xml_element made, int start_of_tag)
 	{
 		for (;;)
@@ -302,7 +302,7 @@ internal sealed class xml_reader
 				return;
 			}
 
-			// Two badges, or a name and a badge, must be parted by space.
+			// Two attributes, or a name and an attribute, must be parted by space.
 			if (trivia.Length == 0) throw problem("a space expected in front of the attribute", at);
 			int from = at;
 			string key = name();

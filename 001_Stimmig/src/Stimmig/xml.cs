@@ -6,38 +6,38 @@ namespace Stimmig;
 
 // An XML reader, a writer and a tree that keep a text whole.
 //
-// The reader keeps what it reads: a tag remembers its name, its badges and the trivia - space
+// The reader keeps what it reads: a tag remembers its name, its attributes and the trivia - space
 // inside tags, space between attributes, the mark around values - and entities stay escaped in
 // text and attributes. Writing the tree back, without a change, gives back the text that was read.
 
-/// <summary>One badge of an element: the name, the raw value between the quotes and the trivia around them.</summary>
+/// <summary>One attribute of an element: the name, the raw value between the quotes and the trivia around them.</summary>
 internal sealed class xml_attribute
 {
-	private string _key;
+	private string _name;
 	private string _value;
-	private string _space;
-	private string _between;
-	private string _mark;
+	private string _before;
+	private string _assign;
+	private string _quote;
 
-	public xml_attribute(string key, string written, string space = " ", string between = "=", string mark = "\"")
+	public xml_attribute(string key, string raw, string space = " ", string between = "=", string mark = "\"")
 	{
-		_key = key;
-		_value = written;
-		_space = space;
-		_between = between;
-		_mark = mark;
+		_name = key;
+		_value = raw;
+		_before = space;
+		_assign = between;
+		_quote = mark;
 	}
 
-	public string name => _key;
+	public string name => _name;
 
 	public string raw => _value;
 
-	/// <summary>The space this badge is written behind.</summary>
-	public string before => _space;
+	/// <summary>The space this attribute is written behind.</summary>
+	public string before => _before;
 
-	public string assign => _between;
+	public string assign => _assign;
 
-	public string quote => _mark;
+	public string quote => _quote;
 
 	/// <summary>The value read, entities and the line ends the rule asks for are resolved.</summary>
 	public string value
@@ -45,25 +45,25 @@ internal sealed class xml_attribute
 		// Line ends and tabs in the raw text read back as spaces, so "a\r\nb" reads as "a b".
 		get => xml.attribute_value(_value);
 		// Double quotes are forced because escaped_attribute escapes '"' but not '\''. A value
-		// holding a single quote would end a single-quoted badge early.
-		set { _value = xml.escaped_attribute(value); _mark = "\""; }
+		// holding a single quote would end a single-quoted attribute early.
+		set { _value = xml.escaped_attribute(value); _quote = "\""; }
 	}
 
-	public xml_attribute clone() => new(_key, _value, _space, _between, _mark);
+	public xml_attribute clone() => new(_name, _value, _before, _assign, _quote);
 }
 
-/// <summary>A tag with its badges and the nodes standing inside it, in reading order.</summary>
+/// <summary>A tag with its attributes and the nodes standing inside it, in reading order.</summary>
 internal sealed class xml_element : xml_node
 {
 	private string _tag;
 
-	/// <summary>The badges of the tag, in the order they are written.</summary>
+	/// <summary>The attributes of the tag, in the order they are written.</summary>
 	public readonly List<xml_attribute> attributes;
 
 	/// <summary>Text, tags, CDATA sections and comments standing inside this element, in reading order.</summary>
 	public readonly List<xml_node> nodes;
 
-	/// <summary>The space between the last badge (or the name) and the end of the opening tag.</summary>
+	/// <summary>The space between the last attribute (or the name) and the end of the opening tag.</summary>
 	public string space_in_start;
 
 	/// <summary>The space between the name and the end of a closing tag.</summary>
@@ -215,19 +215,19 @@ internal sealed class xml_element : xml_node
 		return null;
 	}
 
-	/// <summary>The resolved value of the badge with this name, <c>null</c> with the badge missing.</summary>
+	/// <summary>The resolved value of the attribute with this name, <c>null</c> with the attribute missing.</summary>
 	public string attribute(string wanted) => found_attribute(wanted)?.value;
 
 	public bool has_attribute(string wanted) => found_attribute(wanted) != null;
 
-	/// <summary>Bends the badge with this name to the value, or sets it - standing behind the ones already there.</summary>
+	/// <summary>Bends the attribute with this name to the value, or sets it - standing behind the ones already there.</summary>
 	public void set_attribute(string wanted, string value)
 	{
 		if (found_attribute(wanted) is { } found) { found.value = value; return; }
 		attributes.Add(new(wanted, xml.escaped_attribute(value)));
 	}
 
-	/// <summary>Takes away the badge, if found.</summary>
+	/// <summary>Takes away the attribute, if found.</summary>
 	public void remove_attribute(string wanted)
 	{
 		if (found_attribute(wanted) is { } found) attributes.Remove(found);
@@ -300,7 +300,7 @@ internal sealed class xml_element : xml_node
 		parts.Add("<" + _tag);
 		foreach (xml_attribute attribute in attributes)
 		{
-			// Each badge is written from its kept trivia, so an untouched tag comes back byte for
+			// Each attribute is written from its kept trivia, so an untouched tag comes back byte for
 			// byte.
 			parts.Add(attribute.before + attribute.name + attribute.assign + attribute.quote + attribute.raw + attribute.quote);
 		}
@@ -325,10 +325,10 @@ internal sealed class xml_text : xml_node
 	private string _raw;
 	private bool _cdata;
 
-	public xml_text(string written, bool section)
+	public xml_text(string written, bool cdata)
 	{
 		_raw = written;
-		_cdata = section;
+		_cdata = cdata;
 	}
 
 	/// <summary>The text the way it stands in the file - entities escaped, a CDATA section without its frame, <c>cdata</c> tells them apart.</summary>
@@ -360,9 +360,9 @@ internal sealed class xml_markup : xml_node
 	private xml_markup_kind _kind;
 	private string _raw;
 
-	public xml_markup(xml_markup_kind sort, string written)
+	public xml_markup(xml_markup_kind kind, string written)
 	{
-		_kind = sort;
+		_kind = kind;
 		_raw = written;
 	}
 
@@ -412,10 +412,10 @@ internal sealed class xml_document
 	public bool holds(xml_node node) => ReferenceEquals(node.top, _root);
 }
 
-/// <summary>One tag of a selector: a name - <c>"*"</c> is every tag - a badge the tag must have, and how it stands under the one above: directly ('&gt;') or somewhere below.</summary>
+/// <summary>One tag of a selector: a name - <c>"*"</c> is every tag - an attribute the tag must have, and how it stands under the one above: directly ('&gt;') or somewhere below.</summary>
 internal sealed record xml_step(string name, string attribute, bool direct);
 
-/// <summary>Which tags match a simple selector. Read here: tag names, ' ' for standing anywhere below, '&gt;' with a space on either side for standing directly below, [name] for a badge the tag has, the star for every tag and ',' between alternatives.</summary>
+/// <summary>Which tags match a simple selector. Read here: tag names, ' ' for standing anywhere below, '&gt;' with a space on either side for standing directly below, [name] for an attribute the tag has, the star for every tag and ',' between alternatives.</summary>
 internal sealed class xml_selector
 {
 	private readonly List<List<xml_step>> alternatives;
@@ -429,22 +429,22 @@ internal sealed class xml_selector
 	private static List<xml_step> steps_of(string alternative)
 	{
 		List<xml_step> steps = new();
-		bool close = false;
+		bool direct = false;
 		foreach (string word in alternative.Split(' '))
 		{
 			if (word.Length == 0) continue;
-			// A '>' marks the next name as standing directly below; close goes back to false after
+			// A '>' marks the next name as standing directly below; direct goes back to false after
 			// that name.
-			if (word == ">") { close = true; continue; }
+			if (word == ">") { direct = true; continue; }
 			int bracket = word.IndexOf('[');
 			if ((bracket >= 0 && !word.EndsWith(']')) || word.Contains('>')) throw new ArgumentException("'" + alternative.Trim() + "' is no selector that is read here: names, '>' with a space on either side, and [attribute]");
 			// "a > b[c]" gives (a, null, false) and (b, c, true); "[c]" alone gives the name "*".
-			steps.Add(new(bracket == 0 ? "*" : (bracket > 0 ? word.Substring(0, bracket) : word), bracket < 0 ? null : word[(bracket + 1)..^1], close));
-			close = false;
+			steps.Add(new(bracket == 0 ? "*" : (bracket > 0 ? word.Substring(0, bracket) : word), bracket < 0 ? null : word[(bracket + 1)..^1], direct));
+			direct = false;
 		}
 
 		// No name, or a '>' with nothing behind it.
-		if (steps.Count == 0 || close) throw new ArgumentException("'" + alternative.Trim() + "' is no selector: it names no element");
+		if (steps.Count == 0 || direct) throw new ArgumentException("'" + alternative.Trim() + "' is no selector: it names no element");
 		return steps;
 	}
 

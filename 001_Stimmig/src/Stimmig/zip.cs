@@ -74,29 +74,29 @@ static class zip
         if (count == 0xffff || length < 0 || offset < 0 || offset + length > end)
             return null; // zip64 and split archives are not needed here
         var found = new List<zip_entry>();
-        int at2 = offset;
+        int record_at = offset;
         for (int i = 0; i < count; i++)
         {
             // 46 bytes is the fixed part of a central record, and each record must fit before the
             // end record.
-            if (at2 + 46 > end || four(bytes, at2) != central_mark) return null;
-            int name_length = two(bytes, at2 + 28);
-            int packed = four(bytes, at2 + 20);
-            int size = four(bytes, at2 + 24);
-            int header = four(bytes, at2 + 42);
-            if (packed < 0 || size < 0 || header < 0 || at2 + 46 + name_length > end)
+            if (record_at + 46 > end || four(bytes, record_at) != central_mark) return null;
+            int name_length = two(bytes, record_at + 28);
+            int packed = four(bytes, record_at + 20);
+            int size = four(bytes, record_at + 24);
+            int header = four(bytes, record_at + 42);
+            if (packed < 0 || size < 0 || header < 0 || record_at + 46 + name_length > end)
                 return null;
             // The name is decoded as UTF-8 whatever the flag bit says.
-            string name = new TextDecoder().decode(bytes.subarray(at2 + 46, at2 + 46 + name_length));
+            string name = new TextDecoder().decode(bytes.subarray(record_at + 46, record_at + 46 + name_length));
             found.Add(new zip_entry(
                 name,
-                method: two(bytes, at2 + 10),
-                crc: four(bytes, at2 + 16),
+                method: two(bytes, record_at + 10),
+                crc: four(bytes, record_at + 16),
                 packed_size: packed,
                 size: size,
                 header: header));
             // Step past the name, the extra field (length at +30) and the comment (length at +32).
-            at2 += 46 + name_length + two(bytes, at2 + 30) + two(bytes, at2 + 32);
+            record_at += 46 + name_length + two(bytes, record_at + 30) + two(bytes, record_at + 32);
         }
         return found;
     }
@@ -197,9 +197,9 @@ static class zip
         var made = new List<int>();
         for (int n = 0; n < 256; n++)
         {
-            int what = n;
-            for (int k = 0; k < 8; k++) what = (what & 1) != 0 ? unchecked((int)0xedb88320) ^ ((int)((uint)what >> 1)) : (int)((uint)what >> 1);
-            made.Add(what);
+            int crc = n;
+            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? unchecked((int)0xedb88320) ^ ((int)((uint)crc >> 1)) : (int)((uint)crc >> 1);
+            made.Add(crc);
         }
         return made;
     }
@@ -239,7 +239,7 @@ static class zip
                     _ => -1,
                 };
             // Everything from the first '=' onward is ignored.
-            if (letter == (int)'=') break;
+            if (letter == '=') break;
             // Any other character, line breaks included, is skipped rather than refused.
             if (digit >= 0) digits[held++] = digit;
         }
@@ -248,7 +248,7 @@ static class zip
         // Four digits make three bytes, and a tail of 2 or 3 digits makes 1 or 2. Ten digits give
         // 2 × 3 + 1 = 7 bytes.
         var made = new Uint8Array(held / 4 * 3 + (held % 4 == 0 ? 0 : held % 4 - 1));
-        int at2 = 0;
+        int written = 0;
         for (int i = 0; i < held; i += 4)
         {
             // Only the last group can be short, and after the check above it has at least two
@@ -257,9 +257,9 @@ static class zip
             int group = (digits[i] << 18) | (digits[i + 1] << 12)
                 | (left > 2 ? digits[i + 2] << 6 : 0)
                 | (left > 3 ? digits[i + 3] : 0);
-            made[at2++] = (group >> 16) & 0xff;
-            if (left > 2) made[at2++] = (group >> 8) & 0xff;
-            if (left > 3) made[at2++] = group & 0xff;
+            made[written++] = (group >> 16) & 0xff;
+            if (left > 2) made[written++] = (group >> 8) & 0xff;
+            if (left > 3) made[written++] = group & 0xff;
         }
         return made;
     }
