@@ -119,10 +119,10 @@ static class measure_table
 			if (factor == 1.0) continue;
 			// Durations, offsets and divisions are scaled together, so every ratio between them
 			// stays the same.
-			foreach (xml_element push in part.element.query_all("duration, offset, divisions"))
+			foreach (xml_element scaled in part.element.query_all("duration, offset, divisions"))
 			{
-				double value = loose.number(push.text);
-				if (loose.finite(value)) push.text = JavaScript.JsText.number(value * factor);
+				double value = loose.number(scaled.text);
+				if (loose.finite(value)) scaled.text = JavaScript.JsText.number(value * factor);
 			}
 		}
 	}
@@ -155,7 +155,7 @@ static class measure_table
 		}
 
 		List<scanned_note> notes = [];
-		HashSet<int> range = [];
+		HashSet<int> triplet_quarters = [];
 		List<xml_element> leading = [];
 		double at = 0.0;
 		scanned_note? last = null;
@@ -171,11 +171,11 @@ static class measure_table
 			}
 			// A grace note takes no time, changes nothing after it and belongs to the
 			// note after it, so its place is that note's place.
-			bool printed = item.child("pitch") != null;
+			bool pitched = item.child("pitch") != null;
 			// A grace note without a pitch is dropped.
 			if (item.child("grace") != null)
 			{
-				if (printed) leading.Add(item);
+				if (pitched) leading.Add(item);
 				continue;
 			}
 			// Notes that sound together carry the same place; only the first one moves
@@ -185,17 +185,17 @@ static class measure_table
 				// A chord tone takes the place and written length of the note before it, whatever
 				// its own duration says. A chord tone before any note has nothing to join and is
 				// dropped.
-				if (last != null && printed)
+				if (last != null && pitched)
 					notes.Add(new scanned_note(last.start, last.written, note_writing.midi_of(item), item, last.start == 0 && note_writing.has_tie(item, "stop")));
 				continue;
 			}
 			double duration = note_writing.number_of(item, "duration", 0.0);
 			// Rests get pitch 0 and are not listed, but they still move the place on.
-			scanned_note note = new(at, duration, printed ? note_writing.midi_of(item) : 0, item,
+			scanned_note note = new(at, duration, pitched ? note_writing.midi_of(item) : 0, item,
 				at == 0 && note_writing.has_tie(item, "stop"));
 			last = note;
 			at += note.written;
-			if (printed)
+			if (pitched)
 			{
 				notes.Add(note);
 				foreach (xml_element g in leading) result.graces.Add(new table_grace(note.start, note_writing.midi_of(g), g));
@@ -215,7 +215,7 @@ static class measure_table
 				}
 				// Marks every quarter the triplet touches. At 24 divisions, start 16 and length 16
 				// mark quarters 0 and 1.
-				for (int i = (int)Math.Floor(last.start / div); i * div < last.start + last.written; i++) range.Add(i);
+				for (int i = (int)Math.Floor(last.start / div); i * div < last.start + last.written; i++) triplet_quarters.Add(i);
 			}
 		}
 		if (notes.Any(note => !is_whole(note.start) || !is_whole(note.written)))
@@ -230,10 +230,10 @@ static class measure_table
 		// Compound time is driven by dotted quarters, pure time by its beats.
 		bool compound = time.beat_type == 8 && time.beats > 3 && time.beats % 3 == 0;
 		// Compound measures get a triplet grid only when they hold triplets.
-		if (!compound || range.Count > 0)
+		if (!compound || triplet_quarters.Count > 0)
 		{
 			// A last stretch shorter than a quarter gets no flag.
-			for (int i = 0; i < Math.Floor(result.length / div); i++) result.triplets.Add(range.Contains(i));
+			for (int i = 0; i < Math.Floor(result.length / div); i++) result.triplets.Add(triplet_quarters.Contains(i));
 		}
 		// At 24 divisions, 6/8 gives 36, 4/4 gives 24 and 3/8 gives 12. Beat types below 4 are
 		// raised to 4, so 2/2 also gives 24.

@@ -143,14 +143,14 @@ sealed class triplet_grid
 				continue;
 			}
 			// Ordinary values up to the next triplet quarter or to the end.
-			double stop2 = end;
+			double plain_end = end;
 			// The ordinary stretch stops at the first triplet quarter that begins before the end.
 			for (int next = quarter + 1; next * divisions < end; next++)
-				if (triple(next)) { stop2 = next * divisions; break; }
-			List<note_piece>? piece = note_values.split(at, stop2 - at, divisions, rest, beat);
-			if (piece == null) return null;
-			splits.AddRange(piece);
-			at = stop2;
+				if (triple(next)) { plain_end = next * divisions; break; }
+			List<note_piece>? pieces = note_values.split(at, plain_end - at, divisions, rest, beat);
+			if (pieces == null) return null;
+			splits.AddRange(pieces);
+			at = plain_end;
 		}
 		return splits;
 	}

@@ -20,7 +20,7 @@ static class bar_edits {
     // An optional sign must be followed by a digit; "a1" or an empty value give NaN.
     var at = (trimmed.Length > 0 && (trimmed[0] == '+' || trimmed[0] == '-')) ? 1 : 0;
     return (at < trimmed.Length && trimmed[at] >= '0' && trimmed[at] <= '9')
-      ? (double) loose.leading_whole(trimmed) : double.NaN;
+      ? loose.leading_whole(trimmed) : double.NaN;
   }
 
   //! Neue Taktnummern von vorn nach hinten durchzaehlen - ab der Nummer des ersten Taktes
@@ -228,9 +228,9 @@ static class bar_edits {
         else {
           set_barline_entry(line, "bar-style", on || last ? xml.element("bar-style", "light-heavy") : null);
           if (line.parent != null) {
-            var frame = line.child("ending");
+            var bracket = line.child("ending");
             // A bracket over a repeat end is closed; without the repeat it stays open.
-            if (frame != null) frame.set_attribute("type", on ? "stop" : "discontinue");
+            if (bracket != null) bracket.set_attribute("type", on ? "stop" : "discontinue");
           }
         }
       }

@@ -25,10 +25,10 @@ static class chord_edits
     public static typed_chord parse(string text)
     {
         // ♯ and ♭ are accepted and read as # and b.
-        string l = loose.trimmed(text).Replace("♯", "#").Replace("♭", "b");
+        string cleaned = loose.trimmed(text).Replace("♯", "#").Replace("♭", "b");
         // Letters A to H in either case; a b right after the letter is always a flat, and what
         // follows one slash is the bass.
-        JavaScript.RegExpMatch match = new JavaScript.RegExp("^([A-Ha-h])(#|b)?([^/]*)(?:\\/([A-Ha-h])(#|b)?)?$").exec(l);
+        JavaScript.RegExpMatch match = new JavaScript.RegExp("^([A-Ha-h])(#|b)?([^/]*)(?:\\/([A-Ha-h])(#|b)?)?$").exec(cleaned);
         if (match == null)
         {
             return null;
@@ -57,7 +57,7 @@ static class chord_edits
     /// <summary>Writes a chord symbol into a harmony element — root, kind and bass, keeping its offset.</summary>
     public static void write_harmony(xml_element harmony, typed_chord chord)
     {
-        xml_element at = harmony.child("offset");
+        xml_element offset = harmony.child("offset");
         // Everything but the offset is rebuilt; the offset goes last, after root, kind and bass,
         // as MusicXML orders them.
         harmony.clear();
@@ -82,9 +82,9 @@ static class chord_edits
             }
             harmony.append(bass);
         }
-        if (at != null)
+        if (offset != null)
         {
-            harmony.append(at);
+            harmony.append(offset);
         }
     }
 

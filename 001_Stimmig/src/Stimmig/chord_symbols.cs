@@ -78,13 +78,13 @@ internal static class chord_symbols
         if (!is_step(step)) return null;
         // A kind element with unknown text looks up as null and falls through to its text
         // attribute, then to the empty suffix.
-        string mode = suffixes.GetValueOrDefault(kind != null ? loose.trimmed(kind.text) : "major") ?? kind?.attribute("text") ?? "";
-        string base_step = said(bass, "bass-step").ToUpperInvariant();
+        string suffix = suffixes.GetValueOrDefault(kind != null ? loose.trimmed(kind.text) : "major") ?? kind?.attribute("text") ?? "";
+        string bass_step = said(bass, "bass-step").ToUpperInvariant();
         // Unreadable alterations give 0 and fractional ones round to whole semitones; without a
         // bass element the bass alteration is always 0.
         return new(element, step,
-            (int)JsMath.round(loose.otherwise(loose.number(said(root, "root-alter")), 0.0)), mode,
-            is_step(base_step) ? base_step : null,
+            (int)JsMath.round(loose.otherwise(loose.number(said(root, "root-alter")), 0.0)), suffix,
+            is_step(bass_step) ? bass_step : null,
             bass != null ? (int)JsMath.round(loose.otherwise(loose.number(said(bass, "bass-alter")), 0.0)) : 0);
     }
 }

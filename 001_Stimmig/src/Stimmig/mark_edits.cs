@@ -79,12 +79,12 @@ internal static class mark_edits
     // die Platzierung als Attribut.
     public static xml_element direction(xml_element content, string placement = "below")
     {
-        xml_element result_new = xml.element("direction");
+        xml_element made = xml.element("direction");
         xml_element direction_type = xml.element("direction-type");
-        result_new.set_attribute("placement", placement);
+        made.set_attribute("placement", placement);
         direction_type.append(content);
-        result_new.append(direction_type);
-        return result_new;
+        made.append(direction_type);
+        return made;
     }
 
     // Eine Anweisung an die Stelle ihres Zeitpunkts: am Taktende hinter die letzte Note,
@@ -165,12 +165,12 @@ internal static class mark_edits
             mark.kind == kind && Math.Abs(mark.at - sung.at) < 1e-06).ToList();
         // The same value again toggles the mark off. A different value replaces all old marks at
         // this place.
-        bool wanted = old.Any(mark => mark.value == value);
+        bool already_set = old.Any(mark => mark.value == value);
         foreach (direction_mark mark in old)
         {
             remove_direction_mark(mark.element);
         }
-        if (value.Length > 0 && !wanted)
+        if (value.Length > 0 && !already_set)
         {
             // An empty value only removes. The new direction goes directly before the event's
             // element.
@@ -237,11 +237,11 @@ internal static class mark_edits
 
     static xml_element wedge(string kind)
     {
-        xml_element result_new = xml.element("wedge");
-        result_new.set_attribute("type", kind);
+        xml_element made = xml.element("wedge");
+        made.set_attribute("type", kind);
         // Every wedge gets number "1".
-        result_new.set_attribute("number", "1");
-        return result_new;
+        made.set_attribute("number", "1");
+        return made;
     }
 
     public static edit_outcome add_wedge(music_score score, int part_index, int first_measure, double first_at, int last_measure, double last_at, string type)

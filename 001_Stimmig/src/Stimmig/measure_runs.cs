@@ -61,10 +61,9 @@ internal sealed class measure_runs
 }
 
 // Which bars sit swallowed inside one shared multi-rest: where every part
-// truly rests across them, the run prints as one bar (ADR-0037). A bar
+// truly rests across them, the run prints as one bar. A bar
 // carrying chords is never swallowed.
-// Derived from the score once per render, never stored
-// (ADR-0004 §7(b), ADR-0008 r7).
+// Derived from the score once per render, never stored.
 internal static class rest_runs
 {
     // the simultaneous-rest test over one part only
@@ -89,7 +88,7 @@ internal static class rest_runs
         && shared.jump == null;
 
     // a bar the run may continue into: one that may open a run, with no
-    // repeat start (ADR-0046(3)), no new section, no shown key or time, no
+    // repeat start, no new section, no shown key or time, no
     // segno or coda sign, no tempo or expression text, no tempo change and
     // no clef change in any part
     private static bool may_continue(score_measure shared, IEnumerable<score_part> parts, int measure)
@@ -145,7 +144,7 @@ internal static class rest_runs
                                       bool fifth_rests = false)
     {
         const string light = "<barline location=\"right\"><bar-style>light-light</bar-style></barline>";
-        const string seventh = "<harmony><root><root-step>F</root-step></root><kind>major</kind></harmony>";
+        const string harmony = "<harmony><root><root-step>F</root-step></root><kind>major</kind></harmony>";
         // Bars 1 to 4 rest in both parts, and bar 5 sings in the upper part unless fifth_rests.
         // Both parts close bar 7 with a light-light barline, the upper part's bar 8 carries a
         // harmony, and bar 9 sings.
@@ -161,7 +160,7 @@ internal static class rest_runs
                     fifth + (fifth_rests ? "<note><rest/><duration>4</duration></note>"
                                 : "<note><pitch><step>C</step><octave>5</octave></pitch><duration>4</duration><type>whole</type></note>"),
                     sixth + "<note><rest/><duration>4</duration></note>",
-                    "<note><rest/><duration>4</duration></note>" + light, seventh
+                    "<note><rest/><duration>4</duration></note>" + light, harmony
                         + "<note><rest/><duration>4</duration></note>",
                     "<note><pitch><step>C</step><octave>5</octave></pitch><duration>4</duration><type>whole</type></note>")}</part>\n"
                 + $"<part id=\"P2\">{bars(

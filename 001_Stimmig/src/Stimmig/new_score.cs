@@ -5,7 +5,7 @@ namespace Stimmig;
 /// One part of a new score: its name, abbreviation and clef.
 internal sealed record new_part(string name, string abbreviation, string clef);
 
-/// §5 blank score — partwise scaffold
+/// blank score — partwise scaffold
 internal static class new_score
 {
     /// Every measure of every part rests for the whole bar,

@@ -137,7 +137,7 @@ internal static class note_edits
         int last_position = note_writing.elements_of(last).Max(note => notes.IndexOf(note));
         // Boegen, die am Anfang noch offen sind oder im Bereich vorkommen, belegen ihre Nummer.
         HashSet<string> open = new HashSet<string>();
-        HashSet<string> needed = new HashSet<string>();
+        HashSet<string> taken = new HashSet<string>();
         for (int i = 0; i < notes.Count; i++)
         {
             // The open set is copied before this note's own marks are read, so slurs that start
@@ -147,7 +147,7 @@ internal static class note_edits
             {
                 foreach (string number in open)
                 {
-                    needed.Add(number);
+                    taken.Add(number);
                 }
             }
             foreach (xml_element mark in notes[i].query_all("notations > slur"))
@@ -165,13 +165,13 @@ internal static class note_edits
                 // free.
                 if (i >= first_position && i <= last_position)
                 {
-                    needed.Add(number);
+                    taken.Add(number);
                 }
             }
         }
         for (int number = 1; number <= 16; number++)
         {
-            if (!needed.Contains($"{number}"))
+            if (!taken.Contains($"{number}"))
             {
                 return $"{number}";
             }
@@ -269,26 +269,26 @@ internal static class note_edits
     }
 
     /// <summary>
-    /// For a tie only a is used: the partner is the matching tie stop in the next event, and b is
+    /// For a tie only from is used: the partner is the matching tie stop in the next event, and to is
     /// ignored. The tie start is removed even if no partner is found.
     /// </summary>
-    public static edit_outcome remove_arc(music_score score, int part_index, bool tie, note_place a, note_place b)
+    public static edit_outcome remove_arc(music_score score, int part_index, bool tie, note_place from, note_place to)
     {
         score_part part = score.parts[part_index];
-        note_event? first = event_at(part, a.measure, a.nth);
+        note_event? first = event_at(part, from.measure, from.nth);
         if (first == null)
         {
             return edit_outcome.failed("Dieser Bogen ist nicht mehr da.");
         }
         if (tie)
         {
-            if (a.head < 0 || a.head >= first.heads.Count)
+            if (from.head < 0 || from.head >= first.heads.Count)
             {
                 return edit_outcome.failed("Dieser Bogen ist nicht mehr da.");
             }
-            note_head head = first.heads[a.head];
+            note_head head = first.heads[from.head];
             note_writing.remove_tie(head.element, "start");
-            note_head? other = neighbour(part, a.measure, a.nth, 1)?.heads.Find(other =>
+            note_head? other = neighbour(part, from.measure, from.nth, 1)?.heads.Find(other =>
                 other.tie_stop && other.midi == head.midi);
             if (other != null)
             {
@@ -296,7 +296,7 @@ internal static class note_edits
             }
             return edit_outcome.made(head.element, "Haltebogen entfernt.");
         }
-        note_event? last = event_at(part, b.measure, b.nth);
+        note_event? last = event_at(part, to.measure, to.nth);
         if (last == null || !remove_slur(first, last))
         {
             return edit_outcome.failed("Dieser Bogen ist nicht mehr da.");
@@ -491,8 +491,8 @@ internal static class note_edits
             xml_element element = sung[index].element;
             foreach (xml_element old in element.children("lyric"))
             {
-                // A lyric without a number counts as "1". Old syllables of this number go on every
-                // sung note, even those beyond the typed syllables.
+                // A lyric without a number counts as "1". Old syllables of this number are removed
+                // from every sung note, even those beyond the typed syllables.
                 if ((old.attribute("number") ?? "1") == number)
                 {
                     old.remove();

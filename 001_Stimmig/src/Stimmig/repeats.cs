@@ -29,36 +29,36 @@ internal static class repeats
 				measures[at + 1].volta != null && !measures[at + 1].volta.first) at++;
 			return !measures[at].repeat_end;
 		}
-		int at_ = 0, back = 0, round = 1;
-		bool jumped_ = false;
+		int current = 0, back = 0, round = 1;
+		bool jumped = false;
 		// The cap of 8 entries per measure stops a malformed form from looping forever. For 20
 		// measures, that is 160 entries.
-		for (var after_coda = false; at_ < measures.Count && sequence.Count < measures.Count * 8;)
+		for (var after_coda = false; current < measures.Count && sequence.Count < measures.Count * 8;)
 		{
-			score_measure measure = measures[at_];
+			score_measure measure = measures[current];
 			// the pass after a D.C. or D.S., until the coda is reached
-			bool coda_run = jumped_ && !after_coda;
+			bool coda_run = jumped && !after_coda;
 			// a repeat start marks where the repeat comes back to
-			if (measure.repeat_start && back != at_) { back = at_; round = 1; }
+			if (measure.repeat_start && back != current) { back = current; round = 1; }
 			// brackets not meant for this time round are skipped
 			if (measure.volta != null && (coda_run
 				// after the jump: only the ending that does not repeat
-				? !last_volta(at_)
-				: !measure.volta.numbers.Contains(round))) { at_++; continue; }
-			sequence.Add(at_);
+				? !last_volta(current)
+				: !measure.volta.numbers.Contains(round))) { current++; continue; }
+			sequence.Add(current);
 			// Fine and To Coda only act in the returning pass
 			if (coda_run && measure.fine) break;
 			// Only a coda later than this measure is taken.
-			if (coda_run && measure.to_coda && coda > at_)
-				{ after_coda = true; at_ = back = coda; round = 1; continue; }
+			if (coda_run && measure.to_coda && coda > current)
+				{ after_coda = true; current = back = coda; round = 1; continue; }
 			if (measure.repeat_end && !coda_run && round < measure.repeat_times)
-				{ round++; at_ = back; continue; }
+				{ round++; current = back; continue; }
 			// the pass is complete; arm the next one
-			if (measure.repeat_end) { round = 1; back = at_ + 1; }
+			if (measure.repeat_end) { round = 1; back = current + 1; }
 			// Only one D.C. or D.S. is ever taken, and a D.S. with no segno is ignored.
-			if (measure.jump != null && !jumped_ && (measure.jump == "dc" || segno >= 0))
-				{ jumped_ = true; int go = measure.jump == "dc" ? 0 : segno; back = go; at_ = go; round = 1; continue; }
-			at_++;
+			if (measure.jump != null && !jumped && (measure.jump == "dc" || segno >= 0))
+				{ jumped = true; int go = measure.jump == "dc" ? 0 : segno; back = go; current = go; round = 1; continue; }
+			current++;
 		}
 		return sequence;
 	}

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 
 namespace Stimmig;
 
-/// §3 The part and the run of measures, first to last, that an edit may change.
+/// The part and the run of measures, first to last, that an edit may change.
 internal sealed record edit_reach(int part, int first, int last);
 
-/// §6 An edit, thought of as something to apply, so a gesture's whole plan can be checked against the
+/// An edit, thought of as something to apply, so a gesture's whole plan can be checked against the
 ///  whole score before any of it is written.
 internal abstract class score_edit
 {
@@ -18,7 +18,7 @@ internal abstract class score_edit
     public virtual edit_reach reach(music_score score) { return null; }
 }
 
-/// §6 Move a note (or a chord's one written note) up or down the staff.
+/// Move a note (or a chord's one written note) up or down the staff.
 internal sealed class pitch_edit : score_edit
 {
     int part;
@@ -41,7 +41,7 @@ internal sealed class pitch_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, measure); }
 }
 
-/// §8 Connect two notes with a slur, or sweep it away — the same gesture either way.
+/// Connect two notes with a slur, or sweep it away — the same gesture either way.
 internal sealed class arc_edit : score_edit
 {
     int part;
@@ -64,7 +64,7 @@ internal sealed class arc_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, Math.Min(from.measure, to.measure), Math.Max(from.measure, to.measure)); }
 }
 
-/// §11 Sweep away a slur, or a tie, by pointing at it: the two end notes whose choice resolves to that slur or tie.
+/// Sweep away a slur, or a tie, by pointing at it: the two end notes whose choice resolves to that slur or tie.
 internal sealed class arc_removal : score_edit
 {
     int part;
@@ -89,7 +89,7 @@ internal sealed class arc_removal : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, Math.Min(from.measure, to.measure), Math.Max(from.measure, to.measure)); }
 }
 
-/// §6 Writes one syllable onto a lyric line of the given verse.
+/// Writes one syllable onto a lyric line of the given verse.
 internal sealed class lyric_edit : score_edit
 {
     int part;
@@ -113,7 +113,7 @@ internal sealed class lyric_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, note_edits.lyric_reach(score, part, measure, nth, verse)); }
 }
 
-/// §Lyrics The whole of a bar's syllables at once — what the lyric strip writes,
+/// The whole of a bar's syllables at once — what the lyric strip writes,
 ///  one undo step.
 internal sealed class bar_lyrics_edit : score_edit
 {
@@ -150,7 +150,7 @@ internal sealed class bar_lyrics_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, measure); }
 }
 
-/// §22 A whole bar rewritten from its tools table — the bar editor's one put-back.
+/// A whole bar rewritten from its tools table — the bar editor's one put-back.
 internal sealed class bar_notes_edit : score_edit
 {
     int part;

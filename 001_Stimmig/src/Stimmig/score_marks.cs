@@ -2,7 +2,7 @@ using System;
 
 namespace Stimmig;
 
-/// §8 Switch an articulation mark on a note — added if it is not there, taken off if it is.
+/// Switch an articulation mark on a note — added if it is not there, taken off if it is.
 internal sealed class articulation_edit : score_edit
 {
     int part;
@@ -26,7 +26,7 @@ internal sealed class articulation_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, measure); }
 }
 
-/// §8 Switch a fermata on a note — added if it is not there,
+/// Switch a fermata on a note — added if it is not there,
 ///  taken off if it is.
 internal sealed class fermata_edit : score_edit
 {
@@ -46,7 +46,7 @@ internal sealed class fermata_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, measure); }
 }
 
-/// §8 A dynamic on a note — a written value sits there, any other is replaced, the empty value is no dynamic.
+/// A dynamic on a note — a written value sits there, any other is replaced, the empty value is no dynamic.
 internal sealed class dynamic_edit : score_edit
 {
     int part;
@@ -68,7 +68,7 @@ internal sealed class dynamic_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, measure); }
 }
 
-/// §8 A written entry on a note, or rewriting it; the empty value takes the written one off again.
+/// A written entry on a note, or rewriting it; the empty value takes the written one off again.
 internal sealed class entry_edit : score_edit
 {
     int part;
@@ -89,7 +89,7 @@ internal sealed class entry_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, measure); }
 }
 
-/// §8 Words above a note, or rewriting them.
+/// Words above a note, or rewriting them.
 internal sealed class words_edit : score_edit
 {
     int part;
@@ -107,7 +107,7 @@ internal sealed class words_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, measure); }
 }
 
-/// §8 A hairpin between two notes — a crescendo or a diminuendo.
+/// A hairpin between two notes — a crescendo or a diminuendo.
 internal sealed class wedge_edit : score_edit
 {
     int part;
@@ -138,7 +138,7 @@ internal sealed class wedge_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, Math.Min(first_measure, last_measure), Math.Max(first_measure, last_measure)); }
 }
 
-/// §8 Sweep away an element the tap's choice resolved onto — a mark on the note, or both ends of a wedge.
+/// Sweep away an element the tap's choice resolved onto — a mark on the note, or both ends of a wedge.
 internal sealed class mark_removal : score_edit
 {
     int part;

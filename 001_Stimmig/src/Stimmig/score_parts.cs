@@ -2,7 +2,7 @@ using JavaScript;
 
 namespace Stimmig;
 
-/// Edits of the part list and of each stave's sound (spec §9 Part tools).
+/// Edits of the part list and of each stave's sound.
 internal sealed class part_addition : score_edit
 {
     int after;
@@ -24,11 +24,11 @@ internal sealed class part_addition : score_edit
         if (made.error != null) return made;
         // The score is read again from its document, so the part just added is present before its
         // sound is set.
-        music_score document = music_xml.read(score.document, spoken_words.off);
+        music_score reread = music_xml.read(score.document, spoken_words.off);
         // The sound goes to the part at after + 1, right after the part given.
-        edit_outcome written = part_edits.set_part_sound(document, after + 1, sound);
+        edit_outcome sounded = part_edits.set_part_sound(reread, after + 1, sound);
         // If setting the sound fails, its error is returned instead of the addition's outcome.
-        return written.error == null ? made : written;
+        return sounded.error == null ? made : sounded;
     }
 }
 

@@ -1,6 +1,6 @@
 namespace Stimmig;
 
-/// §21 A clef on one part at one bar.
+/// A clef on one part at one bar.
 internal sealed class clef_edit : score_edit
 {
     int part;
@@ -19,7 +19,7 @@ internal sealed class clef_edit : score_edit
     public override edit_reach reach(music_score score) { return new edit_reach(part, measure, measure); }
 }
 
-/// §21 A bar added before or after a bar, in every part.
+/// A bar added before or after a bar, in every part.
 internal sealed class measure_insertion : score_edit
 {
     int measure;
@@ -38,7 +38,7 @@ internal sealed class measure_insertion : score_edit
     public override edit_outcome apply(music_score score) { return bar_edits.insert_measure(score, measure, after); }
 }
 
-/// §21 A bar deleted in every part.
+/// A bar deleted in every part.
 internal sealed class measure_removal : score_edit
 {
     int measure;
@@ -46,7 +46,7 @@ internal sealed class measure_removal : score_edit
     public override edit_outcome apply(music_score score) { return bar_edits.delete_measure(score, measure); }
 }
 
-/// §6 A key signature on one bar — every part's.
+/// A key signature on one bar — every part's.
 internal sealed class key_edit : score_edit
 {
     int measure;
@@ -62,7 +62,7 @@ internal sealed class key_edit : score_edit
     public override edit_outcome apply(music_score score) { return signature_edits.set_key(score, measure, fifths); }
 }
 
-/// §6 A time signature on one bar — every part's.
+/// A time signature on one bar — every part's.
 internal sealed class time_edit : score_edit
 {
     int measure;
@@ -77,7 +77,7 @@ internal sealed class time_edit : score_edit
     public override edit_outcome apply(music_score score) { return signature_edits.set_time(score, measure, beats, beat_type); }
 }
 
-/// §21 A bar of irregular length, every part at once.
+/// A bar of irregular length, every part at once.
 internal sealed class bar_length_edit : score_edit
 {
     int measure;
@@ -95,7 +95,7 @@ internal sealed class bar_length_edit : score_edit
     public override edit_outcome apply(music_score score) { return signature_edits.set_bar_length(score, measure, beats, beat_type); }
 }
 
-/// §6 A tempo mark on a bar, or its clearing.
+/// A tempo mark on a bar, or its clearing.
 internal sealed class tempo_edit : score_edit
 {
     int measure;
@@ -117,7 +117,7 @@ internal sealed class tempo_edit : score_edit
     public override edit_outcome apply(music_score score) { return tempo_edits.set_tempo(score, measure, bpm, clear); }
 }
 
-/// §21 A tempo word on a bar.
+/// A tempo word on a bar.
 internal sealed class tempo_word_edit : score_edit
 {
     int measure;
@@ -130,7 +130,7 @@ internal sealed class tempo_word_edit : score_edit
     public override edit_outcome apply(music_score score) { return tempo_edits.set_tempo_word(score, measure, text); }
 }
 
-/// §6 A repeat sign at the start or the end of a bar — on or off.
+/// A repeat sign at the start or the end of a bar — on or off.
 internal sealed class repeat_edit : score_edit
 {
     int measure;
@@ -148,7 +148,7 @@ internal sealed class repeat_edit : score_edit
     public override edit_outcome apply(music_score score) { return bar_edits.set_repeat(score, measure, start, on); }
 }
 
-/// §21 A final barline on a bar — on or off.
+/// A final barline on a bar — on or off.
 internal sealed class final_edit : score_edit
 {
     int measure;
@@ -161,7 +161,7 @@ internal sealed class final_edit : score_edit
     public override edit_outcome apply(music_score score) { return bar_edits.set_final(score, measure, on); }
 }
 
-/// §21 A double barline on a bar — on or off.
+/// A double barline on a bar — on or off.
 internal sealed class double_edit : score_edit
 {
     int measure;
@@ -174,7 +174,7 @@ internal sealed class double_edit : score_edit
     public override edit_outcome apply(music_score score) { return bar_edits.set_double(score, measure, on); }
 }
 
-/// §21 A section mark on a bar.
+/// A section mark on a bar.
 internal sealed class section_edit : score_edit
 {
     int measure;
@@ -187,7 +187,7 @@ internal sealed class section_edit : score_edit
     public override edit_outcome apply(music_score score) { return bar_edits.set_section(score, measure, text); }
 }
 
-/// §21 A jump mark on one side of a bar.
+/// A jump mark on one side of a bar.
 internal sealed class jump_edit : score_edit
 {
     int measure;
@@ -202,7 +202,7 @@ internal sealed class jump_edit : score_edit
     public override edit_outcome apply(music_score score) { return bar_edits.set_jump(score, measure, side, value); }
 }
 
-/// §21 The ending number on a bar.
+/// The ending number on a bar.
 internal sealed class volta_edit : score_edit
 {
     int measure;
@@ -215,7 +215,7 @@ internal sealed class volta_edit : score_edit
     public override edit_outcome apply(music_score score) { return bar_edits.set_volta(score, measure, number); }
 }
 
-/// §6 A chord symbol on a bar — the text as written, at its place in the bar.
+/// A chord symbol on a bar — the text as written, at its place in the bar.
 internal sealed class chord_edit : score_edit
 {
     int measure;

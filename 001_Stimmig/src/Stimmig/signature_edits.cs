@@ -50,11 +50,11 @@ static class signature_edits
     {
         // The stretch is read from the first part alone and used for all parts, as these changes
         // are the same in every part.
-        List<part_measure> set = score.parts[0].measures;
+        List<part_measure> measures = score.parts[0].measures;
         int end = measure + 1;
         // Example: a change at index 3 with the next key at index 8 gives 8, so indices 3 to 7
         // follow the new key.
-        while (end < set.Count && set[end].element.query("attributes > " + tag) == null)
+        while (end < measures.Count && measures[end].element.query("attributes > " + tag) == null)
         {
             end += 1;
         }
@@ -327,12 +327,12 @@ static class signature_edits
         }
         foreach (score_part part in score.parts)
         {
-            foreach (xml_element entry in part.element.descendants("note"))
+            foreach (xml_element note in part.element.descendants("note"))
             {
                 // Every pitched note must stay within MIDI 16 to 112 afterwards; this is checked
                 // for the whole piece before any change, so a refusal leaves it untouched. Rests
                 // and unpitched notes are not checked.
-                if (entry.child("pitch") != null && (note_writing.midi_of(entry) + semitones < 16 || note_writing.midi_of(entry) + semitones > 112))
+                if (note.child("pitch") != null && (note_writing.midi_of(note) + semitones < 16 || note_writing.midi_of(note) + semitones > 112))
                 {
                     return edit_outcome.failed("So weit lässt sich das Stück nicht transponieren.");
                 }
@@ -354,12 +354,12 @@ static class signature_edits
         int alters = ((semitones % 12) + 12) % 12;
         // Whole octaves are split off: -14 gives alters 10 and rises -2.
         int rises = (semitones - alters) / 12;
-        foreach (xml_element bar in score.document.root.descendants("harmony"))
+        foreach (xml_element harmony in score.document.root.descendants("harmony"))
         {
-            chord_symbol old = chord_symbols.read(bar);
+            chord_symbol old = chord_symbols.read(harmony);
             if (old != null)
             {
-                chord_edits.write_harmony(bar, chord_edits.transposed(new typed_chord(old.step, old.alter, old.suffix, old.bass_step, old.bass_alter), semitones, flats));
+                chord_edits.write_harmony(harmony, chord_edits.transposed(new typed_chord(old.step, old.alter, old.suffix, old.bass_step, old.bass_alter), semitones, flats));
             }
         }
         foreach (score_part part in score.parts)
@@ -372,12 +372,12 @@ static class signature_edits
                 // Letter steps from old tonic to new, 0 to 6; a move by whole octaves keeps every
                 // letter.
                 int sign_letters = alters != 0 ? (((letter_of(after) - letter_of(before)) % 7 + 7) % 7) : 0;
-                foreach (xml_element entry in bar.descendants("note"))
+                foreach (xml_element note in bar.descendants("note"))
                 {
-                    xml_element pitch = entry.child("pitch");
+                    xml_element pitch = note.child("pitch");
                     if (pitch != null)
                     {
-                        int to = note_writing.midi_of(entry) + semitones;
+                        int to = note_writing.midi_of(note) + semitones;
                         // Each note moves by the same number of letters as the tonic, so the
                         // interval keeps its spelling; position counts letters from octave 0.
                         int position = note_writing.octave_of(pitch) * 7 + note_writing.letters.IndexOf(note_writing.said(pitch, "step") ?? "") + sign_letters + 7 * rises;
@@ -388,7 +388,7 @@ static class signature_edits
                         int to_alter = to - (12 * (to_octave + 1) + note_writing.natural_of(to_step));
                         // Past a double sharp or double flat the note is spelled anew from the new
                         // key.
-                        note_writing.write_pitch(entry, Math.Abs(to_alter) <= 2 ? new written_pitch(to_step, to_alter, to_octave) : note_writing.spell(to, after, semitones));
+                        note_writing.write_pitch(note, Math.Abs(to_alter) <= 2 ? new written_pitch(to_step, to_alter, to_octave) : note_writing.spell(to, after, semitones));
                     }
                 }
                 // The new key is written in the first bar and wherever a key change already stood;

@@ -28,10 +28,10 @@ namespace Stimmig
         // Where a pitch sits on a clef's staff, and the accidental it needs.
         public static staff_head head(int midi, staff_clef clef, int? step = null)
         {
-            int ascending;
+            int diatonic_step;
             if (step.HasValue)
             {
-                ascending = step.Value;
+                diatonic_step = step.Value;
             }
             else
             {
@@ -39,13 +39,13 @@ namespace Stimmig
                 var pitch_class = (midi % 12 + 12) % 12;
                 // Black keys take the natural below, so they read as sharps: 61 gives step 28 with
                 // accidental +1.
-                ascending = written_octave * 7 + natural_semitones.FindLastIndex((int semitone) => semitone <= pitch_class);
+                diatonic_step = written_octave * 7 + natural_semitones.FindLastIndex((int semitone) => semitone <= pitch_class);
             }
-            var octave = (int)System.Math.Floor(ascending / 7d) + 1;
+            var octave = (int)System.Math.Floor(diatonic_step / 7d) + 1;
             // The MIDI of the natural at that step. A given step spells the accidental against it,
             // so 61 at step 29 gives -1.
-            var semitone = 12 * octave + natural_semitones[(ascending % 7 + 7) % 7];
-            return new staff_head(ascending - bottom_line(clef), midi - semitone);
+            var semitone = 12 * octave + natural_semitones[(diatonic_step % 7 + 7) % 7];
+            return new staff_head(diatonic_step - bottom_line(clef), midi - semitone);
         }
 
         // The notes of one part, each placed in clock seconds along the
@@ -75,14 +75,14 @@ namespace Stimmig
                     // closes a tie.
                     written.Add(new written_note(part_index, bar.measure, e, bar.seconds + note.at / measure.duration * span,
                         bar.seconds + (note.at + note.duration) / measure.duration * span,
-                        note.heads.Select((note_head note) => note.midi).ToList(),
-                        !note.heads.All((note_head note) => note.tie_stop))
+                        note.heads.Select((note_head notehead) => notehead.midi).ToList(),
+                        !note.heads.All((note_head notehead) => notehead.tie_stop))
                     {
                         clef = clef,
                         type = note.type,
                         dots = note.dots,
                         text = note.lyrics.Find((lyric_syllable syllable) => syllable.verse == verse)?.text ?? "",
-                        heads = note.heads.Select((note_head note) => head(note.midi, clef, note.step)).ToList()
+                        heads = note.heads.Select((note_head notehead) => head(notehead.midi, clef, notehead.step)).ToList()
                     });
                 }
             }
