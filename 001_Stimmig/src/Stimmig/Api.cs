@@ -186,11 +186,11 @@ internal static class vote_rules
         {
             return 0;
         }
-        string[] bring = picks(poll, ballot);
+        string[] ranked_picks = picks(poll, ballot);
         int worth = 0;
-        for (int index = 0; index < bring.Length; index++)
+        for (int index = 0; index < ranked_picks.Length; index++)
         {
-            if (bring[index] == song)
+            if (ranked_picks[index] == song)
             {
                 // With 3 ranks, the first place is worth 3, the second 2 and the third 1. A song
                 // picked twice earns both places' points.
@@ -210,8 +210,8 @@ internal static class vote_rules
     /// <param name="given">The picks going.</param>
     /// <param name="from">The number of columns going.</param>
     /// <param name="to">The number of columns coming.</param>
-    /// <param name="per_song">How many columns one band may hold, or <c>0</c> for none to hold as many as fit.</param>
-    /// <returns><paramref name="to"/> names, blanks heading none.</returns>
+    /// <param name="per_song">How many ranks one song may hold; <c>0</c> means no limit.</param>
+    /// <returns><paramref name="to"/> song names, one per rank, with an empty string where a rank is blank.</returns>
     public static string[] refit(string[] given, int from, int to, int per_song)
     {
         // Growing keeps every pick in its place and pads the new ranks with blanks. Picks beyond
@@ -243,10 +243,10 @@ internal static class vote_rules
         int needed = to * (to + 1) / 2;
         int[] weights = cast.Select(song => 0).ToArray();
         int[] casts = cast.Select(song => 0).ToArray();
-        string[] lifted = new string[to];
+        string[] refitted = new string[to];
         for (int column = 0; column < to; column++)
         {
-            int prize = -1;
+            int best = -1;
             for (int entry = 0; entry < cast.Count; entry++)
             {
                 // A song already cast `per_song` times is passed over. A cap of 0 sets no limit.
@@ -260,29 +260,29 @@ internal static class vote_rules
                 // going from 3 to 2 ranks, rank one scores A 9, B 6 and C 3, so A takes it and its
                 // weight becomes 2. Rank two then scores A 9 - 12 = -3, B 6 and C 3, so B takes
                 // it.
-                if (prize < 0
-                    || held[entry] * needed - weights[entry] * stood > held[prize] * needed - weights[prize] * stood
-                    || (held[entry] * needed - weights[entry] * stood == held[prize] * needed - weights[prize] * stood
-                        && held[entry] > held[prize]))
+                if (best < 0
+                    || held[entry] * needed - weights[entry] * stood > held[best] * needed - weights[best] * stood
+                    || (held[entry] * needed - weights[entry] * stood == held[best] * needed - weights[best] * stood
+                        && held[entry] > held[best]))
                 {
-                    prize = entry;
+                    best = entry;
                 }
             }
             // A song that already has its share or more is not placed again, so the rank stays
             // blank.
-            if (prize >= 0 && held[prize] * needed - weights[prize] * stood <= 0)
+            if (best >= 0 && held[best] * needed - weights[best] * stood <= 0)
             {
-                prize = -1;
+                best = -1;
             }
-            lifted[column] = prize < 0 ? "" : cast[prize];
-            if (prize >= 0)
+            refitted[column] = best < 0 ? "" : cast[best];
+            if (best >= 0)
             {
                 // Each rank adds its own worth, `to - column`, to the song that takes it.
-                weights[prize] += to - column;
-                casts[prize]++;
+                weights[best] += to - column;
+                casts[best]++;
             }
         }
-        return lifted;
+        return refitted;
     }
 
     /// <summary>A song's points summed over the poll's ballots.</summary>

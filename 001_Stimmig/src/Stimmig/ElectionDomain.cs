@@ -57,9 +57,8 @@ internal sealed record vote_poll(string id, string title, string about, string g
 
 
    /// <summary>
-   /// ranks and per_song are cast to double? to suit maybe_number. most_songs goes out as a plain
-   /// number while from_json reads it back as a whole, so the keys and kinds here must stay in step
-   /// with from_json.
+   /// most_songs goes out as a plain number while from_json reads it back as a whole, so the keys
+   /// and kinds here must stay in step with from_json.
    /// </summary>
    public json_value to_json() =>
       json.record().set("id", json.text(id)).set("title", json.text(title)).set("about", json.text(about))
@@ -69,6 +68,6 @@ internal sealed record vote_poll(string id, string title, string about, string g
          .set("songs", json.list(songs, (vote_song item) => item.to_json()))
          .set("ballots", json.list(ballots, (vote_ballot item) => item.to_json()))
          .set("posts", json.list(posts, (vote_post item) => item.to_json()))
-         .set("secret", json.maybe_flag(secret)).set("ranks", json.maybe_number((double?)ranks))
-         .set("perSong", json.maybe_number((double?)per_song));
+         .set("secret", json.maybe_flag(secret)).set("ranks", json.maybe_number(ranks))
+         .set("perSong", json.maybe_number(per_song));
 }

@@ -56,16 +56,16 @@ internal static class library_rules
         // piece unless it is hidden, and when it has groups, only if they are in one of them.
         if (string.IsNullOrEmpty(file.owner))
         {
-            var shared = file.groups is {Count: > 0};
+            var grouped = file.groups is {Count: > 0};
             var visible = who.admin ||
                           (file.hidden != true
-                           && (!shared
+                           && (!grouped
                                || file.groups!.Any(
                                    name => who.groups.Contains(name))));
             // Editing without being an admin needs admin rights in every group of the piece. The
-            // shared check keeps All from being true on an empty list.
+            // grouped check keeps All from being true on an empty list.
             var own = !(file.hidden == true)
-                      && shared
+                      && grouped
                       && file.groups!.All(
                           name => who.admin_groups.Contains(name));
             // Library pieces are never managed, owned or personal.
@@ -192,9 +192,9 @@ internal static class library_rules
         {
             return true;
         }
-        foreach (var part in file.documents ?? new List<document_file>())
+        foreach (var document in file.documents ?? new List<document_file>())
         {
-            if (part.file == name)
+            if (document.file == name)
             {
                 return true;
             }
@@ -388,16 +388,16 @@ internal static class library_rules
         // True for library pieces. Hidden, groups and tutorial change only there and only by
         // admins. The folder changes there or by the owner, the shared folder only by managers,
         // and warm-up and accompaniment only with file rights.
-        var personal = !may.personal;
+        var library_piece = !may.personal;
         return new piece_patch(
             request.title, request.subtitle, request.tempo, request.order,
-            personal || may.own ? request.folder : null,
-            personal && who.admin ? request.hidden : null,
-            personal && who.admin ? request.groups : null, share,
+            library_piece || may.own ? request.folder : null,
+            library_piece && who.admin ? request.hidden : null,
+            library_piece && who.admin ? request.groups : null, share,
             may.manage ? request.shared_folder : null,
             request.printable, may.files ? request.warmup : null,
             may.files ? request.warmup_direction : null,
-            personal && who.admin ? request.tutorial : null,
+            library_piece && who.admin ? request.tutorial : null,
             may.files ? request.comp : null);
     }
 
@@ -635,9 +635,9 @@ internal static class library_rules
             var letter = name[at];
             var strict = letter is (>= 'a' and <= 'z') or (>= 'A' and <= 'Z')
                          or (>= '0' and <= '9');
-            var in_between = strict
+            var allowed = strict
                              || (at > 0 && letter is '.' or '_' or '-');
-            if (!in_between)
+            if (!allowed)
             {
                 return false;
             }
@@ -666,28 +666,28 @@ internal static class library_rules
     /// </summary>
     public static string slug(string text)
     {
-        var piece = "";
+        var slug_text = "";
         var lower = text.ToLower();
         for (var at = 0; at < lower.Length; at++)
         {
             var letter = without_accent(lower[at]);
             if (letter is (>= 'a' and <= 'z') or (>= '0' and <= '9'))
             {
-                piece += letter;
+                slug_text += letter;
             }
             else if (letter is < '\u0300' or > '\u036f'
-                     && piece.Length > 0 && !piece.EndsWith("-"))
+                     && slug_text.Length > 0 && !slug_text.EndsWith("-"))
             {
-                piece += "-";
+                slug_text += "-";
             }
         }
         // The cut comes before the trailing dash is dropped, so a slug can end up 99 letters long.
-        if (piece.Length > 100)
+        if (slug_text.Length > 100)
         {
-            piece = piece.Substring(0, 100);
+            slug_text = slug_text.Substring(0, 100);
         }
-        return piece.EndsWith("-") ? piece.Substring(0, piece.Length - 1)
-            : piece;
+        return slug_text.EndsWith("-") ? slug_text.Substring(0, slug_text.Length - 1)
+            : slug_text;
     }
 
     /// <summary>

@@ -12,8 +12,7 @@ namespace Stimmig
 
     internal static class voice_check
     {
-        /// checks a sung take: the noise level before listening, whether the played
-        /// tune leaks into the mic, how close the sung notes came and in which octave
+        /// the notes a take is checked on: fresh notes at least 0.2 s long
         public static List<written_note> told(List<written_note> notes)
             =>
                 notes.Where(
@@ -52,6 +51,8 @@ namespace Stimmig
             return matched;
         }
 
+        /// checks a sung take: the noise level before listening, whether the played
+        /// tune leaks into the mic, how close the sung notes came and in which octave
         public static sing_check of(Float32Array samples, double sample_rate,
             List<written_note> notes, double begin, double listen_at, double sing_at,
             double delay, double span, bool warm_up)
@@ -77,10 +78,10 @@ namespace Stimmig
             var leak = voice_check.matched(track, tones, listen_at + delay)
                 .cents.Count(cents => cents <= 40) >= Math.Max(3, tones.Count * 0.4)
                 || during > Math.Max(before * 8, 0.05);
-            var tones2 = matched.octaves.ToList();
-            tones2.Sort((a, b) => a - b);
+            var octaves = matched.octaves.ToList();
+            octaves.Sort((a, b) => a - b);
             // median octave; with an even count the upper middle wins, and with none it is 0.
-            var octave = tones2.Count > 0 ? tones2[tones2.Count / 2] : 0;
+            var octave = octaves.Count > 0 ? octaves[octaves.Count / 2] : 0;
             return new sing_check(
                 before,
                 leak,

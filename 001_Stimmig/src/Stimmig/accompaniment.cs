@@ -216,7 +216,7 @@ namespace Stimmig
         // the octave from MIDI 52, lowest first.
         public static chord_tones tones(chord_symbol chord)
         {
-            // An alter can push this below 0 or above 11; bex folds it back. For example, Cb is
+            // An alter can push this below 0 or above 11; in_octave_from folds it back. For example, Cb is
             // -1, which gives 59.
             int root = pitch_class(chord.step) + chord.alter;
             int bass = chord.bass_step != null ? pitch_class(chord.bass_step) + chord.bass_alter : root;
@@ -225,7 +225,7 @@ namespace Stimmig
             {
                 // Every tone folds into 52..63, so a ninth sounds inside that octave: over C, 14
                 // gives 62. Tones that fold onto the same note are kept only once.
-                int tone = bex(52, root + interval);
+                int tone = in_octave_from(52, root + interval);
                 if (!upper.Contains(tone))
                 {
                     upper.Add(tone);
@@ -233,7 +233,7 @@ namespace Stimmig
             }
 
             upper.Sort((int left, int right) => left - right);
-            return new(bex(40, bass), upper);
+            return new(in_octave_from(40, bass), upper);
         }
 
         // The accompaniment's events for the measures in play order, on the same beat clock as
@@ -363,50 +363,50 @@ namespace Stimmig
                 : harmony;
             List<int> strum = harmony.Append(chord.upper[0] + 12).ToList();
             int step = 0;
-            // Each hit is placed from the step count rather than by adding to id, so rounding does
+            // Each hit is placed from the step count rather than by adding to `at`, so rounding does
             // not build up across hits.
-            for (double id = from; id < to - 1E-06d; step++, id = from + step * pulse)
+            for (double at = from; at < to - 1E-06d; step++, at = from + step * pulse)
             {
                 // The last hit is cut off at the end of the span.
-                double duration = Math.Min(pulse, to - id);
+                double duration = Math.Min(pulse, to - at);
                 if (style == "half")
                 {
-                    add(id, duration, harmony, 1d, 0);
+                    add(at, duration, harmony, 1d, 0);
                 }
                 else if (style == "quarter")
                 {
-                    add(id, duration * 0.95d, harmony, 1d, 0);
+                    add(at, duration * 0.95d, harmony, 1d, 0);
                 }
                 else if (style == "bass")
                 {
                     // The bass sounds on the span's first hit and on the first beat of each group,
                     // counted from the measure start. The other hits play the upper tones.
-                    if (step == 0 || JsMath.round(id / beat.pulse) % beat.group == 0)
+                    if (step == 0 || JsMath.round(at / beat.pulse) % beat.group == 0)
                     {
-                        add(id, duration, new() { chord.bass }, 1.15d, 0);
+                        add(at, duration, new() { chord.bass }, 1.15d, 0);
                     }
                     else
                     {
-                        add(id, duration * 0.85d, chord.upper, 0.8d, 0);
+                        add(at, duration * 0.85d, chord.upper, 0.8d, 0);
                     }
                 }
                 else if (style == "arp" || style == "arpud")
                 {
                     // Notes ring for up to 2.5 hits but never past the span. The start of the
                     // pattern is accented.
-                    add(id, Math.Min(to - id, duration * 2.5d), new() { pattern[step % pattern.Count] }, step % pattern.Count == 0 ? 1.1d : 0.9d, 0);
+                    add(at, Math.Min(to - at, duration * 2.5d), new() { pattern[step % pattern.Count] }, step % pattern.Count == 0 ? 1.1d : 0.9d, 0);
                 }
                 else if (style == "strum")
                 {
                     // Subdivisions are counted from the measure start. In simple meter the
                     // upstrokes fall only on every fourth subdivision from 3 (3, 7, ...). In
                     // compound meter the middle subdivision of each beat is silent.
-                    double beats = JsMath.round(id / beat.sub);
-                    bool down = beats % beat.per == 0d;
-                    if (down || beats % beat.per != 1d || ( !beat.compound && beats % 4d != 1d ))
+                    double subdivision = JsMath.round(at / beat.sub);
+                    bool down = subdivision % beat.per == 0d;
+                    if (down || subdivision % beat.per != 1d || ( !beat.compound && subdivision % 4d != 1d ))
                     {
                         // The upstroke leaves out the bass, runs top-down, and is softer.
-                        add(id, duration * 1.7d, down ? strum : strum.Skip(1).ToList(), down ? 1d : 0.6d, down ? 0.012d : -0.01d);
+                        add(at, duration * 1.7d, down ? strum : strum.Skip(1).ToList(), down ? 1d : 0.6d, down ? 0.012d : -0.01d);
                     }
                 }
             }
@@ -431,10 +431,10 @@ namespace Stimmig
         }
 
         // The MIDI note `pitch` names, in the octave that begins at `floor`.
-        internal static int bex(int floor, int pitch)
+        internal static int in_octave_from(int floor, int pitch)
         {
             // The outer +12 and % keep the result in 0..11, because C# % keeps the sign of a
-            // negative left side. For example, bex(40, 2) gives 50.
+            // negative left side. For example, in_octave_from(40, 2) gives 50.
             return floor + ((pitch - floor) % 12 + 12) % 12;
         }
     }

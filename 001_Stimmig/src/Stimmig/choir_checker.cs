@@ -196,13 +196,13 @@ namespace Stimmig
                 }
                 // Every crescendo or diminuendo mark that did not become a span in part.wedges is
                 // one hairpin lost.
-                var dropped_wedges = part.measures.Sum(measure => measure.marks.Count(
+                var written_wedges = part.measures.Sum(measure => measure.marks.Count(
                     mark => mark.kind == mark_kind.@wedge &&
                             (mark.value == "crescendo" || mark.value == "diminuendo")));
-                if (dropped_wedges > part.wedges.Count)
+                if (written_wedges > part.wedges.Count)
                 {
                     this.errors.Add(
-                        this.label(part) + " has " + (dropped_wedges - part.wedges.Count) +
+                        this.label(part) + " has " + (written_wedges - part.wedges.Count) +
                         " hairpin(s) that Stimmig leaves out: not ended, or begun again before the end"
                         );
                 }
@@ -221,14 +221,14 @@ namespace Stimmig
                 }
                 // Slur starts on grace notes are left out of this count. The grace-note slur
                 // warning above covers them.
-                var dropped_slurs = notes
+                var written_slur_starts = notes
                     .Where(note => note.child("grace") == null)
                     .Sum(note => note.descendants("slur")
                         .Count(slur => slur.attribute("type") == "start"));
-                if (dropped_slurs > part.slurs.Count)
+                if (written_slur_starts > part.slurs.Count)
                 {
                     this.errors.Add(
-                        this.label(part) + " has " + (dropped_slurs - part.slurs.Count) +
+                        this.label(part) + " has " + (written_slur_starts - part.slurs.Count) +
                         " slur(s) that Stimmig leaves out: not ended, ended on the note they begin at, or begun again before the end"
                         );
                 }
@@ -299,9 +299,9 @@ namespace Stimmig
                     double length = part.measures[index].events.Count == 0 ? 0
                         : part.measures[index].events.Max(
                             sung => sung.measure_rest ? 0 : sung.at + sung.duration);
-                    var counted = part.measures[index].events
+                    var has_measure_rest = part.measures[index].events
                                       .Any(sung => sung.measure_rest);
-                    if (!counted)
+                    if (!has_measure_rest)
                     {
                         // The tolerance absorbs rounding in sums such as three triplet eighths of
                         // 1/3 quarter each. Too long for the time is an error; shorter than the
@@ -437,7 +437,7 @@ namespace Stimmig
 
                 // A note tied from before the endings into a later ending,
                 // and a fermata on a rest.
-                var bars = new List<checked_event>();
+                var tied_into_endings = new List<checked_event>();
                 for (var index = 1; index < events.Count; ++index)
                 {
                     var before = events[index - 1].sung;
@@ -452,13 +452,13 @@ namespace Stimmig
                             !before.heads.Any(other => other.tie_start && other.midi == head.midi));
                     if (fresh)
                     {
-                        bars.Add(now);
+                        tied_into_endings.Add(now);
                     }
                 }
-                if (bars.Count > 0)
+                if (tied_into_endings.Count > 0)
                 {
                     this.warnings.Add(
-                        this.label(part) + ", m" + this.score.measures[bars[0].index].number +
+                        this.label(part) + ", m" + this.score.measures[tied_into_endings[0].index].number +
                         ": a note tied from before the endings into a later ending; " +
                         "Stimmig neither draws nor holds that tie and sings the note again there"
                         );
@@ -625,12 +625,12 @@ namespace Stimmig
                 {
                     // The double modulo keeps the letter at 0 to 6 for negative steps as well.
                     // Step minus letter is then a multiple of 7, so the division is exact.
-                    var note = ((head.step % 7) + 7) % 7;
-                    var octave = (head.step - note) / 7;
-                    // shown is the sounding alteration: the MIDI pitch minus that of the unaltered
+                    var letter = ((head.step % 7) + 7) % 7;
+                    var octave = (head.step - letter) / 7;
+                    // sounding_alter is the sounding alteration: the MIDI pitch minus that of the unaltered
                     // letter in its octave, as notation_rules.semitones gives it.
-                    var shown = head.midi
-                        - (12 * (octave + 1) + notation_rules.semitones[note]);
+                    var sounding_alter = head.midi
+                        - (12 * (octave + 1) + notation_rules.semitones[letter]);
                     // A note tied over the barline into the first sounding event of a measure
                     // keeps its accidental without a reprint. So it is skipped, and it does not
                     // set its step's alteration for the rest of the measure. A rest earlier in the
@@ -646,11 +646,11 @@ namespace Stimmig
                     if (!last_by_step.TryGetValue(head.step, out int till_now))
                     {
                         till_now = notation_rules.key_alter(
-                            this.score.measures[each.index].fifths, note);
+                            this.score.measures[each.index].fifths, letter);
                     }
                     // Alterations of more than one semitone either way are not counted.
-                    if (shown != till_now && head.accidental == null
-                        && shown >= -1 && shown <= 1)
+                    if (sounding_alter != till_now && head.accidental == null
+                        && sounding_alter >= -1 && sounding_alter <= 1)
                     {
                         ++counted;
                         if (first.Length == 0)
@@ -661,7 +661,7 @@ namespace Stimmig
                     }
                     // This is recorded whether or not an accidental is printed, so a later note of
                     // the same step is judged against it.
-                    last_by_step[head.step] = shown;
+                    last_by_step[head.step] = sounding_alter;
                 }
                 first_sounding = false;
             }
@@ -848,10 +848,10 @@ namespace Stimmig
 
         private static string pitch(note_head head)
         {
-            var note = (((head.step % letters.Length) + letters.Length) % letters.Length);
-            var octave = (head.step - note) / letters.Length;
-            int alter = head.midi - (12 * (octave + 1) + notation_rules.semitones[note]);
-            return letters[note] + notation_rules.alter_text(alter) + octave;
+            var letter = (((head.step % letters.Length) + letters.Length) % letters.Length);
+            var octave = (head.step - letter) / letters.Length;
+            int alter = head.midi - (12 * (octave + 1) + notation_rules.semitones[letter]);
+            return letters[letter] + notation_rules.alter_text(alter) + octave;
         }
 
         // What Stimmig would build the score from, barline by barline, for
@@ -1001,8 +1001,7 @@ namespace Stimmig
                             spoken = spoken.Replace(shown, "");
                         }
                         var unit = loose.trimmed((metronome.child("beat-unit") != null ? metronome.child("beat-unit").text : ""));
-                        string tokens_unit = unit == "whole" ? "w" : unit == "half" ? "h" : unit == "quarter" ? "q" : unit == "eighth" ? "e" : "";
-                        string symbol = tokens_unit;
+                        string symbol = unit == "whole" ? "w" : unit == "half" ? "h" : unit == "quarter" ? "q" : unit == "eighth" ? "e" : "";
                         string per_minute = loose.trimmed((metronome.child("per-minute") != null ? metronome.child("per-minute").text : ""));
                         // Only the first metronome with a whole, half, quarter or eighth beat unit
                         // and a speed makes the mark. Failing that, the first tempo's speed is
@@ -1034,11 +1033,11 @@ namespace Stimmig
                         tempo != null ? tempo.at : 0, 0, "[tempo " + string.Join(" ", written) + "]"));
                 }
                 // Tempos after the first show their speed only.
-                for (var mark = 1; mark < measure.tempos.Count; ++mark)
+                for (var tempo_index = 1; tempo_index < measure.tempos.Count; ++tempo_index)
                 {
                     tokens.Add(new checked_token(
-                        measure.tempos[mark].at, 0,
-                        "[tempo q=" + JsMath.round(measure.tempos[mark].bpm) + "]"
+                        measure.tempos[tempo_index].at, 0,
+                        "[tempo q=" + JsMath.round(measure.tempos[tempo_index].bpm) + "]"
                     ));
                 }
                 if (measure.segno)
@@ -1197,12 +1196,12 @@ namespace Stimmig
                 // of its number, so verse 3 alone reads "||la". Otherwise the slots follow the
                 // position in verse_numbers. int_in_range keeps every slot at 1 or more.
                 var plain = this.score.verse_numbers.All(verse => int_in_range(verse));
-                var frames = new List<int>();
+                var slots = new List<int>();
                 for (var v = 0; v < this.score.verse_numbers.Count; ++v)
                 {
-                    frames.Add(plain ? (int) loose.leading_whole(this.score.verse_numbers[v]) : v + 1);
+                    slots.Add(plain ? (int) loose.leading_whole(this.score.verse_numbers[v]) : v + 1);
                 }
-                while (words.Count < (frames.Count == 0 ? 0 : frames.Max()))
+                while (words.Count < (slots.Count == 0 ? 0 : slots.Max()))
                 {
                     words.Add("");
                 }
@@ -1213,8 +1212,8 @@ namespace Stimmig
                     if (found != null)
                     {
                         var extended = found.element.child("extend") != null;
-                        var frame = frames[index] - 1;
-                        words[frame] = (found.syllabic == "middle" || found.syllabic == "end" ? "-" : "") +
+                        var slot = slots[index] - 1;
+                        words[slot] = (found.syllabic == "middle" || found.syllabic == "end" ? "-" : "") +
                                        found.text +
                                        (found.syllabic == "begin" || found.syllabic == "middle"
                                             ? "-" : "") +

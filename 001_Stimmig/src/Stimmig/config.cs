@@ -18,7 +18,7 @@ internal sealed record mail_request(string? host, int? port, string? user, strin
 
 	public json_value to_json() => json.record()
 		.set("host", json.maybe_text(host))
-		.set("port", json.maybe_number(port is null ? null : port.Value))
+		.set("port", json.maybe_number(port))
 		.set("user", json.maybe_text(user))
 		.set("password", json.maybe_text(password))
 		.set("from", json.maybe_text(from))

@@ -92,11 +92,11 @@ internal static class dynamics
 				// Only the next written mark counts, at any distance. An end whose hairpin a mark
 				// already closed adds no point.
 				dynamic_item later = marks.Skip(i + 1).FirstOrDefault(later => later.order == 1);
-				bool visible = later != null && (open.up ? later.level > level : later.level < level);
-				double unvisible = open.up ? level * step : level / step;
+				bool later_in_direction = later != null && (open.up ? later.level > level : later.level < level);
+				double stepped = open.up ? level * step : level / step;
 				// From p (0.4), a crescendo to ff (2.0) four beats after its end stops at 0.4 *
 				// 1.41 = 0.564. With ff within one beat, it reaches 2.0.
-				level = !visible ? unvisible : later.beat <= current.beat + 1 ? later.level : open.up ? Math.Min(unvisible, later.level) : Math.Max(unvisible, later.level);
+				level = !later_in_direction ? stepped : later.beat <= current.beat + 1 ? later.level : open.up ? Math.Min(stepped, later.level) : Math.Max(stepped, later.level);
 				points.Add(new (current.beat, level, true));
 				open = null;
 			}
@@ -148,13 +148,13 @@ internal sealed class score_sounds
 	 */
 	public static List<List<sounding_note>> sounding(score_part part, loudness_curve loudness)
 	{
-		List<List<sounding_note>> at = [.. part.measures.Select(measure => new List<sounding_note>())];
+		List<List<sounding_note>> by_measure = [.. part.measures.Select(measure => new List<sounding_note>())];
 		// the note each midi number is still sounding, for the ties that grow it
-		var open_ = new Dictionary<int, sounding_note> {};
+		var open_ties = new Dictionary<int, sounding_note> {};
 		for (int measure = 0; measure < part.measures.Count; measure++) foreach (note_event current in part.measures[measure].events)
 		{
 			// A rest ends every open tie.
-			if (current.rest) { open_ = new Dictionary<int, sounding_note>(); continue; }
+			if (current.rest) { open_ties = new Dictionary<int, sounding_note>(); continue; }
 			// Only heads tied in this event stay open, so a tie must resume at the very next note
 			// event.
 			var opened = new Dictionary<int, sounding_note> {};
@@ -162,20 +162,20 @@ internal sealed class score_sounds
 			// between them, out of the target's start
 			double grace_length = current.graces.Count > 0 ? Math.Min(0.125, current.duration / (2 * current.graces.Count)) : 0;
 			for (int grace = 0; grace < current.graces.Count; grace++) foreach (note_head written in current.graces[grace].heads)
-				at[measure].Add(new sounding_note(current.at + grace * grace_length, grace_length, written.midi, loudness.at(measure, current.at)));
+				by_measure[measure].Add(new sounding_note(current.at + grace * grace_length, grace_length, written.midi, loudness.at(measure, current.at)));
 			double shifted = grace_length * current.graces.Count;
 			foreach (note_head written in current.heads)
 			{
 				// A tie stop with no open note at that pitch starts a new note.
-				sounding_note tied = open_.GetValueOrDefault(written.midi);
+				sounding_note tied = open_ties.GetValueOrDefault(written.midi);
 				// A continued note grows by the full written duration, with no grace shift or
 				// staccato, and stays in the measure where it began.
 				if (tied != null && written.tie_stop) { tied.duration += current.duration; if (written.tie_start) opened[written.midi] = tied; }
 				// marks compose: an accent is 1.2 times the level, a staccato half the duration
-				else { sounding_note begun = new (current.at + shifted, (current.staccato ? current.duration * 0.5 : current.duration) - shifted, written.midi, loudness.at(measure, current.at) * (current.accent ? 1.2 : 1.0)); at[measure].Add(begun); if (written.tie_start) opened[written.midi] = begun; }
+				else { sounding_note begun = new (current.at + shifted, (current.staccato ? current.duration * 0.5 : current.duration) - shifted, written.midi, loudness.at(measure, current.at) * (current.accent ? 1.2 : 1.0)); by_measure[measure].Add(begun); if (written.tie_start) opened[written.midi] = begun; }
 			}
-			open_ = opened;
+			open_ties = opened;
 		}
-		return at;
+		return by_measure;
 	}
 };

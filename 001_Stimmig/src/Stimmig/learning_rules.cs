@@ -1,15 +1,14 @@
 namespace Stimmig;
 
-/// <summary>The learning room's own rules, shared between the browser build (`learning.cs`) and
-///   the appliance (`host.cs`) — the rest of `learning.cs` is browser code NovaRuntime supplies.</summary>
+/// <summary>The rules of learning packages and the answers that come back from them, used by the
+///   server's learning_site.cs and shared_takes.cs.</summary>
 internal static class learning_rules
 {
-    /// <summary>The learner's answer sheet — kern notation, HARMONY lines, and pasted items. Stored right next
-    ///   to their votes, the way v2013 kept `antwort.txt` in the folder; the words are the same
-    ///   marker the v2013 (and v2017's, for the teacher's side) knows, so one tool reads every era's answers.</summary>
+    /// <summary>The name of the learner's answer note in an answer file: a JSON record that
+    ///   answer_note.from_json reads.</summary>
     public const string answer_mark = "stimmig-antwort.json";
 
-    /// <summary>The one room every learner's own shelf lives in — v2013's `stimmiste/` room.</summary>
+    /// <summary>The folder of a learning package that holds the vote files, one JSON file per vote.</summary>
     public const string votes = "votes/";
 
     /// <summary>The browser fetches the original mp3 after this long when no peak file exists — the

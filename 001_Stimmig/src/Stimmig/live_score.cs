@@ -61,14 +61,14 @@ sealed class live_score
         // Silence, or a voice with no note under it, changes no count and keeps the streak.
         if (written != null && midi != 0)
         {
-            pitch_offset at = written_notes.deviation(
+            pitch_offset off_by = written_notes.deviation(
                 midi, written.pitches
             );
 
-            matches = System.Math.Abs(at.cents) <= in_tune;
+            matches = System.Math.Abs(off_by.cents) <= in_tune;
             // The voice moves by the reported octaves, so the note number returned sits in the
             // written note's octave.
-            midi -= 12 * at.octave;
+            midi -= 12 * off_by.octave;
             sung++;
 
             if (matches)

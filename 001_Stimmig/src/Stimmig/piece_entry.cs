@@ -104,7 +104,7 @@ internal sealed record piece_entry(
         .set("sharedFolder", json.text(shared_folder))
         .set("canEdit", json.flag(can_edit))
         .set("canManage", json.flag(can_manage))
-        .set("order", json.maybe_number(order is null ? (double?)null : order.Value))
+        .set("order", json.maybe_number(order))
         .set("tempo", json.maybe_number(tempo))
         .set("scoreEdited", json.flag(score_edited))
         .set("parts", json.list(parts, item => json.text(item)))

@@ -16,8 +16,8 @@ internal sealed record player_setting(string host)
     public json_value to_json() => json.record().set("host", json.text(host));
 }
 
-// Player reads against `/api/player`. Sending and failure handling are the
-// ancestor's; only the route and the one request differ.
+// The player's requests: GET `/api/player` reads it, PUT `/api/admin/player` re-hosts it.
+// Sending and failure handling are the ancestor's; only the routes and the two requests are added.
 internal sealed class player_requests : request_sender, player_api
 {
     public player_requests(transport send) : base(send) { }

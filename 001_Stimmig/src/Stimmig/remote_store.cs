@@ -66,7 +66,7 @@ internal sealed class remote_store(site_api api, site_session told) : piece_stor
     public Task<brought_pieces> bring(string name, TypedArrays.Uint8Array content, string? replace, bool replace_existing)
         => api.bring(name, replace, replace_existing ? "replace" : null, new sent_file(content, null));
 
-    /// <summary>Mappt auf die Siteapi-Methode, die Schreiber der siteoffice.</summary>
+    /// <summary>Die Adresse des Exports: ein Stück, ein Ordner oder das ganze Archiv.</summary>
     public string export_address(string? folder, string? piece)
         => "/api/admin/export" + (piece is not null ? "?piece=" + request_sender.part(piece) : folder is not null && folder.Length > 0 ? "?folder=" + request_sender.part(folder) : "");
 
@@ -88,9 +88,8 @@ internal sealed class remote_store(site_api api, site_session told) : piece_stor
     /// <summary>Das Archiv dieser Seite, mit der Sitzung, die der Server meldet.</summary>
     public static async Task<remote_store> open(site_api api)
     {
-        var api_used = api;
         var told = await api.session();
-        return new remote_store(api_used, told);
+        return new remote_store(api, told);
     }
 
     /// <summary>
@@ -112,15 +111,15 @@ internal sealed class remote_store(site_api api, site_session told) : piece_stor
         return await entry(made.id);
     }
 
-    /// <summary>Die gespeicherten Notizen.<br />Leer, solange keine Noten angehängt sind.</summary>
+    /// <summary>Die gespeicherten Noten.<br />Leer, solange keine Noten angehängt sind.</summary>
     public async Task<string> notes(piece_entry piece)
     {
-        var notes = await api.content(piece.id, piece.score);
+        var file = await api.content(piece.id, piece.score);
         // A piece with no score attached yields an empty string, not null.
-        return notes is null ? "" : await notes.text();
+        return file is null ? "" : await file.text();
     }
 
-    /// <summary>Die gespeicherten Notizen, samt ihrem Fingerabdruck.</summary>
+    /// <summary>Die gespeicherten Noten, samt ihrem Fingerabdruck.</summary>
     public async Task<string> hand_out(piece_entry piece)
     {
         var written = await notes(piece);

@@ -52,8 +52,8 @@ internal sealed class request_failed : System.Exception
     public readonly int status;
     public readonly string id;
     public readonly json_value current;
-    public request_failed(int code, string message, string about = null, json_value now = null)
-        : base(message) { status = code; id = about; current = now; }
+    public request_failed(int status, string message, string id = null, json_value current = null)
+        : base(message) { this.status = status; this.id = id; this.current = current; }
 }
 
 // One stored file as it came back: its media type and text.
@@ -61,12 +61,12 @@ internal sealed class received_file : stored_file
 {
     private string media_type;
     private string content;
-    public received_file(string kind, string content) { media_type = kind; this.content = content; }
+    public received_file(string media_type, string content) { this.media_type = media_type; this.content = content; }
     public string type => media_type;
     public Task<string> text() => Task.FromResult(content);
 }
 
-// The binding request base (ADR-0023 r1.1): the one place that decides success,
+// The binding request base: the one place that decides success,
 // so a forgotten check cannot ship. The seam is `send` — default transport or a fake.
 internal class request_sender
 {
@@ -122,7 +122,7 @@ internal class request_sender
 
     public static string part(string text)
     {
-        var out_ = "";
+        var encoded = "";
         for (int i = 0; i < text.Length; i++)
         {
             int code = text[i];
@@ -137,17 +137,17 @@ internal class request_sender
             // code of at least 0x10000, so it never passes.
             if (code < 0x80 && (char.IsLetterOrDigit(text[i]) || text[i] == '-' || text[i] == '.'
                 || text[i] == '_' || text[i] == '~'))
-            { out_ += text[i]; continue; }
+            { encoded += text[i]; continue; }
             // Everything else is sent as its UTF-8 bytes. A space gives %20 and 'é' (0xE9) gives
             // %C3%A9.
-            if (code < 0x80) out_ += escaped(code);
-            else if (code < 0x800) out_ += escaped(0xC0 | (code >> 6)) + escaped(0x80 | (code & 0x3F));
-            else if (code < 0x10000) out_ += escaped(0xE0 | (code >> 12)) + escaped(0x80 | ((code >> 6) & 0x3F))
+            if (code < 0x80) encoded += escaped(code);
+            else if (code < 0x800) encoded += escaped(0xC0 | (code >> 6)) + escaped(0x80 | (code & 0x3F));
+            else if (code < 0x10000) encoded += escaped(0xE0 | (code >> 12)) + escaped(0x80 | ((code >> 6) & 0x3F))
                                           + escaped(0x80 | (code & 0x3F));
-            else out_ += escaped(0xF0 | (code >> 18)) + escaped(0x80 | ((code >> 12) & 0x3F))
+            else encoded += escaped(0xF0 | (code >> 18)) + escaped(0x80 | ((code >> 12) & 0x3F))
                       + escaped(0x80 | ((code >> 6) & 0x3F)) + escaped(0x80 | (code & 0x3F));
         }
-        return out_;
+        return encoded;
     }
 
     /// <summary>

@@ -77,11 +77,11 @@ internal static class song_text
     public static string fold(string text)
     {
         var folded = "";
-        foreach (var ay in text)
+        foreach (var character in text)
         {
             // If lower-casing yields more than one char, the original char is kept.
-            var low = ay.ToString().ToLowerInvariant();
-            var ch = low.Length == 1 ? low[0] : ay;
+            var low = character.ToString().ToLowerInvariant();
+            var ch = low.Length == 1 ? low[0] : character;
             folded += library_rules.without_accent(ch);
         }
         return folded;
@@ -97,9 +97,9 @@ internal static class song_text
         // ignored.
         for (var index = 0; index <= folded.Length && words.Count < 8; index++)
         {
-            var seperator = index == folded.Length || char.IsWhiteSpace(folded[index]);
-            if (!seperator && start < 0) { start = index; }
-            else if (seperator && start >= 0) { words.Add(folded[start..index]); start = -1; }
+            var separator = index == folded.Length || char.IsWhiteSpace(folded[index]);
+            if (!separator && start < 0) { start = index; }
+            else if (separator && start >= 0) { words.Add(folded[start..index]); start = -1; }
         }
         return words;
     }
@@ -127,12 +127,12 @@ internal static class song_text
         var start = folded[best].IndexOf(sought, StringComparison.Ordinal);
         // Roughly 40 chars before the word and 60 after, then widened out to the nearest spaces.
         // For example, start 100 and a 5-char word give 60..165 before widening.
-        var window = Math.Max(0, start - 40);
+        var excerpt_start = Math.Max(0, start - 40);
         var end = Math.Min(line.Length, start + sought.Length + 60);
-        while (window > 0 && line[window - 1] != ' ') { window--; }
+        while (excerpt_start > 0 && line[excerpt_start - 1] != ' ') { excerpt_start--; }
         while (end < line.Length && line[end] != ' ') { end++; }
         // The mark offset is relative to the excerpt and adds 2 for the leading "… ". For example,
-        // start 100 and window 58 give 44.
-        return new found_piece(id, (window > 0 ? "… " : "") + line[window..end] + (end < line.Length ? " …" : ""), start - window + (window > 0 ? 2 : 0), sought.Length);
+        // start 100 and excerpt_start 58 give 44.
+        return new found_piece(id, (excerpt_start > 0 ? "… " : "") + line[excerpt_start..end] + (end < line.Length ? " …" : ""), start - excerpt_start + (excerpt_start > 0 ? 2 : 0), sought.Length);
     }
 }

@@ -31,7 +31,7 @@ static class stretching
         // Output always advances one window per pass while input advances window/factor. With
         // factor 2 that is 485 input samples for every 970 output samples, so the output is twice
         // as long.
-        var output_step = window / factor;
+        var input_step = window / factor;
         var window_shape = new Float32(overlap);
 
         for (var position = 0; position < overlap; position++)
@@ -50,7 +50,7 @@ static class stretching
 
         while (true)
         {
-            var wants = (int)JavaScript.JsMath.round(pass * output_step);
+            var wants = (int)JavaScript.JsMath.round(pass * input_step);
 
             if (wants + overlap > input_length)
             {
@@ -93,11 +93,11 @@ static class stretching
 
             // Add the window in, quietly at first so that the two windows around
             // a joint come to one another smoothly rather than as a sudden step.
-            var first_result = pass * window;
+            var output_at = pass * window;
 
             for (var position = 0; position < overlap; position++)
             {
-                output[first_result + position] += samples[start + position] * window_shape[position];
+                output[output_at + position] += samples[start + position] * window_shape[position];
             }
 
             joined_at = start;

@@ -35,7 +35,7 @@ internal static class take_analysis
         var sorted = values.ToList();
         // Sign keeps differences under a semitone apart, where an int cast of a - b would call
         // them equal.
-        sorted.Sort( ( a, b ) => ( int )Math.Sign( a - b ) );
+        sorted.Sort( ( a, b ) => Math.Sign( a - b ) );
         return sorted[ sorted.Count / 2 ];
     }
 
@@ -139,18 +139,18 @@ internal static class take_analysis
         {
             // A bar's notes must share its measure and start inside its span; the tiny epsilon
             // absorbs rounding, and a bar without length is open-ended.
-            var heard = verdicts.Where( verdict =>
+            var in_bar = verdicts.Where( verdict =>
                 verdict.note.measure == bar.measure &&
                 verdict.note.start >= bar.seconds - 0.000001 &&
-                ( bar.length is not { } length2 || verdict.note.start < bar.seconds + length2 )
+                ( bar.length is not { } bar_length || verdict.note.start < bar.seconds + bar_length )
             ).ToList();
             // Bars without notes get no verdict, so neighbours around them never join one run.
-            if ( heard.Count == 0 ) continue;
-            var go = heard.Where( verdict => verdict.cents is not null && verdict.rating != note_rating.miss ).Select( verdict => verdict.cents.GetValueOrDefault() ).ToList();
-            bars.Add( new bar_verdict( bar.measure, heard.Count,
-                ( heard.Count( verdict2 => verdict2.rating == note_rating.good ) + 0.5 * heard.Count( verdict2 => verdict2.rating == note_rating.ok ) ) / heard.Count,
-                ( double )heard.Count( verdict2 => verdict2.rating == note_rating.miss ) / heard.Count,
-                mean( go ), mean( heard.Where( verdict2 => verdict2.late is not null ).Select( verdict2 => verdict2.late.GetValueOrDefault() ).ToList() ) ) );
+            if ( in_bar.Count == 0 ) continue;
+            var sung_cents = in_bar.Where( verdict => verdict.cents is not null && verdict.rating != note_rating.miss ).Select( verdict => verdict.cents.GetValueOrDefault() ).ToList();
+            bars.Add( new bar_verdict( bar.measure, in_bar.Count,
+                ( in_bar.Count( verdict => verdict.rating == note_rating.good ) + 0.5 * in_bar.Count( verdict => verdict.rating == note_rating.ok ) ) / in_bar.Count,
+                ( double )in_bar.Count( verdict => verdict.rating == note_rating.miss ) / in_bar.Count,
+                mean( sung_cents ), mean( in_bar.Where( verdict => verdict.late is not null ).Select( verdict => verdict.late.GetValueOrDefault() ).ToList() ) ) );
         }
         var runs = new List< List< bar_verdict > >();
         // Bars below 0.6 join a run only while measure numbers follow one another along the path.

@@ -19,7 +19,7 @@ internal static class pitch
 	// lowest and highest frequency the lag range looks at, in Hz
 	private const int low = 62;
 	private const int high = 1050;
-	private const double clear = 0.15;
+	private const double yin_threshold = 0.15;
 
 	/* Pure midi of a pure frequency. The anchor is equal temperament at A4 =
 	 * 440, for which an octave is exactly 12. */
@@ -55,11 +55,11 @@ internal static class pitch
 	public static double yin(Float32Array data, int start, int size, double rate, Float32Array scratch)
 	{
 		// At 11025 Hz the lags run from 10 to 177, about 1102 Hz down to 62 Hz. The floor of 2
-		// keeps depth - 1 on an entry computed below.
+		// keeps best_lag - 1 on an entry computed below.
 		int lag_start = Math.Max(2, (int)Math.Floor(rate / high));
 		int lag_end = Math.Min((int)Math.Floor(rate / low), scratch.length - 1);
 		double running = 0;
-		int depth = -1;
+		int best_lag = -1;
 		scratch[0] = 1.0;
 		// the indices are what drive each sum, so an iterator adds nothing here
 		for (int lag = 1; lag <= lag_end; lag++)
@@ -80,21 +80,21 @@ internal static class pitch
 		for (int lag = lag_start; lag <= lag_end; lag++)
 		{
 			// first dip under the threshold, then down to its local minimum
-			if (scratch[lag] >= clear) continue;
+			if (scratch[lag] >= yin_threshold) continue;
 			while (lag + 1 <= lag_end && scratch[lag + 1] < scratch[lag]) lag++;
-			depth = lag;
+			best_lag = lag;
 			break;
 		}
-		if (depth < 0) return 0;
+		if (best_lag < 0) return 0;
 		// Parabolic interpolation around the minimum.
-		double x0 = scratch[depth - 1];
-		double x1 = scratch[depth];
+		double x0 = scratch[best_lag - 1];
+		double x1 = scratch[best_lag];
 		// At the end of the range, the missing right neighbour is taken as equal to the minimum.
-		double x2 = depth < lag_end ? scratch[depth + 1] : x1;
+		double x2 = best_lag < lag_end ? scratch[best_lag + 1] : x1;
 		double denominator = x0 + x2 - 2 * x1;
 		double shift = denominator != 0 ? 0.5 * (x0 - x2) / denominator : 0;
 		// At 11025 Hz, a minimum at lag 25 with no shift gives 441 Hz.
-		return rate / (depth + shift);
+		return rate / (best_lag + shift);
 	}
 	/*
 	 * Pitch track over the whole run, one YIN estimate per hop.

@@ -25,7 +25,7 @@ internal static class tempo_words
         "slow", "slowly", "slower", "fast", "faster", "lively", "moderately",
     };
 
-    // Any run of letters ends a word, so a term followed by punctuation
+    // Any character that is not a letter ends a word, so a term followed by punctuation
     // still counts, while a term inside a longer word does not.
     public static bool has (string text)
     {

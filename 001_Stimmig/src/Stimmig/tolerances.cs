@@ -12,9 +12,9 @@ internal static class tolerances
     /// </summary>
     public static double entry( double? spread ) => spread is { } value
         ? Math.Min( 260, Math.Max( 110, JavaScript.JsMath.round( 60 + 3 * value ) ) )
-        : 180;
+        : take_analysis.usual_tolerance;
 
     public static double in_tune( double? cents ) => cents is { } value
         ? Math.Min( 55, Math.Max( 30, JavaScript.JsMath.round( 20 + cents.Value ) ) )
-        : 35;
+        : take_analysis.usual_in_tune;
 }
